@@ -30,7 +30,7 @@ namespace RankedPeak.Live
         private const float SendHz = 10f;
         private const float PingSeconds = 5f;
 
-        private const string LiveBaseUrl = "https://ranked-server.example";
+        private static string LiveBaseUrl => RankedConfig.ApiBaseUrl;
         private const string ApiKey = "YOUR_API_KEY";
         private const int ProtocolVersion = 3;
 

@@ -473,7 +473,7 @@ namespace RankedPeak.Live
 
         private static void ResolveSteamId(RemoteVoice voice)
         {
-            Player player = voice.Connection?.Client?.CurrentRoom?.GetPlayer(voice.PlayerId);
+            Photon.Realtime.Player player = voice.Connection?.Client?.CurrentRoom?.GetPlayer(voice.PlayerId);
             // Only a non-empty string is taken. Any other value leaves the id unresolved.
             if (player?.CustomProperties != null && player.CustomProperties.TryGetValue(PropSteamId, out object v)
                 && v is string sid && sid.Length > 0)

@@ -1,7 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using RankedPeak.UI;
+using RankedPeak.Ui;
 
 namespace RankedPeak.Localization;
 

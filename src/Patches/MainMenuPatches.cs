@@ -498,7 +498,7 @@ namespace RankedPeak.Patches
                             // The ghost, seed override and run config are cleared first, so the
                             // gate judges a plain ranked daily. On refusal nothing launches.
                             if (!RankedRunGate.Select(GameMode.StaticDaily,
-                                    MapCatalog.CurrentLevelIndex, recordIdentity: false))
+                                    MapCatalog.CurrentLevelIndex, randomSeed: false))
                             {
                                 RankedNoticeModal.Show(Loc.T("gate.mapAltered.title"), RankedRunGate.LastRefusal);
                                 return;
@@ -533,7 +533,7 @@ namespace RankedPeak.Patches
                             if (!MapCatalog.IsSlotAuthentic(MapCatalog.CurrentLevelIndex))
                             {
                                 RankedRunGate.Select(GameMode.RankedDuel,
-                                    MapCatalog.CurrentLevelIndex, recordIdentity: false);
+                                    MapCatalog.CurrentLevelIndex, randomSeed: false);
                                 RankedNoticeModal.Show(Loc.T("gate.mapAltered.title"), RankedRunGate.LastRefusal);
                                 return;
                             }
@@ -551,7 +551,7 @@ namespace RankedPeak.Patches
                                     // only after passing the gate.
                                     RankedLog.Warning($"[Menu] Duell-Fehler: {err}");
                                     if (!RankedRunGate.Select(GameMode.RankedDuel,
-                                            MapCatalog.CurrentLevelIndex, recordIdentity: false))
+                                            MapCatalog.CurrentLevelIndex, randomSeed: false))
                                     {
                                         RankedNoticeModal.Show(Loc.T("gate.mapAltered.title"), RankedRunGate.LastRefusal);
                                         return;

@@ -199,7 +199,7 @@ namespace RankedPeak.Replay
                                                             climb.ItemData,
                                                             climb.StateData,
                                                             climb.InventoryData,
-                                                            asPeer: false,
+                                                            isDuel: false,
                                                             run.Splits,
                                                             climb.MotionData,
                                                             climb.LookData,

@@ -91,7 +91,7 @@ namespace RankedPeak.Seeds
         private IEnumerator FetchDaily()
         {
             _fetchInProgress = true;
-            string url = "https://ranked-api.example/ranked/daily";
+            string url = RankedConfig.ApiBaseUrl + "/ranked/daily";
             using (var req = UnityWebRequest.Get(url))
             {
                 req.SetRequestHeader("X-API-Key", RunUploadService.ApiKey);

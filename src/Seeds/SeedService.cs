@@ -12,7 +12,7 @@ namespace RankedPeak.Seeds;
 // Liefert den deterministischen Seed (laut Konzept 17) und verteilt ihn ueber die
 // Room-Properties an alle Teilnehmer (Konzept 24). Der Spielmodus entscheidet nur
 // noch ueber die Seed-Art (Abschnitt 4.1 / P2-7):
-//   * Daily (0):          statischer Seed aus UTC-Datum|Map - auch Solo reproduzierbar.
+//   * StaticDaily (0):    statischer Seed aus UTC-Datum|Map - auch Solo reproduzierbar.
 //   * Freestyle (1)/Short (2): zufaelliger, gesamt geteilter Seed pro Runde.
 // Der gueltige Seed wird im Room gehalten; kommt er spaeter als der Szenenstart an,
 // uebernimmt der Client ihn.
@@ -123,7 +123,7 @@ public class SeedService
 
         // A Daily seed depends only on the date and map, or on the server seed, so solo players
         // get the same route too.
-        int seed = mode == GameMode.Daily
+        int seed = mode == GameMode.StaticDaily
             ? ComputeStaticDailySeed(scene)   // fuer alle dieselbe Tagesroute
             : GenerateRandomSeed();           // pro Runde zufaellig
 

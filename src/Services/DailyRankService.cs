@@ -25,7 +25,7 @@ namespace RankedPeak.Services
 
             // Only the first 200 daily entries for the run's mode and player count are fetched. A
             // run placed lower gets rank.none.
-            string url = "https://ranked.example/ranked/leaderboards"
+            string url = RankedConfig.ApiBaseUrl + "/ranked/leaderboards"
                 + string.Format("?mode={0}&playerCount={1}&period=daily&limit=200", record.Mode, record.PlayerCount);
 
             using (UnityWebRequest request = UnityWebRequest.Get(url))

@@ -40,7 +40,7 @@ namespace RankedPeak.Services
 
     public class DuelService : MonoBehaviour
     {
-        private const string BaseUrl = "https://ranked-ghosts.example/ranked";
+        private static string BaseUrl => RankedConfig.ApiBaseUrl + "/ranked";
         private const string ApiKey = "YOUR_API_KEY";
 
         public static DuelService Instance { get; private set; }
@@ -327,7 +327,7 @@ namespace RankedPeak.Services
                 return;
 
             // Gewonnen: Sieg gemeldet und unter der Ghost-Zeit (oder keine Ghost-Zeit bekannt).
-            bool insTempo = run.Result == RankedPeak.Models.RunResult.Victory
+            bool insTempo = run.Result == RankedPeak.Models.RunResult.Completed
                 && (ActiveDuelMatch.GhostTotalMs <= 0 || run.TotalMs < ActiveDuelMatch.GhostTotalMs);
             StartCoroutine(SubmitDuelResultRoutine(run, insTempo, onComplete));
         }

@@ -415,9 +415,9 @@ namespace RankedPeak.Services {
             if (CurrentRace == null) {
                 yield break;
             }
-            string url = ApiConfig.BaseUrl + "/ranked/races/" + CurrentRace.InviteCode;
+            string url = RankedConfig.ApiBaseUrl + "/ranked/races/" + CurrentRace.InviteCode;
             using UnityWebRequest request = UnityWebRequest.Get(url);
-            request.SetRequestHeader("X-API-Key", ApiConfig.ApiKey);
+            request.SetRequestHeader("X-API-Key", RankedConfig.ApiKey);
             request.timeout = 10;
             yield return request.SendWebRequest();
 
@@ -1464,14 +1464,14 @@ namespace RankedPeak.Services {
         private static string ReadPlayerName() { return PlayerNameSanitizer.Current(null); }
 
         private IEnumerator PostRoutine(string path, JObject payload, Action<RaceInfo> onSuccess, Action<string> onError, bool applyResponse = true) {
-            string url = ApiConfig.BaseUrl + path;
+            string url = RankedConfig.ApiBaseUrl + path;
             using UnityWebRequest request = new UnityWebRequest(url, UnityWebRequest.kHttpVerbPOST);
             // The body is compact UTF-8 JSON, matching the Content-Type set below.
             byte[] body = System.Text.Encoding.UTF8.GetBytes(payload.ToString(Formatting.None));
             request.uploadHandler = new UploadHandlerRaw(body);
             request.downloadHandler = new DownloadHandlerBuffer();
             request.SetRequestHeader("Content-Type", "application/json");
-            request.SetRequestHeader("X-API-Key", ApiConfig.ApiKey);
+            request.SetRequestHeader("X-API-Key", RankedConfig.ApiKey);
             // Each request gives up after 10 s and reports through onError.
             request.timeout = 10;
             yield return request.SendWebRequest();

@@ -20,7 +20,7 @@ namespace RankedPeak.Services
         /// UnityWebRequest.timeout takes whole seconds, so this value is rounded up.
         /// </summary>
         private const float RequestTimeoutSeconds = 10f;
-        private const string RankedBaseUrl = "https://ranked.example";
+        private static string RankedBaseUrl => RankedConfig.ApiBaseUrl;
         private const string ApiKey = "<API_KEY>";
 
         public static RatingService Instance { get; private set; }

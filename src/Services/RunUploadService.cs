@@ -266,7 +266,7 @@ namespace RankedPeak.Services
                 };
 
                 // Climb-Payload nur fuer erfolgreiche Abschluesse ohne Tod.
-                if (climb != null && !climb.WasDeathClimb && run.Result == RunResult.Finished)
+                if (climb != null && !climb.WasDeathClimb && run.Result == RunResult.Completed)
                 {
                     // Only a finished run without a death carries a replay. For every other run
                     // climbId stays null.
@@ -334,7 +334,7 @@ namespace RankedPeak.Services
             // Zuerst einen angehaengten Climb hochladen, danach den Run.
             if (dto.climbPayload != null)
             {
-                string climbUrl = "https://ranked-api.example/api/climbs";
+                string climbUrl = RankedConfig.ApiBaseUrl + "/api/climbs";
                 string climbJson = JsonConvert.SerializeObject(dto.climbPayload);
                 RankedLog.Debug($"[RunUpload] Sende Climb {dto.climbPayload.id} an {climbUrl}...");
                 using (var climbReq = new UnityWebRequest(climbUrl, "POST"))
@@ -373,7 +373,7 @@ namespace RankedPeak.Services
                 }
             }
 
-            string url = "https://ranked-api.example/ranked/runs";
+            string url = RankedConfig.ApiBaseUrl + "/ranked/runs";
             string json = JsonConvert.SerializeObject(dto);
             RankedLog.Debug($"[RunUpload] POST {url} (Run {dto.id}, {dto.mode}, {dto.totalMs} ms, {dto.result})");
 

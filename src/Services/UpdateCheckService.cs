@@ -40,7 +40,7 @@ namespace RankedPeak.Services
         private IEnumerator Check()
         {
             // The version is a path segment, so it is escaped.
-            string url = $"https://ranked-api.example/ranked/updates/check/{UnityWebRequest.EscapeURL(RankedInfo.VERSION)}";
+            string url = $"{RankedConfig.ApiBaseUrl}/ranked/updates/check/{UnityWebRequest.EscapeURL(RankedInfo.VERSION)}";
             using (var req = UnityWebRequest.Get(url))
             {
                 req.SetRequestHeader("X-API-Key", RunUploadService.ApiKey);

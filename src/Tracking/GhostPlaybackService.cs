@@ -633,7 +633,7 @@ namespace RankedPeak.Tracking
             RankedPeak.Models.ClimbRecord best = null;
             foreach (RankedPeak.Models.ClimbRecord climb in _storage.GetClimbs())
             {
-                if (climb.Result != RankedPeak.Models.ClimbResult.Completed || climb.WasDeathClimb) continue;
+                if (climb.Result != RankedPeak.Models.RunResult.Completed || climb.WasDeathClimb) continue;
                 if (climb.MapName != mapName || climb.Mode != mode) continue;
                 // Unknown versions on either side do not exclude a climb.
                 if (!string.IsNullOrEmpty(climb.GameVersion) && !string.IsNullOrEmpty(gameVersion) &&

@@ -412,7 +412,7 @@ namespace RankedPeak.Ui
             }
 
             Row(Loc.T("settings.info.modVersion"), () => Plugin.DisplayVersion);
-            Row(Loc.T("settings.info.server"), () => "https://ranked-server.example");
+            Row(Loc.T("settings.info.server"), () => RankedConfig.ApiBaseUrl);
             Row(Loc.T("settings.info.gameVersion"), () => MapCatalog.GameVersion);
             Row(Loc.T("settings.info.mapSet"), () => Loc.T("settings.info.mapSetValue", MapCatalog.SlotCount, MapCatalog.MapSetHash));
             Row(Loc.T("settings.info.steam"), () => SteamIdentity.GetSteamId64() ?? Loc.T("settings.info.steamPending"));

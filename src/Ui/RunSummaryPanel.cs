@@ -538,7 +538,7 @@ namespace RankedPeak.Ui
             string mode = ModeName(record.Mode);
             if (record.Result == RunResult.Died)
                 return new Verdict(mode, Loc.T("verdict.died"), PeakWindowStyle.Danger);
-            if (record.Result != RunResult.Finished)
+            if (record.Result != RunResult.Completed)
                 return new Verdict(mode, Loc.T("verdict.aborted"), PeakWindowStyle.Danger);
             // Live-Rennen: die Platzierung aus den Standings entscheidet.
             if (race != null)
@@ -761,7 +761,7 @@ namespace RankedPeak.Ui
         private void SetPersonalBestComparison(RunRecord record)
         {
             // Runs that did not finish get no comparison line.
-            if (record.Result != RunResult.Finished)
+            if (record.Result != RunResult.Completed)
             {
                 SetDelta(string.Empty, PeakWindowStyle.TextMuted);
             }
@@ -859,7 +859,7 @@ namespace RankedPeak.Ui
             // The loading hint appears only for finished board-eligible runs, and only until the
             // daily rank text arrives.
             if (rankText == null && _timer.LastRunRecord != null
-                && _timer.LastRunRecord.Result == RunResult.Finished
+                && _timer.LastRunRecord.Result == RunResult.Completed
                 && RunUploadService.IsBoardEligible(_timer.LastRunRecord.Mode))
             {
                 rankText = Loc.T("rank.loading");
@@ -951,7 +951,7 @@ namespace RankedPeak.Ui
             }
             // The daily rank is only asked for when an accepted result settles on a finished run.
             if (status != "flagged" && status != "under_review" && status != "rejected"
-                && _timer.LastRunRecord != null && _timer.LastRunRecord.Result == RunResult.Finished)
+                && _timer.LastRunRecord != null && _timer.LastRunRecord.Result == RunResult.Completed)
             {
                 StartCoroutine(FetchDailyRank(runId));
             }

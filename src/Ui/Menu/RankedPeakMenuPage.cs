@@ -52,7 +52,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
     /// </summary>
     private const float SubFilterTop = 114f;
 
-    private const string LeaderboardApi = "https://ranked-leaderboard.example";
+    private static string LeaderboardApi => RankedConfig.ApiBaseUrl;
     private const string ApiKey = "YOUR_API_KEY";
     private const int RequestTimeoutSeconds = 10;
 
@@ -1546,7 +1546,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
             bool isPinned = pinned != null && pinned.Id == run.Id;
             string pinMark = isPinned ? $"  <color=#{Hex(PeakWindowStyle.Positive)}>{Loc.T("menu.myRuns.pinned")}</color>" : string.Empty;
 
-            string status = run.Result != RunResult.Finished
+            string status = run.Result != RunResult.Completed
                 ? $" <size=75%><color=#{Hex(PeakWindowStyle.Danger)}>{Loc.T("state.dnf")}</color></size>"
                 : run.Deaths > 0
                     ? $" <size=75%><color=#{Hex(PeakWindowStyle.Danger)}>{Loc.T("state.deaths", run.Deaths)}</color></size>"
@@ -1602,7 +1602,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
     /// </summary>
     private static bool IsComparable(RunRecord run)
         => run != null
-        && run.Result == RunResult.Finished
+        && run.Result == RunResult.Completed
         && run.Deaths == 0
         && run.Splits.Count > 0;
 
@@ -1922,7 +1922,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
     private IEnumerator FetchCupDates()
     {
         // Asks for at most 90 cup days.
-        const string url = LeaderboardApi + "/ranked/daily/dates?limit=90";
+        string url = LeaderboardApi + "/ranked/daily/dates?limit=90";
         using UnityWebRequest req = UnityWebRequest.Get(url);
         // Every request carries the API key header and the shared timeout; a request that runs
         // past the timeout ends with a non-success result.
@@ -2256,7 +2256,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
     private IEnumerator FetchHallOfFameSeasons()
     {
-        const string url = LeaderboardApi + "/ranked/seasons";
+        string url = LeaderboardApi + "/ranked/seasons";
         using UnityWebRequest req = UnityWebRequest.Get(url);
         req.SetRequestHeader("X-API-Key", ApiKey);
         req.timeout = RequestTimeoutSeconds;

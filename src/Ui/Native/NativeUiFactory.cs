@@ -568,6 +568,10 @@ namespace RankedPeak.Ui.Native
             rect.sizeDelta = new Vector2(width, height);
         }
 
+        /// <summary>Dasselbe fuer das Transform eines UI-Objekts (es ist immer ein RectTransform).</summary>
+        public static void Place(Transform transform, float x, float y, float width, float height)
+            => Place((RectTransform)transform, x, y, width, height);
+
         public static Button CreateButton(Transform parent, string name, string text, float width, float height, float fontSize = 20f)
         {
             var go = new GameObject(name, typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(Button));
