@@ -444,6 +444,7 @@ public class Plugin : BaseUnityPlugin
             _harmony.PatchAll(typeof(RunLifecyclePatches));
             _harmony.PatchAll(typeof(SpectatorPatches));
             _harmony.PatchAll(typeof(RankedExitPatch));
+            _harmony.PatchAll(typeof(EndScreenTakeoverPatch));
             // The end-game hooks are applied through a method that takes the Harmony instance, not
             // by attribute scanning, so they belong to the same id.
             RunLifecyclePatches.ApplyEndGamePatches(_harmony);

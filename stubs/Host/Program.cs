@@ -19,7 +19,9 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-internal static class Program
+namespace Stubs.Host;
+
+public static class Program
 {
     private const float FrameSeconds = 1f / 60f;
 

@@ -17,14 +17,8 @@ namespace Photon.Pun
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
 
-    public interface IPunPrefabPool
-    {
-        GameObject Instantiate(string prefabId, Vector3 position, Quaternion rotation);
-        void Destroy(GameObject gameObject);
-    }
-
     /// <summary>Prefabs by name: those put into ResourceCache, else Resources.Load.</summary>
-    public class DefaultPool : IPunPrefabPool
+    public class DefaultPool
     {
         public readonly Dictionary<string, GameObject> ResourceCache = new Dictionary<string, GameObject>();
 
@@ -46,7 +40,7 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
-        public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
+        public static DefaultPool PrefabPool { get; } = new DefaultPool();
         public static bool OfflineMode { get; set; }
         public static bool InRoom => NetworkingClient.InRoom;
         public static Room CurrentRoom => NetworkingClient.CurrentRoom;
@@ -101,7 +95,6 @@ namespace Photon.Pun
             {
                 view.ViewID = AllocateViewID(LocalPlayer.ActorNumber);
                 view.OwnerActorNr = LocalPlayer.ActorNumber;
-                view.InstantiationData = data;
             }
             return go;
         }
@@ -125,7 +118,6 @@ namespace Photon.Pun
     {
         private int _viewId;
         public int OwnerActorNr;
-        public object[] InstantiationData;
 
         /// <summary>A view that was never given an id is a scene view and gets one when first asked.</summary>
         public int ViewID
@@ -141,7 +133,6 @@ namespace Photon.Pun
         public bool IsRoomView => OwnerActorNr == 0;
         public bool IsMine => PhotonNetwork.OfflineMode || (IsRoomView ? PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom
             : OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber);
-        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
 
         public static PhotonView Find(int viewID)
         {

@@ -20,7 +20,7 @@ namespace Photon.Realtime
 {
     using Hashtable = ExitGames.Client.Photon.Hashtable;
 
-    public enum ClientState { PeerCreated, ConnectingToMasterServer, ConnectedToMasterServer, Joining, Joined, Leaving, Disconnecting, Disconnected }
+    public enum ClientState { PeerCreated, ConnectedToMasterServer, Joined, Disconnected }
 
     public class FriendInfo { }
 
@@ -52,6 +52,12 @@ namespace Photon.Realtime
     public class EnterRoomParams
     {
         public string RoomName;
+        public RoomOptions RoomOptions;
+    }
+
+    public class RoomOptions
+    {
+        public bool IsVisible = true;
     }
 
     public class Player
@@ -61,8 +67,6 @@ namespace Photon.Realtime
         public string NickName { get; set; }
         public string UserId { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public bool IsLocal => client != null && client.LocalPlayer == this;
-        public bool IsMasterClient => client?.CurrentRoom != null && client.CurrentRoom.MasterClientId == ActorNumber;
 
         /// <summary>Merges the properties (a null value removes the key) and tells the room's callbacks.</summary>
         public bool SetCustomProperties(Hashtable propertiesToSet)
@@ -73,8 +77,6 @@ namespace Photon.Realtime
                 client.Raise<IInRoomCallbacks>(c => c.OnPlayerPropertiesUpdate(this, propertiesToSet));
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class Room
@@ -99,8 +101,6 @@ namespace Photon.Realtime
             client?.Raise<IInRoomCallbacks>(c => c.OnRoomPropertiesUpdate(propertiesToSet));
             return true;
         }
-
-        public override string ToString() => $"Room: '{Name}' {(IsOpen ? "open" : "closed")} players: {PlayerCount}";
     }
 
     internal static class Props
@@ -128,7 +128,7 @@ namespace Photon.Realtime
         public Room CurrentRoom { get; private set; }
         public Player LocalPlayer { get; }
         public bool InRoom => State == ClientState.Joined && CurrentRoom != null;
-        public bool IsConnected => State != ClientState.PeerCreated && State != ClientState.Disconnected;
+        private bool IsConnected => State != ClientState.PeerCreated && State != ClientState.Disconnected;
 
         public LoadBalancingClient() { LocalPlayer = new Player { client = this }; }
 

@@ -21,7 +21,6 @@ namespace Photon.Voice.Unity
     {
         public LoadBalancingTransport Client { get; } = new LoadBalancingTransport();
         public AppSettings Settings = new AppSettings();
-        public ClientState ClientState => Client.State;
 
         /// <summary>Connects to the master server of the settings' fixed region.</summary>
         public bool ConnectUsingSettings(AppSettings overwriteSettings = null)

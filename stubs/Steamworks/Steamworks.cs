@@ -26,15 +26,14 @@ namespace Steamworks
         public SteamAPICall_t(ulong value) { m_SteamAPICall = value; }
     }
 
-    public enum EResult { k_EResultNone = 0, k_EResultOK = 1, k_EResultFail = 2, k_EResultNoConnection = 3 }
+    public enum EResult { k_EResultOK = 1, k_EResultFail = 2 }
 
     public enum ELobbyType
     {
         k_ELobbyTypePrivate = 0,
         k_ELobbyTypeFriendsOnly = 1,
         k_ELobbyTypePublic = 2,
-        k_ELobbyTypeInvisible = 3,
-        k_ELobbyTypePrivateUnique = 4
+        k_ELobbyTypeInvisible = 3
     }
 
     public struct LobbyCreated_t
@@ -75,6 +74,12 @@ namespace Steamworks
             foreach (Callback<T> cb in Registered.ToArray())
                 cb._func?.Invoke(param);
         }
+    }
+
+    public static class SteamFriends
+    {
+        /// <summary>Sets (an empty value clears) a key of the user's rich presence; nobody here reads it back.</summary>
+        public static bool SetRichPresence(string pchKey, string pchValue) => !string.IsNullOrEmpty(pchKey);
     }
 
     public static class SteamMatchmaking

@@ -15,13 +15,7 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static float levelLoadTime;
         public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
         public static int frameCount => HostLoop.FrameCount;
         internal static void Advance(float dt)
         {
@@ -34,13 +28,12 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new(), down = new(), up = new(), qPress = new(), qHold = new(), qRelease = new();
+        static readonly HashSet<KeyCode> held = new(), down = new(), qPress = new(), qHold = new(), qRelease = new();
         static string qType = "";
         static Vector3 pos, lastPos, qPos;
         public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition => pos;
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
         public static IMECompositionMode imeCompositionMode { get; set; }
         public static string compositionString => "";
@@ -56,10 +49,10 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> stay = new(), once = new();
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
-            foreach (var k in once) if (!stay.Contains(k) && held.Remove(k)) up.Add(k);
+            down.Clear();
+            foreach (var k in once) if (!stay.Contains(k)) held.Remove(k);
             once.Clear();
-            foreach (var k in qRelease) { stay.Remove(k); if (held.Remove(k)) up.Add(k); }
+            foreach (var k in qRelease) { stay.Remove(k); held.Remove(k); }
             foreach (var k in qHold) { stay.Add(k); if (held.Add(k)) down.Add(k); }
             foreach (var k in qPress) if (held.Add(k)) { down.Add(k); once.Add(k); }
             qPress.Clear(); qHold.Clear(); qRelease.Clear();
@@ -69,13 +62,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        static KeyCode Parse(string n) => Enum.TryParse<KeyCode>(n.Replace(" ", ""), true, out var k) ? k : KeyCode.None;
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxisRaw(string axis) => axis switch
         {
             "Horizontal" => (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f),
@@ -85,7 +73,6 @@ namespace UnityEngine
             "Mouse ScrollWheel" => mouseScrollDelta.y,
             _ => 0f
         };
-        public static float GetAxis(string axis) => GetAxisRaw(axis);
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -99,11 +86,8 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static float dpi => 96f;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
     public static class Debug
     {
         static void Write(string level, object m) => Console.WriteLine(level == null ? $"{m}" : $"{level}: {m}");
@@ -115,40 +99,19 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Exception", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception", exception);
-        public static void LogFormat(string format, params object[] args) => Write(null, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, OSXPlayer = 1, LinuxPlayer = 13 }
-    public enum SystemLanguage { English = 10, German = 15, French = 14, Spanish = 34, Italian = 21, Japanese = 22, Chinese = 6, Russian = 30, Unknown = 42 }
     public static class Application
     {
         public static string persistentDataPath => Path.Combine(HostLoop.GameDir, "persistent");
         public static string dataPath => Path.Combine(HostLoop.GameDir, "Game_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(HostLoop.GameDir, "temp");
         public static string version { get; set; } = "1.0";
         public static string unityVersion { get; set; } = "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Company";
-        public static bool isPlaying => true;
-        public static bool isFocused { get; set; } = true;
-        public static bool isEditor => false;
-        public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static event Action quitting;
-        public static event Action<bool> focusChanged;
         public static void OpenURL(string url) => Console.WriteLine("[Application] OpenURL " + url);
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) { Console.WriteLine("[Application] Quit " + exitCode); quitting?.Invoke(); }
+        public static void Quit() => Console.WriteLine("[Application] Quit");
     }
 
-    // Kept in <game dir>/playerprefs.json, written on Save (and on each set, so nothing is lost on exit).
+    // Kept in <game dir>/playerprefs.json, written on each set and on Save.
     public static class PlayerPrefs
     {
         static Dictionary<string, JsonElement> data;
@@ -166,13 +129,8 @@ namespace UnityEngine
         static void Put(string key, object v) { D[key] = JsonSerializer.SerializeToElement(v); Save(); }
         public static void SetString(string key, string value) => Put(key, value);
         public static void SetInt(string key, int value) => Put(key, value);
-        public static void SetFloat(string key, float value) => Put(key, value);
-        public static string GetString(string key, string defaultValue = "") => D.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
         public static int GetInt(string key, int defaultValue = 0) => D.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => D.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : defaultValue;
-        public static bool HasKey(string key) => D.ContainsKey(key);
-        public static void DeleteKey(string key) { if (D.Remove(key)) Save(); }
-        public static void DeleteAll() { D.Clear(); Save(); }
+        public static string GetString(string key, string defaultValue = "") => D.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
         public static void Save()
         {
             Directory.CreateDirectory(HostLoop.GameDir);
@@ -181,20 +139,12 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute
     {
         internal readonly Type[] types;
         public RequireComponent(Type requiredComponent) { types = new[] { requiredComponent }; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { types = new[] { requiredComponent, requiredComponent2 }; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
 
     public enum KeyCode
     {

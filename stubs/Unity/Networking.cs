@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,8 +13,6 @@ namespace UnityEngine.Networking
     public class UploadHandler : IDisposable
     {
         internal byte[] payload;
-        public string contentType { get; set; }
-        public byte[] data => payload;
         public void Dispose() { }
     }
     public sealed class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { payload = data; } }
@@ -22,7 +21,6 @@ namespace UnityEngine.Networking
         internal byte[] bytes;
         public byte[] data => bytes;
         public string text => bytes == null ? null : Encoding.UTF8.GetString(bytes);
-        public bool isDone { get; internal set; }
         public void Dispose() { }
     }
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
@@ -30,18 +28,16 @@ namespace UnityEngine.Networking
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequest req;
-        public UnityWebRequest webRequest => req;
         public override bool isDone => base.isDone || req.Poll(this);
     }
 
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD", kHttpVerbCREATE = "CREATE";
+        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST";
         static readonly HttpClient client = new() { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> responseHeaders;
-        Task<(long code, byte[] body, Dictionary<string, string> hdrs, string err)> task;
+        Task<(long code, byte[] body, string err)> task;
         CancellationTokenSource cts;
         UnityWebRequestAsyncOperation op;
 
@@ -50,30 +46,15 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone => op != null && op.isDone;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
         public static UnityWebRequest Get(string uri) => new(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
-        public static UnityWebRequest Delete(string uri) => new(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Put(string uri, string bodyData) => new(uri, kHttpVerbPUT) { uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(bodyData)), downloadHandler = new DownloadHandlerBuffer() };
-        public static UnityWebRequest PostWwwForm(string uri, string form) => new(uri, kHttpVerbPOST) { uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(form ?? "")) { contentType = "application/x-www-form-urlencoded" }, downloadHandler = new DownloadHandlerBuffer() };
         public static string EscapeURL(string s) => WebUtility.UrlEncode(s);
-        public static string UnEscapeURL(string s) => WebUtility.UrlDecode(s);
-
         public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetRequestHeader(string name) => headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -85,7 +66,7 @@ namespace UnityEngine.Networking
             if (uploadHandler?.payload != null)
             {
                 msg.Content = new ByteArrayContent(uploadHandler.payload);
-                msg.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType ?? "application/octet-stream");
+                msg.Content.Headers.TryAddWithoutValidation("Content-Type", "application/octet-stream");
             }
             foreach (var h in headers)
                 if (!msg.Headers.TryAddWithoutValidation(h.Key, h.Value) && msg.Content != null)
@@ -93,43 +74,32 @@ namespace UnityEngine.Networking
             task = Send(msg, cts.Token);
             return op;
         }
-        static async Task<(long, byte[], Dictionary<string, string>, string)> Send(HttpRequestMessage msg, CancellationToken ct)
+        static async Task<(long, byte[], string)> Send(HttpRequestMessage msg, CancellationToken ct)
         {
             try
             {
                 using var resp = await client.SendAsync(msg, ct).ConfigureAwait(false);
-                var body = await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
-                var hd = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var h in resp.Headers) hd[h.Key] = string.Join(", ", h.Value);
-                foreach (var h in resp.Content.Headers) hd[h.Key] = string.Join(", ", h.Value);
-                return ((long)resp.StatusCode, body, hd, null);
+                return ((long)resp.StatusCode, await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false), null);
             }
-            catch (OperationCanceledException) { return (0, null, null, "Request timeout"); }
-            catch (HttpRequestException e) { return (0, null, null, e.InnerException is System.Net.Sockets.SocketException ? "Cannot connect to destination host" : "Cannot resolve destination host"); }
-            catch (Exception e) { return (0, null, null, e.Message); }
+            catch (OperationCanceledException) { return (0, null, "Request timeout"); }
+            catch (HttpRequestException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.TryAgain }) { return (0, null, "Cannot resolve destination host"); }
+            catch (HttpRequestException) { return (0, null, "Cannot connect to destination host"); }
+            catch (Exception e) { return (0, null, e.Message); }
         }
-        // Takes the response over once the send task has ended (on the caller's thread, as the engine does on the main thread).
+        // Takes the response over once the send task has ended, on the caller's thread (the engine does it on the main thread).
         internal bool Poll(UnityWebRequestAsyncOperation o)
         {
             if (task == null || !task.IsCompleted) return false;
-            var (code, body, hd, err) = task.Result;
-            responseCode = code; responseHeaders = hd;
-            if (err != null) { result = Result.ConnectionError; error = err; }
-            else if (code >= 400) { result = Result.ProtocolError; error = "HTTP/1.1 " + code + " " + ReasonPhrase((int)code); }
-            else result = Result.Success;
-            if (downloadHandler != null && body != null) { downloadHandler.bytes = body; }
-            if (downloadHandler != null) downloadHandler.isDone = true;
+            var (code, body, err) = task.Result;
             task = null;
+            responseCode = code;
+            if (err != null) { result = Result.ConnectionError; error = err; }
+            else if (code >= 400) { result = Result.ProtocolError; error = $"HTTP/1.1 {code} {new HttpResponseMessage((HttpStatusCode)code).ReasonPhrase}"; }
+            else result = Result.Success;
+            if (downloadHandler != null) downloadHandler.bytes = body;
             o.Complete();
             return true;
         }
-        static string ReasonPhrase(int code) => new HttpResponseMessage((HttpStatusCode)code).ReasonPhrase;
-        public void Abort() => cts?.Cancel();
-        public void Dispose()
-        {
-            cts?.Cancel();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
-        }
+        public void Dispose() => cts?.Cancel();
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
             get => this is Component c ? c.gameObject?.name : _name ?? "";
             set { if (this is Component c) c.gameObject.name = value; else _name = value; }
         }
-        public int GetInstanceID() => id;
         internal static bool Alive(Object o) => (object)o != null && !o.destroyed;
         public static bool operator ==(Object a, Object b) { bool la = Alive(a), lb = Alive(b); return la && lb ? ReferenceEquals(a, b) : la == lb; }
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -122,25 +121,19 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode == FindObjectsSortMode.InstanceID);
         public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Live<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false, true).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false, false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive, false);
-        public static Object[] FindObjectsOfType(Type type) => Live<Object>(false).Where(type.IsInstanceOfType).ToArray();
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindAll<T>(true, false);
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindAll<Object>(true, false).Where(type.IsInstanceOfType).ToArray();
+        // There is no Resources folder here: Load finds nothing (Photon's ResourceCache holds the prefabs).
         public static T Load<T>(string path) where T : Object => null;
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type t) => (ScriptableObject)Activator.CreateInstance(t, true);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public sealed class GameObject : Object
@@ -151,7 +144,6 @@ namespace UnityEngine
         internal Scene scene_;
         public int layer;
         public string tag = "Untagged";
-        public bool isStatic;
 
         public GameObject() : this(null) { }
         public GameObject(string name) : this(name, true) { }
@@ -224,32 +216,10 @@ namespace UnityEngine
         public Component GetComponent(Type type) => comps.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => comps.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => comps.Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Tree(includeInactive).SelectMany(x => x.comps).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(includeInactive).SelectMany(x => x.comps).OfType<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         IEnumerable<GameObject> Up(bool inactive) { for (var t = transform; t != null; t = t.parent) if (inactive || t.gameObject.activeInHierarchy) yield return t.gameObject; }
-        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Up(includeInactive).SelectMany(x => x.comps).OfType<T>().ToArray();
-
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                var parts = name.TrimStart('/').Split('/', 2);
-                foreach (var g in all.ToArray())
-                    if (g.transform.parent == null && g.name == parts[0] && g.activeInHierarchy)
-                    { var t = parts.Length > 1 ? g.transform.Find(parts[1]) : g.transform; if (t != null && t.gameObject.activeInHierarchy) return t.gameObject; }
-                return null;
-            }
-            return all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
-        public static GameObject FindWithTag(string tag) => all.FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => all.Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
+        public T GetComponentInParent<T>(bool includeInactive = false) => Up(includeInactive).SelectMany(x => x.comps).OfType<T>().FirstOrDefault();
 
         // Instantiate: copies the tree (inactive where the original is), then fields with references remapped.
         internal static GameObject CloneTree(GameObject src, Dictionary<object, object> map)
@@ -307,16 +277,11 @@ namespace UnityEngine
         public bool CompareTag(string t) => go.CompareTag(t);
         internal virtual void Teardown() => destroyed = true;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -366,7 +331,6 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> all = new();
         internal bool started;
         internal readonly List<Coroutine> routines = new();
-        public bool useGUILayout = true;
         public MonoBehaviour() { all.Add(this); }
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -377,12 +341,11 @@ namespace UnityEngine
                 return null;
             }
             var c = new Coroutine(this, routine);
-            if (!c.Step(false)) routines.Add(c);
+            if (!c.Step()) routines.Add(c);
             return c;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; routines.Remove(routine); } }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.Where(c => c.root == routine).ToList()) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (rendering, audio, physics, assets): components and assets that keep the values set on them; nothing is drawn or played.
+// Stand-in for UnityEngine (rendering, audio, animation, physics, assets): components and assets that keep the values set on them; nothing is drawn or played.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +12,8 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
         public int anisoLevel = 1;
@@ -21,20 +21,14 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         Color[] px;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Resize(width, height); }
-        internal void Resize(int w, int h) { base.width = w; base.height = h; px = new Color[Math.Max(0, w * h)]; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
+        internal void Resize(int w, int h) { width = w; height = h; px = new Color[Math.Max(0, w * h)]; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = color; }
         public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, px, Math.Min(colors.Length, px.Length));
-        public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, px.Length); i++) px[i] = colors[i]; }
-        public Color[] GetPixels() => (Color[])px.Clone();
-        public Color32[] GetPixels32() => px.Select(c => (Color32)c).ToArray();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
-        public static Texture2D whiteTexture => new(4, 4);
     }
     public static class ImageConversion
     {
@@ -47,18 +41,15 @@ namespace UnityEngine
             return true;
         }
     }
-    public class RenderTexture : Texture { public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; } }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Bounds bounds => new(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
-            => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
+            => new() { texture = texture, rect = rect, pivot = pivot, border = border };
     }
 
     public class Shader : Object
@@ -67,11 +58,13 @@ namespace UnityEngine
         static readonly Dictionary<int, float> globals = new();
         public static Shader Find(string name) => new() { name = name };
         public static int PropertyToID(string name) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; }
+        internal static string NameOf(int id) => ids.FirstOrDefault(p => p.Value == id).Key;
         public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
         public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
         public static float GetGlobalFloat(int nameID) => globals.TryGetValue(nameID, out var v) ? v : 0f;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
     }
+    // Keeps every property set; HasProperty answers for what was set (or copied from the source material).
     public class Material : Object
     {
         readonly Dictionary<int, object> props = new();
@@ -81,7 +74,6 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; name = source.name; renderQueue = source.renderQueue; foreach (var p in source.props) props[p.Key] = p.Value; }
         T Get<T>(int id, T d) => props.TryGetValue(id, out var v) && v is T t ? t : d;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => props.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => props.ContainsKey(nameID);
         public void SetColor(string name, Color value) => props[Shader.PropertyToID(name)] = value;
@@ -95,31 +87,40 @@ namespace UnityEngine
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetTexture(string name, Texture value) => props[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => props[nameID] = value;
-        public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
-        public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
-        public void EnableKeyword(string keyword) => props[Shader.PropertyToID("kw:" + keyword)] = true;
-        public void DisableKeyword(string keyword) => props.Remove(Shader.PropertyToID("kw:" + keyword));
-        public bool IsKeywordEnabled(string keyword) => props.ContainsKey(Shader.PropertyToID("kw:" + keyword));
+        public string[] GetTexturePropertyNames() => props.Where(p => p.Value is Texture).Select(p => Shader.NameOf(p.Key)).ToArray();
+        public void SetOverrideTag(string tag, string val) => props[Shader.PropertyToID("tag:" + tag)] = val;
+        public void EnableKeyword(string keyword) => props[Shader.PropertyToID("keyword:" + keyword)] = true;
     }
-    public class Font : Object { public Material material; public int fontSize; }
-    public class Mesh : Object { public Bounds bounds; }
+    public class Font : Object { public Material material; }
+    public class Mesh : Object
+    {
+        public Vector3[] vertices = Array.Empty<Vector3>(), normals = Array.Empty<Vector3>();
+        public int[] triangles = Array.Empty<int>();
+        public Bounds bounds;
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
+        }
+    }
+    public sealed class MaterialPropertyBlock { }
 
     public class Renderer : Component
     {
         Material[] mats = Array.Empty<Material>();
-        public bool enabled = true, forceRenderingOff;
+        MaterialPropertyBlock block;
+        public bool enabled = true, forceRenderingOff, receiveShadows = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows = true;
         public int sortingOrder;
         public Bounds bounds => new(transform.position, Vector3.one);
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => mats.FirstOrDefault(); set => mats = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform rootBone; public Transform[] bones = Array.Empty<Transform>(); public bool updateWhenOffscreen; }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public bool updateWhenOffscreen; }
     public class LineRenderer : Renderer
     {
         Vector3[] pts = Array.Empty<Vector3>();
@@ -129,160 +130,115 @@ namespace UnityEngine
         public int numCapVertices, numCornerVertices;
         public int positionCount { get => pts.Length; set => Array.Resize(ref pts, value); }
         public void SetPosition(int index, Vector3 position) => pts[index] = position;
-        public Vector3 GetPosition(int index) => pts[index];
-        public void SetPositions(Vector3[] positions) { pts = (Vector3[])positions.Clone(); }
     }
     public class MeshFilter : Component { public Mesh mesh, sharedMesh; }
     public sealed partial class Canvas : Behaviour { }
     public class Camera : Behaviour
     {
-        public static Camera main => FindAnyObjectByType<Camera>();
+        public static Camera main => Array.Find(allCameras, c => c.CompareTag("MainCamera"));
+        public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).ToArray();
+        public bool orthographic;
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
-        public int cullingMask = -1;
-        public Color backgroundColor;
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
             var l = transform.InverseTransformPoint(p);
-            float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            float f = Screen.height / 2f / MathF.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
             return l.z == 0 ? new Vector3(Screen.width / 2f, Screen.height / 2f, 0) : new Vector3(Screen.width / 2f + l.x / l.z * f, Screen.height / 2f + l.y / l.z * f, l.z);
         }
     }
-    public enum LightType { Spot, Directional, Point }
-    public class Light : Behaviour { public Color color = Color.white; public float intensity = 1f, range = 10f; public LightType type = LightType.Point; }
+    public class Light : Behaviour { }
 
-    public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
     public class AnimationCurve
     {
-        readonly List<Keyframe> keys = new();
-        public AnimationCurve(params Keyframe[] keys) { foreach (var k in keys) AddKey(k.time, k.value); }
+        readonly List<(float t, float v)> keys = new();
         public int length => keys.Count;
-        public Keyframe this[int index] => keys[index];
         public int AddKey(float time, float value)
         {
-            int i = keys.FindIndex(k => k.time >= time);
-            if (i >= 0 && keys[i].time == time) return -1;
+            int i = keys.FindIndex(k => k.t >= time);
+            if (i >= 0 && keys[i].t == time) return -1;
             if (i < 0) i = keys.Count;
-            keys.Insert(i, new Keyframe(time, value)); return i;
+            keys.Insert(i, (time, value)); return i;
         }
-        public float Evaluate(float time)
-        {
-            if (keys.Count == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Count; i++)
-                if (time <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-            return keys[^1].value;
-        }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+        public void SmoothTangents(int index, float weight) { }
     }
 
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum HumanBodyBones
+    {
+        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
+        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
+        LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55
+    }
+    public class AnimationClip : Object { public float length; public bool isLooping; }
+    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips = Array.Empty<AnimationClip>(); }
+    public class Avatar : Object { public bool isHuman; }
+    public sealed class Animation : Behaviour { }
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> p = new();
         public float speed = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController;
+        public Avatar avatar;
+        public AnimatorUpdateMode updateMode;
+        public AnimatorCullingMode cullingMode;
+        public bool applyRootMotion;
+        public bool isHuman => avatar != null && avatar.isHuman;
+        // The bone is the descendant named like the HumanBodyBones value.
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+            => isHuman ? GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == humanBoneId.ToString()) : null;
         public static int StringToHash(string name) { unchecked { int h = 0; foreach (var c in name) h = h * 31 + c; return h; } }
         T Get<T>(int id) => p.TryGetValue(id, out var v) && v is T t ? t : default;
-        public void SetFloat(string name, float value) => p[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => p[id] = value;
-        public float GetFloat(string name) => Get<float>(StringToHash(name));
         public float GetFloat(int id) => Get<float>(id);
-        public void SetBool(string name, bool value) => p[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => p[id] = value;
-        public bool GetBool(string name) => Get<bool>(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
-        public void SetInteger(string name, int value) => p[StringToHash(name)] = value;
-        public int GetInteger(string name) => Get<int>(StringToHash(name));
-        public void SetTrigger(string name) => p[StringToHash(name)] = true;
-        public void ResetTrigger(string name) => p.Remove(StringToHash(name));
-        public void Play(string stateName) => p[StringToHash("state")] = stateName;
     }
 
-    public class AudioClip : Object { public float length; }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
     public class AudioSource : Behaviour
     {
         readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new();
-        public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread, panStereo;
-        public bool loop, mute, playOnAwake = true, bypassEffects, spatialize;
+        public float volume = 1f, pitch = 1f, reverbZoneMix = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread;
+        public bool loop, mute, playOnAwake = true, bypassEffects;
         public int priority = 128;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
-        public bool isPlaying { get; private set; }
-        public float time;
-        public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { }
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : null;
     }
-    public class AudioBehaviour : Behaviour { }
-    public class AudioReverbFilter : Behaviour { public float reverbLevel, room, dryLevel, decayTime = 1f; public AudioReverbPreset reverbPreset; }
     public enum AudioReverbPreset { Off, Generic, User = 27 }
+    public class AudioReverbFilter : Behaviour
+    {
+        public AudioReverbPreset reverbPreset;
+        public float dryLevel, room = -1000f, roomHF = -100f, roomLF, decayTime = 1.49f, decayHFRatio = 0.83f, reflectionsLevel = -2602f, reflectionsDelay = 0.007f,
+            reverbLevel = 200f, reverbDelay = 0.011f, hfReference = 5000f, lfReference = 250f, diffusion = 100f, density = 100f;
+    }
     public class AudioEchoFilter : Behaviour { public float delay = 500f, decayRatio = 0.5f, wetMix = 1f, dryMix = 1f; }
-    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency = 5000f; }
+    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency = 5000f, lowpassResonanceQ = 1f; }
+    public class AudioHighPassFilter : Behaviour { public float cutoffFrequency = 5000f, highpassResonanceQ = 1f; }
 
-    public class Collider : Component { public bool enabled = true, isTrigger; public Bounds bounds => new(transform.position, Vector3.one); }
-    public class BoxCollider : Collider { public Vector3 size = Vector3.one, center; }
-    public class SphereCollider : Collider { public float radius = 0.5f; public Vector3 center; }
-    public class CapsuleCollider : Collider { public float radius = 0.5f, height = 2f; public Vector3 center; }
-    public class Rigidbody : Component { public Vector3 velocity, angularVelocity; public bool isKinematic, useGravity = true; public float mass = 1f; }
-    public struct Ray { public Vector3 origin, direction; public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; } }
-    public struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; public Transform transform => collider?.transform; }
-    public struct LayerMask { public int value; public static implicit operator int(LayerMask m) => m.value; public static implicit operator LayerMask(int v) => new() { value = v }; public static int GetMask(params string[] names) => 0; public static int NameToLayer(string name) => -1; }
-    public struct Plane
-    {
-        public Vector3 normal; public float distance;
-        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
-        public bool Raycast(Ray ray, out float enter)
-        {
-            float a = Vector3.Dot(ray.direction, normal), n = -Vector3.Dot(ray.origin, normal) - distance;
-            if (Mathf.Approximately(a, 0f)) { enter = 0f; return false; }
-            enter = n / a; return enter > 0f;
-        }
-    }
-    // No colliders are simulated: casts hit nothing.
-    public static class Physics
-    {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1) => false;
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1) => Array.Empty<RaycastHit>();
-        public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
-    }
-
-    public class Display
-    {
-        public static Display main { get; } = new();
-        public static Display[] displays { get; } = { main };
-        public int systemWidth => Screen.width;
-        public int systemHeight => Screen.height;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
-    }
-    public static class SystemInfo
-    {
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceName => Environment.MachineName;
-        public static int processorCount => Environment.ProcessorCount;
-    }
+    public class Collider : Component { public bool enabled = true; }
+    public class BoxCollider : Collider { }
+    public class SphereCollider : Collider { }
+    public class CapsuleCollider : Collider { }
+    public class Joint : Component { }
+    public class Rigidbody : Component { public bool isKinematic; }
+    public struct RaycastHit { public Vector3 point, normal; }
+    public struct LayerMask { public int value; }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }
 
 namespace UnityEngine.Audio
 {
     public class AudioMixer : Object
     {
-        readonly Dictionary<string, float> f = new();
         public AudioMixerGroup[] FindMatchingGroups(string subPath) => Resources.FindObjectsOfTypeAll<AudioMixerGroup>().Where(g => g.audioMixer == this && g.name.Contains(subPath ?? "")).ToArray();
-        public bool SetFloat(string name, float value) { f[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => f.TryGetValue(name, out value);
     }
     public class AudioMixerGroup : Object { public AudioMixer audioMixer; }
 }

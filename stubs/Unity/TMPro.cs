@@ -1,58 +1,55 @@
 // Stand-in for TMPro (TextMeshPro): text components keep text, colour and settings; sizes computed from text length and font size; TMP_InputField events.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
+        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
     }
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
-    public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
 
-    public struct FaceInfo { public float pointSize, lineHeight, ascentLine, descentLine; }
-    public class TMP_Asset : ScriptableObject { }
-    public class TMP_FontAsset : TMP_Asset
+    public class TMP_Character { public uint unicode; }
+    public class TMP_SpriteCharacter { public string name; }
+    public static class TMPro_EventManager { public static void ON_FONT_PROPERTY_CHANGED(bool isChanged, UnityEngine.Object obj) { } }
+    public class TMP_FontAsset : ScriptableObject
     {
         public Material material;
-        public FaceInfo faceInfo;
         public List<TMP_FontAsset> fallbackFontAssetTable = new();
-        public Font sourceFontFile;
-        public static TMP_FontAsset CreateFontAsset(Font font) => new() { sourceFontFile = font, name = font?.name, material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
+        public List<TMP_Character> characterTable = new();
+        // Own glyphs from characterTable; with searchFallbacks also the fallbacks' (each font once).
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => Has(character, searchFallbacks, new HashSet<TMP_FontAsset>());
+        bool Has(char c, bool fallbacks, HashSet<TMP_FontAsset> seen)
+            => seen.Add(this) && (characterTable.Exists(x => x.unicode == c) || fallbacks && fallbackFontAssetTable.Exists(f => f != null && f.Has(c, true, seen)));
+        public void ReadFontAssetDefinition() { }
     }
-    public class TMP_SpriteAsset : TMP_Asset { }
+    public class TMP_SpriteAsset : ScriptableObject { public List<TMP_SpriteCharacter> spriteCharacterTable = new(); }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
-        protected string m_text = "";
+        [SerializeField] protected string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public void SetText(string sourceText) => text = sourceText;
         public TMP_FontAsset font;
-        public Material fontSharedMaterial, fontMaterial;
-        public TMP_SpriteAsset spriteAsset;
-        public float fontSize = 36f, fontSizeMin, fontSizeMax = 72f, lineSpacing, characterSpacing, wordSpacing, outlineWidth;
-        public bool enableAutoSizing, richText = true, isRightToLeftText, enableKerning = true, extraPadding, parseCtrlCharacters = true;
+        public Material fontSharedMaterial;
+        public float fontSize = 36f, fontSizeMin, fontSizeMax = 72f, lineSpacing, paragraphSpacing, characterSpacing;
+        public bool enableAutoSizing, richText = true;
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode;
         public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public Vector4 margin;
-        public Color32 faceColor = Color.white, outlineColor = Color.black;
-        public int maxVisibleCharacters = 99999;
+        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
-        public Vector2 GetPreferredValues() => GetPreferredValues(m_text);
+        public Vector2 GetPreferredValues() => GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity);
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
         public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
         // Width from the glyph count at ~0.55 em; wrapped lines when a width is given and wrapping is on.
@@ -60,17 +57,12 @@ namespace TMPro
         {
             float w = TextMetrics.Width(text, fontSize) + margin.x + margin.z;
             int lines = TextMetrics.Lines(text);
-            if (enableWordWrapping && width > 0 && !float.IsInfinity(width) && w > width) { lines += (int)(w / width); w = width; }
+            if (textWrappingMode != TextWrappingModes.NoWrap && width > 0 && !float.IsInfinity(width) && w > width) { lines += (int)(w / width); w = width; }
             return new Vector2(w, lines * fontSize * (1.2f + lineSpacing / 100f) + margin.y + margin.w);
         }
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text
-    {
-        public MeshRenderer renderer => GetComponent<MeshRenderer>();
-        public int sortingOrder;
-    }
 
     public class TMP_InputField : Selectable
     {
@@ -78,52 +70,39 @@ namespace TMPro
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SelectionEvent : UnityEvent<string> { }
-        public SubmitEvent onEndEdit = new(), onSubmit = new();
+        public SubmitEvent onEndEdit = new();
         public OnChangeEvent onValueChanged = new();
-        public SelectionEvent onSelect = new(), onDeselect = new();
         public TMP_Text textComponent;
-        public Graphic placeholder;
         public RectTransform textViewport;
         public int characterLimit;
         public ContentType contentType;
         public LineType lineType;
-        public bool readOnly, restoreOriginalTextOnEscape = true, resetOnDeActivation = true, onFocusSelectAll = true, richText = true, customCaretColor;
+        public bool restoreOriginalTextOnEscape = true, customCaretColor;
         public Color caretColor = new(0.196f, 0.196f, 0.196f), selectionColor = new(0.66f, 0.8f, 1f, 0.75f);
         public TMP_FontAsset fontAsset;
         public float pointSize;
-        public int caretPosition, stringPosition, selectionAnchorPosition, selectionFocusPosition;
         public bool isFocused { get; private set; }
-        string t = "";
-        public string text { get => t; set => Set(value, true); }
+        [SerializeField] string m_Text = "";
+        public string text { get => m_Text; set => Set(value, true); }
         public void SetTextWithoutNotify(string input) => Set(input, false);
+        // As the engine does, the content type's character validation and the limit apply to set text too.
         void Set(string v, bool notify)
         {
-            v ??= "";
+            var chars = (v ?? "").Where((c, i) => contentType switch
+            {
+                ContentType.IntegerNumber or ContentType.Pin => char.IsDigit(c) || c == '-' && i == 0,
+                ContentType.DecimalNumber => char.IsDigit(c) || c == '.' || c == '-' && i == 0,
+                ContentType.Alphanumeric => char.IsLetterOrDigit(c),
+                _ => true
+            });
+            v = new string(chars.ToArray());
             if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
-            if (v == t) return;
-            t = v;
+            if (v == m_Text) return;
+            m_Text = v;
             if (textComponent != null) textComponent.text = v;
             if (notify) onValueChanged.Invoke(v);
         }
-        public override void Select() { base.Select(); ActivateInputField(); }
-        public void ActivateInputField() { if (!isFocused) { isFocused = true; onSelect.Invoke(t); } }
-        public void DeactivateInputField(bool clearSelection = false) { if (isFocused) { isFocused = false; onEndEdit.Invoke(t); onDeselect.Invoke(t); } }
-        public void MoveTextEnd(bool shift) => caretPosition = stringPosition = t.Length;
-        // Typed input while focused, from Input.inputString (backspace as '\b', enter submits).
-        void Update()
-        {
-            if (!isFocused || readOnly) return;
-            foreach (var c in Input.inputString)
-            {
-                if (c == '\b') { if (t.Length > 0) text = t.Substring(0, t.Length - 1); }
-                else if (c == '\n' || c == '\r')
-                {
-                    if (lineType == LineType.MultiLineNewline) text = t + "\n";
-                    else { onSubmit.Invoke(t); DeactivateInputField(); return; }
-                }
-                else text = t + c;
-            }
-        }
+        public void ActivateInputField() => isFocused = true;
+        public void DeactivateInputField(bool clearSelection = false) { if (isFocused) { isFocused = false; onEndEdit.Invoke(m_Text); } }
     }
 }

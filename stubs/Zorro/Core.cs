@@ -67,8 +67,6 @@ namespace Zorro.Core
 
         public static Optionable<T> None => default;
         public static Optionable<T> Some(T value) => new Optionable<T> { IsSome = true, Value = value };
-
-        public override string ToString() => IsSome ? $"Some({Value})" : "None";
     }
 
     public struct BuildVersion
@@ -84,8 +82,6 @@ namespace Zorro.Core
 
         /// <summary>The part two clients must share to play together: the version without the build name.</summary>
         public string ToMatchmaking() => Version;
-
-        public override string ToString() => $"{Version} ({BuildName})";
     }
 }
 
