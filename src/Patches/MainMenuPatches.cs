@@ -1077,6 +1077,7 @@ namespace RankedPeak.Patches
             private void OnEnable()
             {
                 RatingService.RatingUpdated += OnRatingUpdated;
+                Loc.LanguageChanged += OnLanguageChanged;
                 // Accept an existing rating, then request a refresh.
                 if (RatingService.Instance != null && RatingService.Instance.CurrentRating != null)
                 {
@@ -1088,7 +1089,11 @@ namespace RankedPeak.Patches
             private void OnDisable()
             {
                 RatingService.RatingUpdated -= OnRatingUpdated;
+                Loc.LanguageChanged -= OnLanguageChanged;
             }
+
+            // Die Kopfzeile ist in keinem SignEntry; sie wird mit der aktuellen Wertung neu beschriftet.
+            private void OnLanguageChanged() => OnRatingUpdated(RatingService.Instance?.CurrentRating);
 
             private void OnRatingUpdated(PlayerRating rating)
             {

@@ -180,6 +180,8 @@ public static class WeatherSync
         if (!plan.Logged)
         {
             plan.Logged = true;
+            // Der Plan reicht sonst erst bis hinter t: bis zum Ende der ersten Phase vorziehen.
+            Extend(zone, plan, plan.Phases[0].End);
             Phase first = plan.Phases.Find(p => p.Active);
             RankedLog.Info($"[Weather] Zone {ZoneKey(zone)}: Wetter aus Seed {seed}, "
                 + $"erster Sturm bei {(first != null ? first.Start : -1f):0} s fuer {(first != null ? first.End - first.Start : 0f):0} s.");

@@ -60,6 +60,9 @@ namespace RankedPeak.Services {
         /// </summary>
         private long _serverClockOffsetMs;
         private bool _hasClockOffset;
+        /// <summary>serverNow of the state parsed last, and of the newest state applied to the current race.</summary>
+        private long? _parsedServerNow;
+        private long _appliedServerNow;
         private Coroutine _pollRoutine;
         private bool _raceReadySent;
         private bool _startApplied;
@@ -348,17 +351,21 @@ namespace RankedPeak.Services {
                 ["gameVersion"] = MapCatalog.GameVersion,
                 ["mapSetHash"] = MapCatalog.MapSetHash,
             };
+            // IsSpectator is set before the answer is applied, so a race already "loading" is
+            // launched once, by ApplyState, and as a spectator. A refused request clears it again.
+            IsSpectator = true;
             StartCoroutine(PostRoutine("/ranked/races/" + inviteCode.ToUpperInvariant() + "/spectate", payload, race => {
-                // IsSpectator is set only once the server has accepted the spectate request.
-                IsSpectator = true;
                 RankedLog.Info($"[Race {race.InviteCode}] Als Zuschauer beigetreten (Rennen ist '{race.Status}').");
                 // A lobby race has no level yet - it is picked up by the poll
                 // and loaded through OnStatusChanged exactly like a racer's.
-                if (race.Status != "lobby") {
+                if (race.Status != "lobby" && race.Status != "loading") {
                     LoadRaceLevel(race);
                 }
                 onSuccess?.Invoke(race);
-            }, onError));
+            }, err => {
+                IsSpectator = false;
+                onError?.Invoke(err);
+            }));
         }
 
         public void StartRace(Action<string> onError) {
@@ -415,11 +422,17 @@ namespace RankedPeak.Services {
             if (CurrentRace == null) {
                 yield break;
             }
-            string url = RankedConfig.ApiBaseUrl + "/ranked/races/" + CurrentRace.InviteCode;
+            string code = CurrentRace.InviteCode;
+            string url = RankedConfig.ApiBaseUrl + "/ranked/races/" + code;
             using UnityWebRequest request = UnityWebRequest.Get(url);
             request.SetRequestHeader("X-API-Key", RankedConfig.ApiKey);
             request.timeout = 10;
             yield return request.SendWebRequest();
+
+            // Left (or switched) while the answer was on its way: it must not bring that race back.
+            if (CurrentRace == null || CurrentRace.InviteCode != code) {
+                yield break;
+            }
 
             // A failed fetch leaves the current state untouched; the next tick retries.
             if (request.result != UnityWebRequest.Result.Success) {
@@ -438,11 +451,21 @@ namespace RankedPeak.Services {
                 return;
             }
 
+            // HTTP answers and socket frames race each other. A state the server sent before the
+            // one already applied would roll the race back (lobby again, then a second launch).
+            if (_parsedServerNow is long sent) {
+                if (sent < _appliedServerNow && CurrentRace != null && CurrentRace.InviteCode == next.InviteCode) {
+                    return;
+                }
+                _appliedServerNow = sent;
+            }
+
             string oldStatus = CurrentRace?.Status;
             CurrentRace = next;
             // Connect before OnStatusChanged: the launch is what tears the
             // old connection down, so the new one must already be dialing.
-            if (!string.IsNullOrEmpty(next.InviteCode)) {
+            // A finished race stays released (HoldFinishedRace); a late answer must not dial again.
+            if (!string.IsNullOrEmpty(next.InviteCode) && next.Status != "finished") {
                 RankedPeak.Live.RaceLiveConnection.Instance?.Connect(next.InviteCode);
             }
 
@@ -1258,7 +1281,9 @@ namespace RankedPeak.Services {
 
             RankedPeak.Timer.RaceTimer timer = RankedPeak.Timer.RaceTimer.Instance;
             if (timer != null && timer.State == RankedPeak.Timer.TimerState.Running) {
+                // AbortRun ends the run through EndRun, whose ReportFinish already posts the DNF.
                 timer.AbortRun();
+                return;
             }
 
             JObject payload = new JObject {
@@ -1392,6 +1417,7 @@ namespace RankedPeak.Services {
         private RaceInfo ParseState(string json) {
             JObject root = JObject.Parse(json);
             long? serverNow = OptionalLong(root["serverNow"]);
+            _parsedServerNow = serverNow;
             // Only the first response that carries serverNow sets the offset. StopRace never
             // clears _hasClockOffset, so the same offset serves every later race in the session.
             if (serverNow != null && !_hasClockOffset) {

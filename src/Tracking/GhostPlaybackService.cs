@@ -56,9 +56,9 @@ namespace RankedPeak.Tracking
         public bool IsExternalGhostActive { get; private set; }
         public bool IsDuelActive { get; private set; }
 
-        /// <summary>True while a ghost model is alive and may be driven by the HUD time source.</summary>
+        /// <summary>True while a ghost model is alive (also hidden at its goal) and may be driven by the HUD time source.</summary>
         public bool IsGhostRunning =>
-            _ghostObject != null && _ghostObject.activeSelf && _ghostPoints != null;
+            _ghostObject != null && _ghostPoints != null;
 
         // Externe Ghost-Daten
         private string _externalPointDataBase64;
@@ -881,6 +881,7 @@ namespace RankedPeak.Tracking
                     RankedLog.Info("[Ghost] PB-Ghost hat sein Ziel erreicht.");
                 }
                 _ghostObject.SetActive(false);
+                UpdateGhostState(_ghostPoints.Count - 1);
                 return;
             }
             if (!_ghostObject.activeSelf) _ghostObject.SetActive(true);

@@ -98,8 +98,8 @@ namespace RankedPeak.Ui
         }
 
         /// <summary>
-        /// Fills the rows with every participant, best first. Rows beyond the participant count are
-        /// hidden, and the local player's row is drawn fully opaque.
+        /// Fills the rows with every racer (no spectators), best first. Rows beyond the racer count
+        /// are hidden, and the local player's row is drawn fully opaque.
         /// </summary>
         private void RefreshStandings()
         {
@@ -109,7 +109,7 @@ namespace RankedPeak.Ui
                 return;
             }
             // Sorting a copy leaves the race's own participant list in its original order.
-            List<RaceParticipant> participants = new List<RaceParticipant>(race.Participants);
+            List<RaceParticipant> participants = new List<RaceParticipant>(race.Runners);
             participants.Sort(CompareStandings);
             string self = SteamIdentity.GetSteamId64();
             // Rows beyond the participant count are hidden, and participants beyond the row count

@@ -799,9 +799,9 @@ namespace RankedPeak.Ui
 
         private void EnsureComparison(GameMode mode)
         {
-            // The comparison is rebuilt only when the mode, map name or route index changes. Every
-            // other frame reuses the same SplitComparison. Example key: "Speedrun|<map>|0".
-            string key = $"{mode}|{_timer.CurrentMapName}|{_timer.CurrentRouteIndex}";
+            // The comparison is rebuilt when the mode, map name or route index changes or a new run
+            // is armed. Every other frame reuses the same SplitComparison. Example key: "Speedrun|<map>|0|False".
+            string key = $"{mode}|{_timer.CurrentMapName}|{_timer.CurrentRouteIndex}|{_timer.State == TimerState.WaitingForInput}";
             if (_comparisonKey == key && _comparison != null)
             {
                 return;

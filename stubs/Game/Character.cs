@@ -49,7 +49,7 @@ public partial class Character : MonoBehaviourPun
 
     private void Update()
     {
-        if (IsLocal && input != null) input.Sample(!data.dead && !data.passedOut && !MenuWindow.AllActiveWindows.Exists(w => w != null && w.blocksPlayerInput));
+        if (IsLocal && input != null) input.Sample(!MenuWindow.AllActiveWindows.Exists(w => w != null && w.blocksPlayerInput));
         if (IsLocal) HandlePassedOut();
     }
 
@@ -86,7 +86,7 @@ public partial class Character : MonoBehaviourPun
     /// <summary>Dies: every client is told by RPC.</summary>
     public void Die()
     {
-        if (data.dead || TryCheckpoint()) return;
+        if (data.dead) return;
         view.RPC("RPCA_Die", RpcTarget.All);
     }
 

@@ -111,7 +111,8 @@ namespace Stubs
         {
             var c = Local(out string error);
             if (c == null) return error;
-            c.Die();
+            // A fatal blow: the game asks for a checkpoint first, then the climber dies.
+            if (!c.TryCheckpoint()) c.Die();
             return c.data.dead ? "the local character died" : "the death was caught";
         }
 

@@ -196,5 +196,6 @@ public static partial class HelperFunctions
 
 public static partial class GameUtils
 {
-    public static float GetTimeScale() => Time.timeScale;
+    /// <summary>The speed the game means to run at: the game never slows or speeds its time, so always normal.</summary>
+    public static float GetTimeScale() => 1f;
 }

@@ -111,6 +111,14 @@ namespace Stubs
             page.m_quitButton = Sign(buttons, "Button_Quit", "QUIT");
             page.m_soloButton = solo;
 
+            // The game's settings page, here only its language choice.
+            var settingsPage = Go("SettingsPage", handler.transform);
+            foreach (LocalizedText.Language language in Enum.GetValues(typeof(LocalizedText.Language)))
+                Pill(settingsPage.transform, language.ToString(), language.ToString()).onClick.AddListener(() => LocalizedText.SetLanguage(language));
+            Pill(settingsPage.transform, "Back", "BACK").onClick.AddListener(() => settingsPage.SetActive(false));
+            settingsPage.SetActive(false);
+            page.m_settingsButton.onClick.AddListener(() => settingsPage.SetActive(true));
+
             var bubble = Go("DevMessage", page.transform, typeof(Image));
             var dev = Go("Message", bubble.transform).AddComponent<DevMessageUI>();
             dev.parent = bubble;
@@ -147,6 +155,8 @@ namespace Stubs
             refs.animator = scout.AddComponent<Animator>();
             var look = scout.AddComponent<CustomizationRefs>();
             look.mainRenderer = World("Body", scout.transform, position).AddComponent<SkinnedMeshRenderer>();
+            look.mainRenderer.sharedMaterial = new Material(Shader.Find("Scout")) { name = "M_Scout" };
+            look.mainRenderer.sharedMaterial.SetFloat("_Opacity", 1f);
             var bones = new Dictionary<string, Transform> { [""] = World("Armature", scout.transform, position).transform };
             foreach (var (bone, parent, y) in new[]
             {

@@ -125,7 +125,7 @@ public partial class Fog : MonoBehaviour { }
 
 public partial class FogSphere : MonoBehaviour
 {
-    public float currentSize = 1000f, ENABLE = 1f;
+    public float currentSize = 2000f, ENABLE = 1f;
     public Vector3 fogPoint;
 }
 

@@ -164,12 +164,27 @@ public static class Program
     private static string Click(string what)
     {
         var buttons = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-            .Where(b => b.gameObject.activeInHierarchy && b.interactable).ToList();
+            .Where(b => b.gameObject.activeInHierarchy && b.interactable).OrderByDescending(DrawOrder).ToList();
         var hit = buttons.FirstOrDefault(b => Label(b) == what || b.gameObject.name == what)
-            ?? buttons.FirstOrDefault(b => string.Equals(Label(b), what, StringComparison.OrdinalIgnoreCase));
+            ?? buttons.FirstOrDefault(b => string.Equals(Label(b), what, StringComparison.OrdinalIgnoreCase))
+            ?? buttons.FirstOrDefault(b => Label(b).EndsWith(" " + what, StringComparison.OrdinalIgnoreCase));
         if (hit == null) return "no active button " + what;
         hit.onClick.Invoke();
         return "clicked " + hit.gameObject.name;
+    }
+
+    // Where several buttons match, the one drawn on top gets the click, as for a player: the higher canvas, then the later sibling.
+    private static (int, string) DrawOrder(Button button)
+    {
+        int order = 0;
+        string path = "";
+        for (var t = button.transform; t != null; t = t.parent)
+        {
+            path = t.GetSiblingIndex().ToString("D5") + "." + path;
+            var canvas = t.GetComponent<Canvas>();
+            if (canvas != null) order = canvas.sortingOrder;
+        }
+        return (order, path);
     }
 
     private static string Set(string arg)

@@ -127,7 +127,7 @@ namespace Stubs.Server
                     bool pb = run.Counts && !s.Runs.Values.Any(r => r.Counts && r.Player == run.Player && r.mode == run.mode
                         && r.mapName == run.mapName && r.route == run.route && r.totalMs <= run.totalMs);
                     s.Runs[run.id] = run;
-                    return Results.Json(new { status = pb ? "pb" : "ok", runId = run.id }, Json);
+                    return Results.Json(new { status = pb ? "personal_best" : "ok", runId = run.id }, Json);
                 }
             });
             app.MapGet("/ranked/ghosts/{runId}", (string runId, Store s) =>

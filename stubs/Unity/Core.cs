@@ -39,7 +39,13 @@ namespace UnityEngine
         public static string compositionString => "";
         public static Vector2 compositionCursorPos { get; set; }
 
-        public static void HostPress(KeyCode key) => qPress.Add(key);
+        public static void HostPress(KeyCode key)
+        {
+            qPress.Add(key);
+            // Wie Unity: Return und Backspace erscheinen auch in inputString.
+            if (key is KeyCode.Return or KeyCode.KeypadEnter) qType += "\n";
+            else if (key == KeyCode.Backspace) qType += "\b";
+        }
         public static void HostHold(KeyCode key) => qHold.Add(key);
         public static void HostRelease(KeyCode key) => qRelease.Add(key);
         public static void HostType(string text) => qType += text;

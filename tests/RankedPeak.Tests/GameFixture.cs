@@ -24,12 +24,15 @@ public sealed class GameFixture : IDisposable
     {
         var original = Console.Out;
         Console.SetOut(new TeeWriter(original, Log));
-        Server = RankedServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--newest", "9.9.9" });
+        Server = RankedServer.Build(new[] { "--urls", "http://127.0.0.1:0", "--newest", "9.9.9", "--allowlist", "com.example.allowed" });
         Server.StartAsync().GetAwaiter().GetResult();
         BaseUrl = Server.Urls.First();
         GameDir = Path.Combine(Path.GetTempPath(), "rankedpeak-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(GameDir, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(GameDir, "BepInEx", "config", "com.rankedpeak.mod.cfg"), $"[Server]\nApiBaseUrl = {BaseUrl}\n");
+        // A stranger's plug-in in the plugins folder (tests/ForeignPlugin): one of its two mods is allowlisted.
+        Directory.CreateDirectory(Path.Combine(GameDir, "BepInEx", "plugins"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "ForeignPlugin.dll"), Path.Combine(GameDir, "BepInEx", "plugins", "ForeignPlugin.dll"));
         HostProgram.Start(GameDir, SteamId, "Tester");
         Frames(5);
     }
@@ -68,7 +71,8 @@ public sealed class GameFixture : IDisposable
 
     public void Dispose()
     {
-        File.WriteAllText(Path.Combine(Path.GetTempPath(), "rankedpeak-test.log"), Log.ToString());
+        var logFile = Environment.GetEnvironmentVariable("RANKEDPEAK_TEST_LOG");
+        if (!string.IsNullOrEmpty(logFile)) File.WriteAllText(logFile, Log.ToString());
         Server.StopAsync().GetAwaiter().GetResult();
         try { Directory.Delete(GameDir, true); } catch (IOException) { }
     }

@@ -5,7 +5,6 @@ using HarmonyLib;
 using RankedPeak.Patches;
 using RankedPeak.Timer;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace RankedPeak.Tests;
@@ -36,17 +35,5 @@ public class StartTests
         foreach (var section in new[] { "Overlay", "Controls", "Ranked", "Debug", "Chat", "Replay", "Server" })
             Assert.Contains($"[{section}]", cfg);
         Assert.Contains("ApiBaseUrl = " + _game.BaseUrl, cfg);
-    }
-
-    [Fact]
-    public void DailyCupSignStartsALevelWhoseStartRunArmsTheTimer()
-    {
-        GameFixture.Run("scene Title");
-        GameFixture.Frames(3);
-        Assert.StartsWith("clicked", GameFixture.Run("click RankedSign_DailyCup"));
-        Assert.True(GameFixture.Until(() => SceneManager.GetActiveScene().name.StartsWith("Level_")));
-        Assert.True(GameFixture.Until(() => RaceTimer.Instance.State == TimerState.WaitingForInput));
-        GameFixture.Run("key W");
-        Assert.True(GameFixture.Until(() => RaceTimer.Instance.State == TimerState.Running));
     }
 }

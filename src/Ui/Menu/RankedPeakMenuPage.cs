@@ -298,6 +298,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
         PeakWindowStyle.SetPillText(_tabEloButton, Loc.T("menu.tab.elo"));
         PeakWindowStyle.SetPillText(_tabStaticButton, Loc.T("mode.staticDaily"));
         PeakWindowStyle.SetPillText(_tabSpeedrunButton, Loc.T("mode.speedrun"));
+        PeakWindowStyle.SetPillText(_tabMyRunsButton, Loc.T("menu.tab.myRuns"));
         PeakWindowStyle.SetPillText(_periodDailyButton, Loc.T("menu.period.today"));
         PeakWindowStyle.SetPillText(_periodCupButton, Loc.T("menu.period.cup"));
         PeakWindowStyle.SetPillText(_tabHallOfFameButton, Loc.T("menu.tab.hallOfFame"));
@@ -309,6 +310,9 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
         PeakWindowStyle.SetPillText(_prevPageButton, Loc.T("menu.btn.prev"));
         PeakWindowStyle.SetPillText(_nextPageButton, Loc.T("menu.btn.next"));
+        PeakWindowStyle.SetPillText(_replayButton, Loc.T("menu.btn.replay"));
+        for (int d = 0; d < 7; d++)
+            _calDayHeads[d].text = Loc.T($"menu.cal.dow.{d + 1}");
 
         RefreshPlayerCard();
         RefreshTabButtons();
@@ -806,7 +810,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
             // and the selection mark.
             if (background != null && !available)
                 background.color = new Color(1f, 1f, 1f, 0f);
-            TextMeshProUGUI label = cell.GetComponentInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI label = cell.GetComponentInChildren<TextMeshProUGUI>(true);
             if (label != null)
                 label.color = available ? PeakWindowStyle.TextOnBar : PeakWindowStyle.TextMuted;
         }
@@ -1431,7 +1435,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
         _routeFilterButton.gameObject.SetActive(speedrun);
         // The label is rebuilt on every refresh so it follows language changes and the current
         // route.
-        _routeFilterButton.GetComponentInChildren<TextMeshProUGUI>().text = FormatRouteFilterLabel(_speedrunRouteBiome);
+        _routeFilterButton.GetComponentInChildren<TextMeshProUGUI>(true).text = FormatRouteFilterLabel(_speedrunRouteBiome);
         // The pill looks selected only while a specific biome is filtered.
         PeakWindowStyle.SetPillSelected(_routeFilterButton, _speedrunRouteBiome != null);
 
@@ -1525,6 +1529,8 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
         RunStorageService storage = Plugin.StorageService;
         List<RunRecord> runs = storage != null ? storage.GetRecentRuns() : new List<RunRecord>();
+        _totalEntries = runs.Count;
+        UpdatePaginationDisplay();
 
         int startIdx = _currentPage * RowsPerPage;
         for (int i = 0; i < RowsPerPage; i++)
