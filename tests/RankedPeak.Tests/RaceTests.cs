@@ -449,8 +449,9 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         PostAs(code, "race-ready");
         Assert.True(GameFixture.Until(() => Race.Status == "running", 10));
         _peer.Send("move 0 20 40");
-        GameFixture.Run("key Tab");
-        Assert.True(GameFixture.Until(() => SpectatorService.Instance.FollowName == RacePeer.Name));
+        // The rival becomes watchable once its first live frame arrives; Tab picks the next one then.
+        Assert.True(Enumerable.Range(0, 10).Any(_ => GameFixture.Run("key Tab") != null
+            && GameFixture.Until(() => SpectatorService.Instance.FollowName == RacePeer.Name, 1)));
 
         PostAs(code, "leave");
         peerMark = _peer.Send("summit", "wait 1", "screen");
