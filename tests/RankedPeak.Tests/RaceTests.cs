@@ -203,6 +203,13 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         Assert.Contains("RACE  " + code, Screen());
         Assert.Contains(RacePeer.Name, Screen().Split("== GAME").Last());
 
+        var items = Character.localCharacter.refs.items;
+        items.currentClimbingSpikeComponent = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
+            .Select(i => i.GetComponent<ClimbingSpikeComponent>()).First(s => s != null);
+        peerMark = _peer.Send();
+        items.HammerClimbingSpike(new RaycastHit { point = new Vector3(0f, 8f, 20f), normal = Vector3.back });
+        Assert.True(_peer.Await(peerMark, "[Placed] ClimbingSpikeHammered von Slot"));
+
         _peer.Send("summit");
         Assert.True(GameFixture.Until(() => Rival.State == "finished" && Rival.Rank == 1));
         Assert.True(Shows("RACE ENDS IN"));
@@ -443,6 +450,7 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         Assert.True(GameFixture.Until(() => SpectatorService.Instance.Active, 20));
         Assert.Equal("loading", Race.Status);
         Assert.True(RaceService.Instance.IsSpectator);
+        Assert.False(PhotonNetwork.CurrentRoom.IsOpen);
         Assert.Single(Regex.Matches(LogSince(mark), "Lade Insel-Level"));
         Assert.DoesNotContain("Gewerteter Lauf vorgemerkt", LogSince(mark));
 
