@@ -233,7 +233,8 @@ public class WorldTests
         }
         try
         {
-            Assert.True(GameFixture.Until(() => Reported(db.itemLookup.Count)));
+            // The plug-in keeps the catalog's hash once the server's answer is in: only then is it reported.
+            Assert.True(GameFixture.Until(() => Reported(db.itemLookup.Count) && GameFixture.Log.ToString().Contains("Item-Katalog gemeldet")));
             lock (Server.Lock) { Server.Blocklist = new() { ("Magic Bean", "too strong") }; Server.Catalogs.Clear(); }
             Restart();
             Assert.True(GameFixture.Until(() => ItemBlocklistService.IsBlocked("Magic Bean")));
