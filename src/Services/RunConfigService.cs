@@ -256,7 +256,7 @@ namespace RankedPeak.Services
                 // biome index 2.
                 int biomeIndex = miniRun ? routeIndex - 1 : 0;
 
-                RunSettings.SetValue(RunSettings.SETTINGTYPE.MiniRunBeginsBiome, miniRun ? 1 : 0);
+                RunSettings.SetValue(RunSettings.SETTINGTYPE.MiniRun, miniRun ? 1 : 0);
                 // The result is only logged; a rejected value does not stop the slider mirroring.
                 bool miniRunOk = RunSettings.SetValue(RunSettings.SETTINGTYPE.MiniRunBiome, biomeIndex);
                 MirrorAscentIntoRunSettings(clampedAscent);
@@ -304,7 +304,7 @@ namespace RankedPeak.Services
         {
             try
             {
-                int miniRun = RunSettings.GetValue(RunSettings.SETTINGTYPE.MiniRunBeginsBiome);
+                int miniRun = RunSettings.GetValue(RunSettings.SETTINGTYPE.MiniRun);
                 // With mini-run off this is track 0, whatever biome index is still stored.
                 if (miniRun <= 0) return 0;
 
@@ -332,7 +332,7 @@ namespace RankedPeak.Services
             {
                 // Only the mini-run values and the custom flag are reset here; slider and rule
                 // values are not touched.
-                RunSettings.SetValue(RunSettings.SETTINGTYPE.MiniRunBeginsBiome, 0);
+                RunSettings.SetValue(RunSettings.SETTINGTYPE.MiniRun, 0);
                 RunSettings.SetValue(RunSettings.SETTINGTYPE.MiniRunBiome, 0);
                 RunSettings.IsCustomRun = false;
             }

@@ -76,6 +76,8 @@ namespace RankedPeak.Ui
         private float _hideAtTime;
         private string _uploadStatusText;
         private Color _uploadStatusColor;
+        // The duel's Elo change once it has come; it keeps the status line when the upload settles.
+        private (string Text, Color Color)? _duelStatus;
         private string _dailyRankText;
         private bool _rankFetched;
 
@@ -612,6 +614,7 @@ namespace RankedPeak.Ui
             _uploadStatusText = Loc.T(record.Mode == GameMode.Vanilla ? "summary.upload.vanilla"
                 : rankedUpload ? "summary.upload.sending" : "summary.upload.practice");
             _uploadStatusColor = PeakWindowStyle.TextMuted;
+            _duelStatus = null;
 
             _timeLabel.text = FormatTime(record.TotalMs);
             if (record.Deaths > 0) // Tode als Hinweis an die Endzeit haengen
@@ -711,7 +714,7 @@ namespace RankedPeak.Ui
                     SetComparison(Loc.T("summary.cmp.opponent"), ghost.CurrentGhostTotalMs, record.TotalMs);
                 }
                 // The duel result is submitted even without a ghost. The callback replaces the
-                // upload status line with the Elo change.
+                // upload status line with the Elo change, which stays there.
                 DuelService.Instance?.SubmitDuelResult(record, result =>
                 {
                     // A negative delta carries its own minus sign; zero shows as "+0".
@@ -720,6 +723,7 @@ namespace RankedPeak.Ui
                         Loc.T(result.Won ? "summary.duel.won" : "summary.duel.lost"),
                         result.OldElo, result.NewElo, sign + result.Delta);
                     _uploadStatusColor = result.Won ? PeakWindowStyle.Positive : PeakWindowStyle.Danger;
+                    _duelStatus = (_uploadStatusText, _uploadStatusColor);
                     // The status is redrawn immediately instead of waiting for the next Update.
                     RefreshDynamicLines();
                 });
@@ -949,6 +953,8 @@ namespace RankedPeak.Ui
                     _uploadStatusColor = PeakWindowStyle.Danger;
                     break;
             }
+            if (_duelStatus != null)
+                (_uploadStatusText, _uploadStatusColor) = _duelStatus.Value;
             // The daily rank is only asked for when an accepted result settles on a finished run.
             if (status != "flagged" && status != "under_review" && status != "rejected"
                 && _timer.LastRunRecord != null && _timer.LastRunRecord.Result == RunResult.Completed)

@@ -70,7 +70,7 @@ namespace Stubs
                 var loot = go.AddComponent<LootData>();
                 loot.spawnLocations = pools;
                 loot.Rarity = rarity;
-                if (name == "ClimbingSpike") go.AddComponent<ClimbingSpikeComponent>().hammeredVersionPrefab = Prefab("ClimbingSpikeHammered");
+                if (name == "ClimbingSpike") go.AddComponent<ClimbingSpikeComponent>().hammeredVersionPrefab = Prefab("ClimbingSpikeHammered").AddComponent<Item>().gameObject;
                 db.Add(item);
             }
             Prefab("Tornado").AddComponent<Tornado>();

@@ -109,7 +109,7 @@ public static partial class RunSettings
     public enum SETTINGTYPE
     {
         Stamina, Penalty_Fall, Affliction_Curse, Additional_Item, Manpads, Challenge_ActionPhotos,
-        MiniRun, MiniRunBeginsBiome, MiniRunBiome, Misc_1, Hazard_Wind, Hazard_Tornado, Hazard_TheLavaRises, Fog
+        MiniRun, MiniRunBiome, Misc_1, Hazard_Wind, Hazard_Tornado, Hazard_TheLavaRises, Fog
     }
 
     [Serializable]

@@ -289,8 +289,11 @@ namespace Stubs
             var baker = SingletonAsset<MapBaker>.Instance;
             string biomes = baker != null ? baker.GetBiomeID(index) : "STAV";
             RunSettings.LoadFromDisk();
+            // A mini run starts at the campfire before its biome.
+            int first = RunSettings.GetValue(RunSettings.SETTINGTYPE.MiniRun) == 1 ? RunSettings.GetValue(RunSettings.SETTINGTYPE.MiniRunBiome) : 0;
 
             var map = World("Map", null, Vector3.zero).AddComponent<MapHandler>();
+            map.currentSegment = first;
             var progress = map.gameObject.AddComponent<MountainProgressHandler>();
             var segments = new List<MapHandler.MapSegment>();
             var points = new List<MountainProgressHandler.ProgressPoint>();
@@ -317,7 +320,7 @@ namespace Stubs
                 Hazards(parent.transform, biome, start);
                 segments.Add(segment);
                 points.Add(new MountainProgressHandler.ProgressPoint { title = i < biomes.Length ? TitleOf(biome) : "PEAK", transform = World("ProgressPoint_" + i, map.transform, start).transform });
-                if (i > 0) parent.SetActive(false);
+                if (i != first) parent.SetActive(false);
             }
             points.Add(new MountainProgressHandler.ProgressPoint { title = "SUMMIT", transform = World("ProgressPoint_Summit", map.transform, PeakPoint).transform });
             map.segments = segments.ToArray();
@@ -344,7 +347,7 @@ namespace Stubs
             fog.sphere.fogPoint = PeakPoint;
             World("Ambience", null, Vector3.zero).AddComponent<AmbienceManager>();
 
-            var character = LocalCharacter(SegmentStart(0) + new Vector3(0f, 0f, 2f), false);
+            var character = LocalCharacter(SegmentStart(first) + new Vector3(0f, 0f, 2f), false);
             Gui(true);
             Cameras(character);
         }

@@ -228,9 +228,17 @@ public class GhostTests
         Assert.True(Ghost.GhostFinished);
         Assert.Contains("+", Texts("RankedPeak_GhostStatus"));
 
+        bool settled = false;
+        Action<string, string> onSettled = (id, _) => settled |= id == Timer.LastRunRecord?.Id.ToString();
+        RunUploadService.UploadSettled += onSettled;
         GameFixture.Run("summit");
         var store = _game.Server.Services.GetRequiredService<Stubs.Server.Store>();
         Assert.True(GameFixture.Until(() => Texts("RankedPeak_SummaryRoot").Contains("Duel lost")));
+        // The Elo change stays on the window when the run's upload settles.
+        Assert.True(GameFixture.Until(() => settled));
+        RunUploadService.UploadSettled -= onSettled;
+        GameFixture.Frames(3);
+        Assert.Contains("Duel lost", Texts("RankedPeak_SummaryRoot"));
         Stubs.Server.Rating rating;
         lock (store.Lock) rating = store.Ratings.Values.Select(r => r.GetValueOrDefault(GameFixture.SteamId.ToString())).First(r => r != null);
         Assert.Contains($"-> {rating.Elo} ELO", Texts("RankedPeak_SummaryRoot"));
@@ -347,6 +355,11 @@ public class GhostTests
         me.player.itemSlots[0].prefab = null;
         me.refs.afflictions.currentStatuses[(int)hunger] = 0.8f;
         Vector3 late = me.Center;
+        Item Piton() => UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).FirstOrDefault(i => i.name.StartsWith("ClimbingSpikeHammered"));
+        me.refs.items.currentClimbingSpikeComponent = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
+            .Select(i => i.GetComponent<ClimbingSpikeComponent>()).First(s => s != null);
+        me.refs.items.HammerClimbingSpike(new RaycastHit { point = new Vector3(0f, 4f, 12f), normal = Vector3.back });
+        Assert.NotNull(Piton());
 
         // The pause freezes the run and shows both timelines.
         GameFixture.Run("key P");
@@ -372,6 +385,7 @@ public class GhostTests
         Assert.Equal(0.3f, me.refs.afflictions.currentStatuses[(int)hunger], 2);
         Assert.Equal(item, me.player.itemSlots[0].prefab);
         Assert.True(Vector3.Distance(late, me.Center) > 3f);
+        Assert.True(GameFixture.Until(() => Piton() == null));
         Assert.InRange(Ghost.GhostElapsedMs, 900, 1400);
 
         // Resumed: the clock and the ghost go on from there.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
@@ -221,6 +222,18 @@ public class RunTests
         Assert.True(GameFixture.Until(() => Timer.State == TimerState.WaitingForInput));
         Assert.Equal((GameMode.Speedrun, 12345, false, slot, 1, 2),
             (Timer.CurrentMode, Timer.CurrentSeed, Timer.CurrentSeedWasRandom, Timer.CurrentMapName, Timer.CurrentAscentLevel, Timer.CurrentRouteIndex));
+
+        // The route run ends at its own campfire and is stored and uploaded under its biome.
+        string biome = RunConfigService.GetRouteName(2, Timer.CurrentLevelIndex);
+        int mark = GameFixture.Log.Length;
+        FirstInput();
+        GameFixture.Run("campfire");
+        Assert.True(GameFixture.Until(() => Timer.State == TimerState.Finished));
+        Assert.Contains("Mini-Run-Ziel", GameFixture.Log.ToString(mark, GameFixture.Log.Length - mark));
+        RunRecord run = Timer.LastRunRecord;
+        Assert.Equal((RunResult.Completed, biome), (run.Result, run.RouteBiomeName));
+        Assert.True(GameFixture.Until(() => { lock (Server.Lock) return Server.Runs.GetValueOrDefault(run.Id.ToString())?.routeBiomeName == biome; }));
+        CloseResults();
 
         // CANCEL and Esc close the window; the first puts the defaults back for the other tests.
         GameFixture.Run("scene Title");
