@@ -183,8 +183,11 @@ public class SpectatorService : MonoBehaviour
         }
 
         // Once nobody is left, attachment is dropped but Active stays true, so the user keeps a
-        // free camera. The final board opens only once per scene.
-        if (Active && !StillWorthWatching())
+        // free camera. The final board opens only once per scene. Before the start (lobby,
+        // loading, countdown) the race has not run yet, so nobody has left.
+        string status = Services.RaceService.Instance?.CurrentRace?.Status;
+        bool started = status != "lobby" && status != "loading" && status != "countdown";
+        if (Active && started && !StillWorthWatching())
         {
             _attached = false;
             if (!_finalBoardShown)

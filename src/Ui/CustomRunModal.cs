@@ -123,6 +123,7 @@ public class CustomRunModal : MenuWindow
     private readonly List<RaceParticipant> _standings = new List<RaceParticipant>();
 
     private bool _built;
+    private bool _registeredOpen;
     private bool _raceMode;
     private bool _randomMode;
     private int _seed = MinSeed;
@@ -243,6 +244,24 @@ public class CustomRunModal : MenuWindow
     public void CloseModal()
     {
         Close();
+    }
+
+    /// <summary>
+    /// The window counts as open in ModalGuard, as the sidebar windows do; the flag keeps Opened
+    /// and Closed paired.
+    /// </summary>
+    public override void OnOpen()
+    {
+        if (_registeredOpen) return;
+        _registeredOpen = true;
+        ModalGuard.Opened();
+    }
+
+    public override void OnClose()
+    {
+        if (!_registeredOpen) return;
+        _registeredOpen = false;
+        ModalGuard.Closed();
     }
 
     public static void CloseAll()
@@ -839,7 +858,10 @@ public class CustomRunModal : MenuWindow
         RaceRulesModal.OpenWindow(_rules, editable, () => _ascent, () =>
         {
             PushRaceConfig();
-            RefreshDisplay();
+            // In a race the server's answer refreshes the window; refreshing now would copy the
+            // old rules back over the window's change.
+            if (!_raceMode || RankedPeak.Services.RaceService.Instance?.CurrentRace == null)
+                RefreshDisplay();
         });
     }
 

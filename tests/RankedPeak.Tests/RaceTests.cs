@@ -328,6 +328,14 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         Assert.Equal(0, Race.CustomRules.Items["Magic Bean"]);
 
         GameFixture.Run("click BtnRules");
+        // In the lobby a tap shows at once, and two taps in a row both reach the server.
+        GameFixture.Run("click HAZARDS");
+        GameFixture.Run("click Rule_Hazard_Wind");
+        GameFixture.Run("click Rule_Hazard_Tornado");
+        GameFixture.Frames(1);
+        Assert.Contains("[WIND · ON]", Screen());
+        Assert.True(GameFixture.Until(() => Race.CustomRules.Settings.GetValueOrDefault("Hazard_Wind", 1) == 1
+            && Race.CustomRules.Settings.GetValueOrDefault("Hazard_Tornado", 1) == 0));
         GameFixture.Run("click PRESETS");
         GameFixture.Run("click BtnPresetDelete" + row);
         Assert.True(Shows("[SURE?]"));
@@ -460,6 +468,13 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         // The rival becomes watchable once its first live frame arrives; Tab picks the next one then.
         Assert.True(Enumerable.Range(0, 10).Any(_ => GameFixture.Run("key Tab") != null
             && GameFixture.Until(() => SpectatorService.Instance.FollowName == RacePeer.Name, 1)));
+        // The final board waits for the race's end; Esc opens the race board and closes it again.
+        Assert.DoesNotContain("Endstand aufgeblendet", LogSince(mark));
+        GameFixture.Run("key Escape");
+        Assert.True(Shows("still climbing"));
+        GameFixture.Run("key Escape");
+        GameFixture.Frames(3);
+        Assert.DoesNotContain("still climbing", Screen());
 
         PostAs(code, "leave");
         peerMark = _peer.Send("summit", "wait 1", "screen");
@@ -468,6 +483,8 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         Assert.Contains("#1" + RacePeer.Name, shown);
         Assert.DoesNotContain("Tester", shown);
         Assert.True(GameFixture.Until(() => RaceService.Instance.RaceIsOver));
+        Assert.True(Shows("FINAL STANDINGS"));
+        Assert.Single(Regex.Matches(LogSince(mark), "Endstand aufgeblendet"));
     }
 
     [Fact]
