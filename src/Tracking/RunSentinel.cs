@@ -223,7 +223,6 @@ public class RunSentinel : MonoBehaviour
             report.pausedFrames = _pausedFrames;
             // The report gets its own copies, not the live collections.
             report.motion = CopyOf(_motion);
-            report.events = new List<IntegrityEvent>(_events);
             report.census = new List<IntegrityPatch>(_census);
             report.censusHash = IntegrityReport.HashCensus(_census);
             report.missingAnchors = new List<string>(_missingAnchors);
@@ -240,6 +239,8 @@ public class RunSentinel : MonoBehaviour
                     $"CLOCK_MISMATCH unscaled={report.unscaledElapsedMs}ms real={realElapsedMs}ms " +
                     $"ratio={report.clockRatio.ToString("F4", CultureInfo.InvariantCulture)}");
             }
+            // Copied after the clock check, so a clock-mismatch event is in the report.
+            report.events = new List<IntegrityEvent>(_events);
 
             report.ticks = IntegrityReport.EncodeTicks(_ticks);
             report.afflictions = IntegrityReport.EncodeAfflictions(_afflictionMasks);

@@ -15,7 +15,9 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => unscaledTime;
+        // Like Unity's, the wall clock since the start, not the sum of the frame steps.
+        static readonly Stopwatch sinceStart = Stopwatch.StartNew();
+        public static float realtimeSinceStartup => (float)sinceStart.Elapsed.TotalSeconds;
         public static int frameCount => HostLoop.FrameCount;
         internal static void Advance(float dt)
         {

@@ -78,7 +78,8 @@ public class GhostTests
             spike.hammeredVersionPrefab = new GameObject("ClimbingSpikeHammered");
             me.refs.items.currentClimbingSpikeComponent = spike;
             me.refs.items.HammerClimbingSpike(new RaycastHit { point = new Vector3(1f, 2f, 3f), normal = Vector3.back });
-            GameFixture.Frames(40);
+            // Placements are scanned every 0.5 s of real time.
+            GameFixture.Until(() => false, 0.6);
         });
 
         // climbs.json and the replay file, read by a fresh storage as after a restart.

@@ -108,6 +108,8 @@ public class GuardTests : System.IDisposable
             GameFixture.Frames(5);
             Time.timeScale = 1f;
             GameFixture.Frames(30);
+            // Frames in real time for longer than the clock check needs.
+            GameFixture.Until(() => false, 2.5);
         }
         finally { foreign.UnpatchAll(ForeignId); }
         RunRecord record = Summit();
@@ -117,6 +119,8 @@ public class GuardTests : System.IDisposable
         Assert.True(report.sampleCount > 0 && report.motion != null && report.ascent != null);
         Assert.Equal(2f, report.maxTimeScale);
         Assert.Equal(5, report.timeScaleFrames);
+        Assert.InRange(report.clockRatio, 0.98, 1.02);
+        Assert.DoesNotContain(report.events, e => e.detail.StartsWith("CLOCK_MISMATCH"));
         Assert.Contains(report.events, e => e.type == "warp" && e.detail == "(1.0, 2.0, 30.0)");
         Assert.Contains(report.events, e => e.type == "console" && e.detail == "CharacterItems.SpawnItem");
         Assert.Contains(report.events, e => e.type == "itemSpawn" && e.detail == "Bandages (rpc)");
