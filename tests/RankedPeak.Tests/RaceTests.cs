@@ -216,10 +216,11 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         GameFixture.Run("summit");
         Assert.True(GameFixture.Until(() => RaceService.Instance.RaceIsOver));
         Assert.True(Shows("RACE FINISHED"));
+        // The banner takes the place once the server's rank has come.
+        Assert.True(Shows("PLACE 2"));
         string end = Screen();
         Assert.Contains("#1" + RacePeer.Name, end);
         Assert.Contains("#2Tester", end);
-        Assert.Contains("PLACE 2", end);
         Assert.Contains("[FINAL STANDINGS]", end);
         Assert.StartsWith("clicked", GameFixture.Run("click TO THE MAIN MENU"));
         Assert.True(GameFixture.Until(() => SceneManager.GetActiveScene().name == "Title" && Race == null));
