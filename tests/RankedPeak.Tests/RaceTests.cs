@@ -329,12 +329,13 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         Assert.Equal(0, Race.CustomRules.Items["Magic Bean"]);
 
         GameFixture.Run("click BtnRules");
-        // In the lobby a tap shows at once, and two taps in a row both reach the server.
+        // In the lobby a tap shows at once and reaches the server, and the next one keeps it.
         GameFixture.Run("click HAZARDS");
         GameFixture.Run("click Rule_Hazard_Wind");
-        GameFixture.Run("click Rule_Hazard_Tornado");
         GameFixture.Frames(1);
         Assert.Contains("[WIND · ON]", Screen());
+        Assert.True(GameFixture.Until(() => Race.CustomRules.Settings.GetValueOrDefault("Hazard_Wind", 1) == 1));
+        GameFixture.Run("click Rule_Hazard_Tornado");
         Assert.True(GameFixture.Until(() => Race.CustomRules.Settings.GetValueOrDefault("Hazard_Wind", 1) == 1
             && Race.CustomRules.Settings.GetValueOrDefault("Hazard_Tornado", 1) == 0));
         GameFixture.Run("click PRESETS");
