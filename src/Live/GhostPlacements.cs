@@ -64,7 +64,13 @@ namespace RankedPeak.Live
             }
             // Entries are removed after the loop because a Dictionary can't change while it is
             // being enumerated.
-            foreach (var id in removed) _own.Remove(id);
+            var connection = RaceRunning(out var live) ? live : null;
+            foreach (var id in removed)
+            {
+                _own.Remove(id);
+                connection?.SendUnplaced(id);
+                RaiseOwnChanged(id, null);
+            }
             if (removed.Count > 0)
                 RankedLog.Info($"[Placed] Zuruecksetzen: {removed.Count} eigene(s) Objekt(e) entfernt ({string.Join(", ", removed)}).");
         }
