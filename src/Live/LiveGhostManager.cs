@@ -398,7 +398,7 @@ namespace RankedPeak.Live
                 var ghost = _ghosts[slot];
                 // Two points are needed for a segment, and a single point is never shown.
                 var shouldShow = ghost.LastPositionAt >= 0f && now - ghost.LastPositionAt <= PositionTimeoutSeconds
-                                 && i < MaxVisible && distances[i].Value <= RenderDistance
+                                 && shown < MaxVisible && distances[i].Value <= RenderDistance
                                  && ghost.Track.Count >= 2;
                 if (shouldShow) shown++;
 
