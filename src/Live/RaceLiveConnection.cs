@@ -114,6 +114,7 @@ namespace RankedPeak.Live
             public string Text;
             public byte[] Binary;
             public long AtMs;
+            public ClientWebSocket Socket;
         }
 
         private void Awake() { Instance = this; }
@@ -143,8 +144,7 @@ namespace RankedPeak.Live
             if (_wantedCode == null && _socket == null) return;
             if (_wantedCode != null) RankedLog.Info("[Live] Verbindung beendet (" + reason + ").");
 
-            // Cleared before closing. A late "__closed" from this socket then reaches
-            // ScheduleRetry with no code and schedules no retry.
+            // Cleared before closing. A late "__closed" from this socket then schedules no retry.
             _wantedCode = null;
             CloseSocket();
             _peers.Clear();
@@ -296,7 +296,7 @@ namespace RankedPeak.Live
             try
             {
                 await socket.ConnectAsync(new Uri(url), token);
-                Enqueue(new Incoming { Control = "__open", Text = "{\"t\":\"__open\"}" });
+                Enqueue(new Incoming { Control = "__open", Text = "{\"t\":\"__open\"}", Socket = socket });
 
                 while (socket.State == WebSocketState.Open && !token.IsCancellationRequested)
                 {
@@ -328,13 +328,13 @@ namespace RankedPeak.Live
                 }
                 // Queued only when the loop ends normally. Cancellation by CloseSocket queues
                 // nothing and so triggers no retry.
-                Enqueue(new Incoming { Control = "__closed", Text = "{\"t\":\"__closed\"}" });
+                Enqueue(new Incoming { Control = "__closed", Text = "{\"t\":\"__closed\"}", Socket = socket });
             }
             catch (OperationCanceledException) { /* beabsichtigt */ }
             catch (Exception ex)
             {
                 // In ScheduleRetry, this whole text becomes the reason that is logged.
-                Enqueue(new Incoming { Control = "__error", Text = "{\"t\":\"__error\",\"m\":\"" + ex.Message.Replace("\"", "'") + "\"}" });
+                Enqueue(new Incoming { Control = "__error", Text = "{\"t\":\"__error\",\"m\":\"" + ex.Message.Replace("\"", "'") + "\"}", Socket = socket });
             }
         }
 
@@ -392,7 +392,7 @@ namespace RankedPeak.Live
             {
                 // One queue keeps binary, control and text messages in arrival order.
                 if (incoming.Binary != null) ApplyBundle(incoming.Binary);
-                else if (incoming.Control != null) ApplyControl(incoming.Control, incoming.Text);
+                else if (incoming.Control != null) { if (incoming.Socket == _socket) ApplyControl(incoming.Control, incoming.Text); }
                 else ApplyText(incoming.Text, incoming.AtMs);
             }
         }
