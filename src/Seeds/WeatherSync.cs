@@ -172,7 +172,7 @@ public static class WeatherSync
         if (zone.windActive != now.Active)
         {
             // Den Rest der Phase, nicht die ganze Dauer.
-            zone.RPCA_ToggleWind(now.Active, now.Direction, untilSwitch);
+            zone.GetComponent<PhotonView>().RPC("RPCA_ToggleWind", RpcTarget.All, now.Active, now.Direction, untilSwitch);
         }
         zone.untilSwitch = untilSwitch;
         zone.timeUntilNextWind = Mathf.Max(0.01f, now.End - now.Start);
