@@ -61,7 +61,7 @@ namespace RankedPeak.Services
                         guid = metadata.GUID,
                         name = Shorten(metadata.Name, 60),
                         version = metadata.Version != null
-                            ? metadata.Version.ToString(3)
+                            ? (metadata.Version.Build >= 0 ? metadata.Version.ToString(3) : metadata.Version.ToString())
                             : string.Empty
                     });
                 }
