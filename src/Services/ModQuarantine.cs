@@ -401,12 +401,12 @@ namespace RankedPeak.Services
                 // Unity null check; a destroyed or missing component must not make the object
                 // count as shared.
                 if (c == null) continue; // missing script reference
+                // Every object has a transform, so it does not count.
+                if (c is Transform) continue;
                 var asm = c.GetType().Assembly;
                 if (_foreignAssemblies.Contains(asm)) continue;
-                // Engine components do not count; any other assembly makes the object shared.
-                string name = asm.GetName().Name ?? string.Empty;
-                if (!name.StartsWith("UnityEngine", StringComparison.Ordinal) &&
-                    !name.StartsWith("Unity.", StringComparison.Ordinal)) return false;
+                // Any other component, engine or otherwise, makes the object shared.
+                return false;
             }
             return true;
         }
