@@ -24,7 +24,8 @@ namespace RankedPeak.Services
         public static string Clean(string raw)
         {
             if (string.IsNullOrEmpty(raw)) return null;
-            string s = TagPattern.Replace(raw, string.Empty);
+            string s = raw, prev;
+            do { prev = s; s = TagPattern.Replace(s, string.Empty); } while (s != prev);
             s = ControlPattern.Replace(s, " ");
             s = MultiSpacePattern.Replace(s, " ").Trim();
             // Trimming after the cut can leave fewer than 48 characters, for example when
