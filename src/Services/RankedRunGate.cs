@@ -144,6 +144,10 @@ using UnityEngine;
             LastRefusal = string.Empty;
             // A replay is never ranked, so TracksCurrentRun and CurrentMode treat it as
             // non-ranked.
+            if (IsRankedRun)
+            {
+                ModQuarantine.Release();
+            }
             IsRankedRun = false;
             Replaying = true;
             RankedLog.Info("[RunGate] Replay vorgemerkt - dieselbe Welt, kein Lauf.");

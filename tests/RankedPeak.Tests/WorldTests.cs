@@ -212,6 +212,13 @@ public class WorldTests
         Assert.True(foreign.enabled);
         Assert.True(Patched("ForeignPostfix"));
         Assert.True(allowed.enabled && Patched("AllowedPostfix"));
+
+        // A replay chosen after a ranked selection is no ranked run: back in the menu, the foreign mod is on again.
+        Assert.True(RankedRunGate.Select(Models.GameMode.Speedrun, Timer.CurrentLevelIndex));
+        Assert.False(foreign.enabled);
+        Assert.True(RankedRunGate.SelectForReplay(Timer.CurrentLevelIndex));
+        Title();
+        Assert.True(foreign.enabled && Patched("ForeignPostfix"));
     }
 
     [Fact]
