@@ -591,9 +591,12 @@ public static class RulePresetStore
     private static string FilePath => Path.Combine(BepInEx.Paths.ConfigPath,
         "RankedPeak_RulePresets.json");
 
+    private static bool _lastLoadFailed;
+
     public static List<Preset> Load()
     {
         var presets = new List<Preset>();
+        _lastLoadFailed = false;
         try
         {
             if (!File.Exists(FilePath)) return presets;
@@ -620,6 +623,7 @@ public static class RulePresetStore
         }
         catch (Exception ex)
         {
+            _lastLoadFailed = true;
             RankedLog.Warning("[Presets] " + FilePath + " nicht lesbar: " + ex.Message);
         }
         presets.Sort((a, b) => b.SavedAt.CompareTo(a.SavedAt));
@@ -668,6 +672,8 @@ public static class RulePresetStore
         // Written to a temp file first. File.Move throws when the target exists, hence the delete
         // before it.
         File.WriteAllText(tmp, root.ToString());
+        // A file that could not be read completely is kept as a copy before it is replaced.
+        if (_lastLoadFailed && File.Exists(FilePath)) File.Copy(FilePath, FilePath + ".bak", true);
         if (File.Exists(FilePath)) File.Delete(FilePath);
         File.Move(tmp, FilePath);
     }
