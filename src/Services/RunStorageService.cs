@@ -22,6 +22,7 @@ namespace RankedPeak.Services
         private readonly string _filePath;
         private readonly object _fileLock = new object();
         private RunStorageData _data = new RunStorageData();
+        private bool _saveBlocked;
 
         /// <summary>
         /// Pin key: mode+map+track.
@@ -221,6 +222,8 @@ namespace RankedPeak.Services
             {
                 RankedLog.Error("[RunStorage] Laden fehlgeschlagen, starte mit leerer History: " + ex.Message);
                 _data = new RunStorageData();
+                try { File.Copy(_filePath, $"{_filePath}.{DateTime.UtcNow:yyyyMMddHHmmss}.bak", true); }
+                catch { _saveBlocked = true; }
             }
         }
 
@@ -250,6 +253,8 @@ namespace RankedPeak.Services
 
         private void Save()
         {
+            // The unreadable file could not be copied aside, so it is left untouched this session.
+            if (_saveBlocked) return;
             try
             {
                 // Creating a directory that already exists does nothing. Callers hold _fileLock

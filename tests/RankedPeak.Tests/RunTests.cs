@@ -127,6 +127,19 @@ public class RunTests
         foreach (var text in new[] { "DAILY CUP", "FINISHED", Time(first.TotalMs), "MADE IT", "1" + first.Splits[0].SegmentName + Time(first.Splits[0].ElapsedMs) })
             Assert.Contains(text, screen);
         Assert.Contains(first.Id.ToString(), File.ReadAllText(DataFile("runs.json")));
+        // A runs file cut short by an interrupted write is copied aside before a restarted store saves over it.
+        string runs = DataFile("runs.json"), whole = File.ReadAllText(runs), cut = whole[..(whole.Length / 2)];
+        try
+        {
+            File.WriteAllText(runs, cut);
+            new RunStorageService().AddRun(first, out _);
+            Assert.Equal(cut, File.ReadAllText(Assert.Single(Directory.GetFiles(DataFile(""), "runs.json.*.bak"))));
+        }
+        finally
+        {
+            File.WriteAllText(runs, whole);
+            foreach (var copy in Directory.GetFiles(DataFile(""), "runs.json.*.bak")) File.Delete(copy);
+        }
         lock (Server.Lock)
         {
             var run = Server.Runs[first.Id.ToString()];
