@@ -111,6 +111,7 @@ namespace RankedPeak.Ui
         private void BuildPanel()
         {
             _built = true;
+            _routeSegments = -1;
             Image image = PeakWindowStyle.CreateSurface(NativeUiFactory.GetCanvas().transform, "RankedPeak_GhostStatus", Background, 8);
             _panel = (RectTransform)image.transform;
             _panel.anchorMin = new Vector2(0f, 1f);
