@@ -58,6 +58,21 @@ public static class PeakWindowStyle
             window.Shadow.sizeDelta = new Vector2(width + 18f, height + 18f);
         }
 
+        if (window.TitleBar != null)
+        {
+            NativeUiFactory.Place(window.TitleBar, 7f, 7f, width - 14f, titleBarHeight);
+        }
+
+        if (window.Title != null)
+        {
+            NativeUiFactory.Place((RectTransform)window.Title.transform, 30f, 0f, width * 0.30f, titleBarHeight);
+        }
+
+        if (window.Subtitle != null)
+        {
+            NativeUiFactory.Place((RectTransform)window.Subtitle.transform, width * 0.32f, 0f, width * 0.36f, titleBarHeight);
+        }
+
         if (window.Body != null)
         {
             // Must match the body placement in CreateWindow. The body starts 7 below the 7-inset
