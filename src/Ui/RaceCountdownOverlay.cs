@@ -67,6 +67,7 @@ public class RaceCountdownOverlay : MonoBehaviour
         long? untilStart = RaceService.Instance?.MsUntilStart;
         if (untilStart == null)
         {
+            _briefLabel.text = string.Empty;
             Hide();
             return;
         }
