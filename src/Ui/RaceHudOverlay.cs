@@ -551,7 +551,7 @@ namespace RankedPeak.Ui
             if (!known) _segmentTicks[index].SetActive(false);
 
             // Nebenleiste: Zusatzausdauer, gekappt durch Statuskanal 13.
-            float capStatus = p.Status != null ? p.Status[13] : 0f;
+            float capStatus = p.Status != null && p.Status.Length > 13 ? p.Status[13] : 0f;
             // The small threshold keeps the side bar hidden for values that are effectively zero.
             _adrenalineBars[index].SetActive(known
                 && (p.ExtraStamina > 0.001f || capStatus > 0.001f));
@@ -569,7 +569,7 @@ namespace RankedPeak.Ui
             _statusBars[index].Set(p.Stamina ?? 0f, _statusBuffer, p.Flags);
 
             _adrenalineBars[index].Set(p.ExtraStamina ?? 0f, AfflictionPalette.Adrenaline);
-            _adrenalineBars[index].SetCap(p.Status != null ? p.Status[13] : 0f);
+            _adrenalineBars[index].SetCap(capStatus);
             // A track is only worth showing when the route has at least two segments.
             _segmentTicks[index].SetActive(_routeSegments > 1);
             // The bits above the lowest four hold the number of reached segments. Flags 0x35 gives
