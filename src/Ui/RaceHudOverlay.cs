@@ -123,6 +123,7 @@ namespace RankedPeak.Ui
         void BuildPanel()
         {
             _built = true;
+            _routeSegments = -1;
             Image root = PeakWindowStyle.CreateSurface(NativeUiFactory.GetCanvas().transform,
                 "RankedPeak_RaceHud", Background, 10);
             _panel = (RectTransform)root.transform;
