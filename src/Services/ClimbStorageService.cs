@@ -20,6 +20,7 @@ namespace RankedPeak.Services
         private readonly string _filePath;
         private readonly object _fileLock = new object();
         private ClimbStorageData _data = new ClimbStorageData();
+        private bool _saveBlocked;
 
         public ClimbStorageService()
         {
@@ -214,14 +215,18 @@ namespace RankedPeak.Services
             }
             catch (Exception ex)
             {
-                // A corrupt file starts empty, and the next Save overwrites it.
+                // A corrupt file starts empty and is copied aside before the next Save overwrites it.
                 RankedLog.Error("[ClimbStorage] Laden fehlgeschlagen, starte leer: " + ex.Message);
                 _data = new ClimbStorageData();
+                try { File.Copy(_filePath, $"{_filePath}.{DateTime.UtcNow:yyyyMMddHHmmss}.bak", true); }
+                catch { _saveBlocked = true; }
             }
         }
 
         private void Save()
         {
+            // The unreadable file could not be copied aside, so it is left untouched this session.
+            if (_saveBlocked) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_filePath));

@@ -27,6 +27,7 @@ namespace RankedPeak.Services
         private readonly string _queueFilePath;
         private readonly object _queueLock = new object();
         private List<RunUploadDto> _pending = new List<RunUploadDto>();
+        private bool _saveBlocked;
         private bool _uploadInProgress;
 
         public static RunUploadService Instance { get; private set; }
@@ -419,8 +420,8 @@ namespace RankedPeak.Services
 
         /// <summary>
         /// A missing file keeps the empty list, and a file holding JSON null also yields an empty
-        /// list. An unreadable file starts empty, and the next SaveQueue overwrites it, so its runs
-        /// are lost.
+        /// list. An unreadable file starts empty and is copied aside before the next SaveQueue
+        /// overwrites it.
         /// </summary>
         private void LoadQueue()
         {
@@ -435,6 +436,8 @@ namespace RankedPeak.Services
             {
                 RankedLog.Error($"[RunUpload] Queue-Laden fehlgeschlagen, starte leer: {e.Message}");
                 _pending = new List<RunUploadDto>();
+                try { File.Copy(_queueFilePath, $"{_queueFilePath}.{DateTime.UtcNow:yyyyMMddHHmmss}.bak", true); }
+                catch { _saveBlocked = true; }
             }
         }
 
@@ -444,6 +447,8 @@ namespace RankedPeak.Services
         /// </summary>
         private void SaveQueue()
         {
+            // The unreadable file could not be copied aside, so it is left untouched this session.
+            if (_saveBlocked) return;
             try
             {
                 var dir = Path.GetDirectoryName(_queueFilePath);
