@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace RankedPeak.Replay;
 
-// Zuruecksetzen im Trainingsmodus (Konzept 17.1): jede Sekunde wird eine
+// Zuruecksetzen im Trainingsmodus: jede Sekunde wird eine
 // Momentaufnahme des lokalen Spielers festgehalten, auf die zurueckgesprungen
 // werden kann.
 //

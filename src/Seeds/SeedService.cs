@@ -9,9 +9,9 @@ using UnityEngine.SceneManagement;
 
 namespace RankedPeak.Seeds;
 
-// Liefert den deterministischen Seed (laut Konzept 17) und verteilt ihn ueber die
-// Room-Properties an alle Teilnehmer (Konzept 24). Der Spielmodus entscheidet nur
-// noch ueber die Seed-Art (Abschnitt 4.1 / P2-7):
+// Liefert den deterministischen Seed und verteilt ihn ueber die
+// Room-Properties an alle Teilnehmer. Der Spielmodus entscheidet nur
+// noch ueber die Seed-Art:
 //   * StaticDaily (0):    statischer Seed aus UTC-Datum|Map - auch Solo reproduzierbar.
 //   * Freestyle (1)/Short (2): zufaelliger, gesamt geteilter Seed pro Runde.
 // Der gueltige Seed wird im Room gehalten; kommt er spaeter als der Szenenstart an,
@@ -26,15 +26,15 @@ public class SeedService
     public static SeedService Instance { get; private set; }
 
     // Seed der aktuellen Runde; null solange noch keiner feststeht.
-    // Quelle in der Praxis: Room-Property (Konzept 24) / Override, sonst die
+    // Quelle in der Praxis: Room-Property / Override, sonst die
     // Seed-Art des Modus (statischer Daily vs. Zufall, siehe oben).
     public int? CurrentSeed { get; private set; }
 
-    // Replay-Uebersteuerung (Daily-Replay, Abschnitt 8.2.2): erzwingt den gespeicherten
+    // Replay-Uebersteuerung (Daily-Replay): erzwingt den gespeicherten
     // Seed gegen den Server-Daily-Seed von heute. null = kein Override.
     public int? OverrideSeed { get; set; }
 
-    // --- Replay-Uebersteuerung (Konzept 10) ---
+    // --- Replay-Uebersteuerung ---
 
     // Erzwingt den Runden-Seed lokal.
     public void SetOverrideSeed(int seed)
@@ -93,7 +93,7 @@ public class SeedService
     // bereits vorhandener Seed -> Room-Property -> Seed-Art des Modus
     // (Daily statisch, sonst Zufall).
     // Als Master wird ein neu erzeugter Seed sofort in die Room-Property
-    // geschrieben (Konzept 24, Master-Fallback).
+    // geschrieben (Master-Fallback).
     public int EnsureSeed()
     {
         // Override (Replay-Lauf) vor allem anderen aufloesen (deterministische Gegner-Rekonstruktion).
@@ -147,14 +147,14 @@ public class SeedService
         return subSeed & 0x7fffffff;
     }
 
-    // Seed-Quelle fuer den Tempelaufbau (Konzept 17.4).
+    // Seed-Quelle fuer den Tempelaufbau.
     public int GetTempleSeed()
     {
         // Mixing in a fixed tag keeps the temple seed different from the round seed itself.
         return (EnsureSeed() * 31 + HashString("temple")) & 0x7fffffff;
     }
 
-    // Deterministischer Daily-Seed (Konzept 17): Datum und Map sind fuer
+    // Deterministischer Daily-Seed: Datum und Map sind fuer
     // alle Teilnehmer gleich. Das UTC-Datum wird um 17 Stunden zurueckgeschoben,
     // so dass der Tagesreset nicht um Mitternacht UTC liegt.
     private static int ComputeStaticDailySeed(string mapName)

@@ -9,8 +9,8 @@ using UnityEngine.SceneManagement;
 
 namespace RankedPeak.Seeds;
 
-// Wetter, Tornados und Tageszeit aus dem Seed eines Ranked-Laufs (Konzept 17 verlangt
-// "gleiche Windphasen, gleiche Tornado-Spawns"). Das Spiel loest in drei Dingen
+// Wetter, Tornados und Tageszeit aus dem Seed eines Ranked-Laufs: gleiche Windphasen,
+// gleiche Tornado-Spawns. Das Spiel loest in drei Dingen
 // Zufall aus, so dass jeder Lauf anderes Wetter bekommt: in WindChillZone.Update,
 // in TornadoSpawner.SpawnTornados und in DayNightManager.Start.
 //
