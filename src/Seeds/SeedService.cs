@@ -102,11 +102,11 @@ public class SeedService
         // Once set, the seed stays fixed for the scene even if the room property changes later.
         if (CurrentSeed != null) return CurrentSeed.Value;
 
-        if (TryReadRoomSeed(out int ridden))
+        if (TryReadRoomSeed(out int roomSeed))
         {
-            CurrentSeed = ridden;
-            RankedLog.Info($"[Seed] Seed aus Room-Property uebernommen: {ridden}");
-            return ridden;
+            CurrentSeed = roomSeed;
+            RankedLog.Info($"[Seed] Seed aus Room-Property uebernommen: {roomSeed}");
+            return roomSeed;
         }
 
         // Client im Room ohne Room-Property: wartet auf den Seed des Masters,
