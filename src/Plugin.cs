@@ -270,7 +270,7 @@ public class Plugin : BaseUnityPlugin
         // The timer needs the run storage, so it must come after it.
         _raceTimer = new RaceTimer(_storageService);
 
-        // Initial ARMED (US-E1.1), damit das Overlay direkt verfuegbar ist.
+        // Initial ARMED, damit das Overlay direkt verfuegbar ist.
         _raceTimer.Arm();
 
         // IMGUI-Timer-Overlay
@@ -283,13 +283,13 @@ public class Plugin : BaseUnityPlugin
         // none of them creates its own.
         overlay.Initialize(_raceTimer, _storageService);
 
-        // natives Timer-Panel (E4.3)
+        // natives Timer-Panel
         var nativeGo = new GameObject("RankedPeak_NativeTimerPanel");
         UnityEngine.Object.DontDestroyOnLoad(nativeGo);
         var nativePanel = nativeGo.AddComponent<NativeTimerPanel>();
         nativePanel.Initialize(_raceTimer, _storageService);
 
-        // Summary-Screen (E4.4)
+        // Summary-Screen
         var summaryGo = new GameObject("RankedPeak_RunSummary");
         UnityEngine.Object.DontDestroyOnLoad(summaryGo);
         var summary = summaryGo.AddComponent<RunSummaryPanel>();
@@ -521,7 +521,7 @@ public class Plugin : BaseUnityPlugin
             // once at startup.
             SentinelPatches.ApplyConsoleGuards(_harmony);
 
-            // E2.5: Seed-Cache bei neuem Level verwerfen
+            // Seed-Cache bei neuem Level verwerfen
             if (scene.name.StartsWith("Level_"))
             {
                 // The null-conditional handles a seed service that was never created; the seed

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 namespace RankedPeak.Patches;
 
 /// <summary>
-/// Überführt die Bordkarte in einen Raumcontroller (Epic 6). Ist wirklich ein Rennen aktiv, wird sie
+/// Überführt die Bordkarte in einen Raumcontroller. Ist wirklich ein Rennen aktiv, wird sie
 /// zur Raum-Ansicht. Starten beginnt das Rennen, "eine Stufe höher" und "eins runter" sind gesperrt,
 /// die Überschrift trägt den Raumcode und der Text listet Teilnehmer, Ascent und Route. Ohne Rennen
 /// bleibt alles unverändert.

@@ -14,7 +14,7 @@ using UnityEngine.UI;
 namespace RankedPeak.Patches;
 
 /// <summary>
-/// Übernimmt den Ergebnisbildschirm (Epic 12). Nach Vanilla-EndScreen.Initialize bekommt das Blatt
+/// Übernimmt den Ergebnisbildschirm. Nach Vanilla-EndScreen.Initialize bekommt das Blatt
 /// ein festes Maß, die Gesamtzeit und das Verdikt kommen auf die Vanilla-Anzeige, die Scout-Fenster
 /// werden unsichtbar und zwei Sektionen zeigen die Splits sowie Rennstand bzw. Run-Infos.
 /// Ohne abgeschlossenen Run bleibt der Vanilla-Bericht.

@@ -49,7 +49,7 @@ public static class RaceInputLockPatch
             __instance.scrollForwardIsPressed = false;
             __instance.scrollBackwardIsPressed = false;
 
-            // Als Zuschauer (Epic 8) bleibt auch die Pausetaste gesperrt.
+            // Als Zuschauer bleibt auch die Pausetaste gesperrt.
             if (SpectatorService.Instance != null && SpectatorService.Instance.Active)
             {
                 // Outside spectator mode, the pause key still works while the race lock is on.

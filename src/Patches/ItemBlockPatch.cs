@@ -5,7 +5,7 @@ using RankedPeak.Services;
 namespace RankedPeak.Patches;
 
 /// <summary>
-/// Blockierliste für Items (Epic 6): steht ein Item in einem Ranked-Run auf der Blockierliste,
+/// Blockierliste für Items: steht ein Item in einem Ranked-Run auf der Blockierliste,
 /// meldet <see cref="RunSettings.IsItemEnabled(string)"/> es als gesperrt.
 /// In gewöhnlichen Runs bleibt <paramref name="__result"/> unverändert.
 /// </summary>

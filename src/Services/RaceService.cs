@@ -49,7 +49,7 @@ namespace RankedPeak.Services {
         private const float ProgressReportSeconds = 1f;
 
         /// <summary>
-        /// Poll cadence while the live socket is up. Live-first (GDD V1.5d):
+        /// Poll cadence while the live socket is up. Live-first:
         /// every field a volatile frame already carries rides it instead of
         /// HTTP. The poll below becomes the fallback - lowest cadence while
         /// the socket serves, and the full path whenever it doesn't.
@@ -98,7 +98,7 @@ namespace RankedPeak.Services {
 
         /// <summary>
         /// This client is WATCHING someone else's race from the mountain
-        /// (GDD V1.5e) rather than racing it. There is no own run and no
+        /// rather than racing it. There is no own run and no
         /// race-ready report. Cleared by StopRace.
         /// </summary>
         public bool IsSpectator { get; private set; }
@@ -114,7 +114,7 @@ namespace RankedPeak.Services {
 
         /// <summary>
         /// The race ended but STAYS on the party's screen as the closing
-        /// standings (GDD V1.5f). Polling stops on its own once the race is
+        /// standings. Polling stops on its own once the race is
         /// over; the live socket is released here.
         /// </summary>
         private void HoldFinishedRace() {
@@ -123,8 +123,8 @@ namespace RankedPeak.Services {
             RankedLog.Info($"[Race] Beendet - Endstand bleibt stehen ({CurrentRace?.Participants.Count} Teilnehmer).");
 
             // The party is done. Holding the connection past this point is
-            // an unauthenticated per-IP slot nobody needs (AUDIT-FINDINGS-2
-            // 2.5). A new race links it again.
+            // an unauthenticated per-IP slot nobody needs.
+            // A new race links it again.
             RankedPeak.Live.RaceLiveConnection.Instance?.Disconnect("Rennen beendet");
 
             // Clearing these lets a later race in the same session apply its start and report
@@ -135,7 +135,7 @@ namespace RankedPeak.Services {
         }
 
         /// <summary>
-        /// Put the finished race away (GDD V1.5f) - the closing standings'
+        /// Put the finished race away - the closing standings'
         /// "back" button. A no-op while the race is still being run, on
         /// purpose: a running race cannot be closed this way.
         /// </summary>
@@ -151,7 +151,7 @@ namespace RankedPeak.Services {
         private void Awake() {
             // The last instance to wake becomes Instance; earlier ones are not disposed here.
             Instance = this;
-            // Live-first (GDD V1.5d): a GAMESTATE frame that names a race
+            // Live-first: a GAMESTATE frame that names a race
             // applies exactly like a poll response. Subscribed once here -
             // the service lives for the whole session.
             RaceLiveConnection.ServerState += OnServerState;
@@ -234,8 +234,8 @@ namespace RankedPeak.Services {
             Action<RaceInfo> onSuccess,
             Action<string> onError) {
             // A previously FINISHED race still holds its state in
-            // CurrentRace - put it away before starting the next one
-            // (GDD V1.4 bug #4). A live race is left alone.
+            // CurrentRace - put it away before starting the next one.
+            // A live race is left alone.
             DismissFinishedRace();
 
             JObject payload = new JObject {
@@ -322,8 +322,7 @@ namespace RankedPeak.Services {
 
         public void JoinRace(string inviteCode, Action<RaceInfo> onSuccess, Action<string> onError) {
             // Same as CreateRace: a fresh join must not inherit the closing
-            // standings of a race this client finished moments ago (GDD
-            // V1.4 bug #4).
+            // standings of a race this client finished moments ago.
             DismissFinishedRace();
 
             JObject payload = new JObject {
@@ -337,7 +336,7 @@ namespace RankedPeak.Services {
         }
 
         /// <summary>
-        /// Joins a race as a spectator (GDD V1.5e). The server adds this
+        /// Joins a race as a spectator. The server adds this
         /// client as a spectator; once the race has left the lobby the mod
         /// launches the race's map so the player can watch. The map gate
         /// is applied here before anything is launched.
@@ -499,7 +498,7 @@ namespace RankedPeak.Services {
 
                     // A race this client was set to DNF in must not keep a
                     // clock still running below a final standing that
-                    // already excludes it (GDD V1.4 bugs #1-3).
+                    // already excludes it.
                     EndOwnRunIfTimedOut(race);
 
                     HoldFinishedRace();
@@ -538,7 +537,7 @@ namespace RankedPeak.Services {
             // states are load-time noise, not the player's own runs.
             LevelLoadPending = true;
             // A settings window still open at this moment would hang over a
-            // level it no longer belongs to. GDD V1.3.4 carryover.
+            // level it no longer belongs to.
             CloseModWindows("Renn-Welt wird geladen");
             // The race's deterministic world comes from the race seed.
             RankedPeak.Seeds.SeedService.Instance?.SetOverrideSeed(race.Seed);
@@ -557,21 +556,21 @@ namespace RankedPeak.Services {
             // Ascent, route, rules, level and route progress are all set before the launch below.
             RunConfigService.ApplyCustomRun(race.Ascent, race.Route);
             RunConfigService.ApplyRaceRules(race.CustomRules);
-            // A party carries ITS rules with it (GDD V1.5.3).
+            // A party carries ITS rules with it.
             RankedRunGate.MarkCustomRules(race.HasCustomRules);
             RankedRunGate.MarkReviveDead(race.ReviveDead);
             RankedPeak.Tracking.GhostPlaybackService.Instance?.ClearExternalGhost();
             RankedGameLauncher.ForceLevelIndex(race.LevelIndex);
             RaceProgress.SetRoute(race.Route);
 
-            // GDD V1.4 bug #6: a client at the airport is started through
+            // A client at the airport is started through
             // the level's own check-in kiosk; anywhere else the launcher
             // goes straight to the island.
             if (!TryStartFromAirport(race)) {
                 RankedGameLauncher.LaunchDirectToIsland();
             }
             // A spectator waits for the level and then takes over the
-            // mountain cameras (GDD V1.5e); a racer reports readiness.
+            // mountain cameras; a racer reports readiness.
             StartCoroutine(IsSpectator ? BeginSpectatingWhenLoaded() : ReportRaceReadyWhenLoaded());
         }
 
@@ -617,7 +616,7 @@ namespace RankedPeak.Services {
         /// <summary>
         /// Once the spectated level is loaded and a character exists, and
         /// the character has woken up (or eight seconds have passed), hand
-        /// the cameras to the spectator service (GDD V1.5e). There is no
+        /// the cameras to the spectator service. There is no
         /// race-ready report - a spectator watches strictly passively.
         /// </summary>
         private IEnumerator BeginSpectatingWhenLoaded() {
@@ -651,7 +650,7 @@ namespace RankedPeak.Services {
                 yield break;
             }
 
-            // Let the spawn wake-up settle first (GDD V1.5.3).
+            // Let the spawn wake-up settle first.
             float wake = Time.realtimeSinceStartup + 8f;
             while (Time.realtimeSinceStartup < wake) {
                 CharacterData data = Character.localCharacter != null ? Character.localCharacter.data : null;
@@ -667,7 +666,7 @@ namespace RankedPeak.Services {
         }
 
         /// <summary>
-        /// Per-second upkeep while spectating (GDD V1.5.8): clears every
+        /// Per-second upkeep while spectating: clears every
         /// affliction on the spectator's body so nothing is drawn and
         /// nothing damages. Spectator-only.
         /// </summary>
@@ -691,7 +690,7 @@ namespace RankedPeak.Services {
 
         private IEnumerator ReportRaceReadyWhenLoaded() {
             // The level is loading - nothing the player did before is part
-            // of a run (GDD V1.4 bug #9). Locked until the start releases it.
+            // of a run. Locked until the start releases it.
             RaceInputLock.Lock();
 
             // 180 s covers both the load and the wake-up animation, since NotReadyReason checks
@@ -758,7 +757,7 @@ namespace RankedPeak.Services {
         }
 
         /// <summary>
-        /// Spielbereitschaft (GDD V1.5.3): der Timer ist Bedingung, nicht
+        /// Spielbereitschaft: der Timer ist Bedingung, nicht
         /// Beleg. Bereit ist erst eine Figur, die lebt, die
         /// Aufwach-Animation hinter sich hat und nicht bewusstlos ist.
         /// Null heisst bereit, sonst der Grund.
@@ -803,8 +802,8 @@ namespace RankedPeak.Services {
         }
 
         /// <summary>
-        /// Leaves the race once the game itself is back in the main menu
-        /// (GDD V1.3.4). A race only runs inside the game, so there is
+        /// Leaves the race once the game itself is back in the main menu.
+        /// A race only runs inside the game, so there is
         /// nothing left to coordinate after the pause screen's main-menu
         /// button. Runs every frame from UpdateCore.
         /// </summary>
@@ -814,7 +813,7 @@ namespace RankedPeak.Services {
             }
             string sceneName = SceneManager.GetActiveScene().name;
             // First sign this client really left the main menu: a level OR
-            // the airport (GDD V1.5.10).
+            // the airport.
             if (sceneName.StartsWith("Level_", StringComparison.Ordinal) || sceneName == "Airport") {
                 _sawRaceWorld = true;
                 return;
@@ -838,7 +837,7 @@ namespace RankedPeak.Services {
 
         private void Update() => UpdateCore();
 
-        /// <summary>Everything Update watches - kept separate from Unity's update loop (GDD V1.5d).</summary>
+        /// <summary>Everything Update watches - kept separate from Unity's update loop.</summary>
         private void UpdateCore() {
             LeaveWhenBackInMenu();
 
@@ -856,7 +855,7 @@ namespace RankedPeak.Services {
             }
 
             RankedPeak.Live.RaceLiveConnection socket = RankedPeak.Live.RaceLiveConnection.Instance;
-            // Live-first (GDD V1.5d): while the socket is up, progress rides
+            // Live-first: while the socket is up, progress rides
             // volatile frames instead of the HTTP report below. While it is
             // down, the old rate is the fallback.
             if (socket != null && socket.IsConnected) {
@@ -907,7 +906,7 @@ namespace RankedPeak.Services {
             }
             RankedPeak.Live.RaceLiveConnection socket = RankedPeak.Live.RaceLiveConnection.Instance;
             if (socket != null && socket.IsConnected) {
-                // Live-first (GDD V1.5d): volatile frame instead of an HTTP
+                // Live-first: volatile frame instead of an HTTP
                 // write, whenever the connection says a sample is due.
                 if (!socket.SampleDue()) {
                     return;
@@ -987,7 +986,7 @@ namespace RankedPeak.Services {
                     p.Stamina = live.Stamina / 255f;
                     p.ExtraStamina = live.ExtraStamina / 255f;
                     p.Health = GhostStateTrack.HealthFrom(bars);
-                    // Hand item and top status (GDD V1.5a).
+                    // Hand item and top status.
                     p.HandItem = (int)live.Item;
                     p.TopStatus = TopStatusOf(bars);
                     p.Status = StatusesOf(bars);
@@ -997,7 +996,7 @@ namespace RankedPeak.Services {
                     // The running time on the timer straight away, or the
                     // modal shows the server's on-sync time sitting still.
                     p.LiveTimeMs = live.TimeMs == 0 ? (long?)null : live.TimeMs;
-                    // Inventory (GDD V1.5 carryover) - hand, belt and pack.
+                    // Inventory - hand, belt and pack.
                     p.Belt = ToIntArray(live.Belt);
                     p.BackpackType = (int)live.BackpackType;
                     p.BackpackSlots = (int)live.BackpackSlots;
@@ -1023,7 +1022,7 @@ namespace RankedPeak.Services {
 
         /// <summary>
         /// Seats the player's own sample on their own row - the server never
-        /// lists a client as its own peer (GDD V1.5b), so without this the
+        /// lists a client as its own peer, so without this the
         /// own bars and hand icon stayed grey all race.
         /// </summary>
         private void ApplyToSelf(LiveState state) {
@@ -1048,7 +1047,7 @@ namespace RankedPeak.Services {
             if (ownTimer != null && ownTimer.Deaths > self.Deaths) {
                 self.Deaths = ownTimer.Deaths;
             }
-            // Inventory off the SAME frame the bars use (GDD V1.5b).
+            // Inventory off the SAME frame the bars use.
             self.Belt = ToIntArray(state.Belt);
             self.BackpackType = (int)state.BackpackType;
             self.BackpackSlots = (int)state.BackpackSlots;
@@ -1130,7 +1129,7 @@ namespace RankedPeak.Services {
         /// progress report. Everything is sampled through the client's own
         /// ghost-export primitives, so the values mean the same bytes the
         /// ghost stream carries. Strictly additive: a client that cannot be
-        /// read sends the report without them (GDD V1.3.5).
+        /// read sends the report without them.
         /// </summary>
         private static void AddTelemetry(JObject payload) {
             try {
@@ -1138,8 +1137,7 @@ namespace RankedPeak.Services {
                 payload["health"] = GhostStateTrack.HealthFrom(bars);
                 payload["stamina"] = GhostStateTrack.StaminaFrom(bars);
                 payload["extraStamina"] = GhostStateTrack.ExtraStaminaFrom(bars);
-                // The WHOLE loadout, so the modal can show the inventory
-                // (GDD V1.5 carryover).
+                // The WHOLE loadout, so the modal can show the inventory.
                 RankedPeak.Tracking.InventorySnapshot inventory = GhostStateTrack.SampleInventory(0);
                 payload["handItem"] = inventory.Hand;
                 // The fixed indexes assume at least 3 belt and 4 pack slots. If one throws, the
@@ -1217,7 +1215,7 @@ namespace RankedPeak.Services {
 
             // No valid run can have been recorded before this race's level
             // began loading. A record that predates the load belongs to an
-            // earlier context (AUDIT-FINDINGS-4 F1). An absent stamp is
+            // earlier context. An absent stamp is
             // treated as uninformative, never as evidence.
             if (_raceLoadUtc != default(DateTime) && record.StartTimeUtc != default(DateTime) && record.StartTimeUtc < _raceLoadUtc) {
                 RankedLog.Warning($"[Race] Ergebnis verworfen: Run begann um {record.StartTimeUtc:HH:mm:ss} UTC, " +
@@ -1259,7 +1257,7 @@ namespace RankedPeak.Services {
         }
 
         /// <summary>
-        /// Gibt das Rennen auf (GDD V1.5 carryover). Nur in einem laufenden
+        /// Gibt das Rennen auf. Nur in einem laufenden
         /// Rennen und nur einmal; wer schon im Ziel oder DNF ist, hat nichts
         /// mehr aufzugeben.
         /// </summary>
@@ -1303,7 +1301,7 @@ namespace RankedPeak.Services {
                 return;
             }
             // A finished race has nothing left to leave - closing the
-            // standings is all that remains.
+            // standings is all that remains.
             if (RaceIsOver) {
                 DismissFinishedRace();
                 return;
@@ -1333,7 +1331,7 @@ namespace RankedPeak.Services {
             RankedPeak.Live.LiveSplitTrack.Clear();
 
             // Spectator teardown happens here for EVERY stop path, so no
-            // exit has to remember it (GDD V1.5e). No-op for racers.
+            // exit has to remember it. No-op for racers.
             if (IsSpectator) {
                 // This must run before IsSpectator is cleared on the line below, or the spectator
                 // teardown would be skipped.
@@ -1361,7 +1359,7 @@ namespace RankedPeak.Services {
             RaceUpdated?.Invoke(null);
         }
 
-        // ----- Global settings handling (GDD V1.3.2) -----
+        // ----- Global settings handling -----
 
         /// <summary>
         /// Puts the game back on the ranked defaults: clears any forced
@@ -1474,7 +1472,7 @@ namespace RankedPeak.Services {
                         ExtraStamina = OptionalFloat(p["extraStamina"]),
                         HandItem = OptionalInt(p["handItem"]),
                         TopStatus = OptionalInt(p["topStatus"]),
-                        // Full inventory (GDD V1.5 carryover) - null from an
+                        // Full inventory - null from an
                         // older server, which keeps the hand-only rendering.
                         Belt = OptionalIntArray(p["belt"]),
                         BackpackType = OptionalInt(p["backpackType"]),

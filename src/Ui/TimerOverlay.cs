@@ -13,7 +13,7 @@ using UnityEngine.SceneManagement;
 namespace RankedPeak.Ui
 {
     /// <summary>
-    /// IMGUI-Timer-Overlay (E1): Modus, Seed, Karte, Uhr, PB und Splits an OverlayPositionX/Y,
+    /// IMGUI-Timer-Overlay: Modus, Seed, Karte, Uhr, PB und Splits an OverlayPositionX/Y,
     /// solange UseNativeTimer aus ist. Haelt ausserdem die drei Tasten, die sonst niemand liest:
     /// OverlayToggleKey (Timer und Renn-Anzeige ein/aus), SettingsMenuKey (Einstellungsfenster) und
     /// RunResetKey (Soft-Reset). Ein wartender Lauf startet mit der ersten Eingabe.
