@@ -300,10 +300,10 @@ namespace RankedPeak.Patches
                 rightMastObj.transform.SetSiblingIndex(sourceMast.GetSiblingIndex() + 1);
 
                 // Remove Vanilla script to avoid event conflicts
-                var mclotVanillaMain = rightMastObj.GetComponent<MainMenuMainPage>();
+                var clonedMainPage = rightMastObj.GetComponent<MainMenuMainPage>();
                 // Destroy takes effect at the end of the frame, so the component is still present
                 // for the rest of this method.
-                if (mclotVanillaMain != null) UnityEngine.Object.Destroy(mclotVanillaMain);
+                if (clonedMainPage != null) UnityEngine.Object.Destroy(clonedMainPage);
 
                 // Mirror the clone onto the right side of the screen.
                 const float MirrorShift = 340f;
@@ -820,8 +820,8 @@ namespace RankedPeak.Patches
                 // example 1,234 ELO.
                 var status = rated ? $"{rating.Elo:N0} ELO" : Loc.T("sign.placement", rating.PlacementGames);
                 // The tier colour comes from rating.Tier even when the player is unrated.
-                string tier0 = ColorUtility.ToHtmlStringRGB(RankedMenuIcons.GetTierColorOnLight(rating.Tier));
-                return $"<color=#{tier0}><cspace=0.05em>{tier}</cspace></color>  <size=80%>• {status}</size>";
+                string tierHex = ColorUtility.ToHtmlStringRGB(RankedMenuIcons.GetTierColorOnLight(rating.Tier));
+                return $"<color=#{tierHex}><cspace=0.05em>{tier}</cspace></color>  <size=80%>• {status}</size>";
             }
 
             private static void ConfigureSign(Button button, string name, string text, Sprite iconSprite,

@@ -327,9 +327,9 @@ namespace RankedPeak.Services
                 return;
 
             // Gewonnen: Sieg gemeldet und unter der Ghost-Zeit (oder keine Ghost-Zeit bekannt).
-            bool insTempo = run.Result == RankedPeak.Models.RunResult.Completed
+            bool won = run.Result == RankedPeak.Models.RunResult.Completed
                 && (ActiveDuelMatch.GhostTotalMs <= 0 || run.TotalMs < ActiveDuelMatch.GhostTotalMs);
-            StartCoroutine(SubmitDuelResultRoutine(run, insTempo, onComplete));
+            StartCoroutine(SubmitDuelResultRoutine(run, won, onComplete));
         }
 
         private IEnumerator SubmitDuelResultRoutine(RankedPeak.Models.RunRecord run, bool won, Action<DuelResultDto> onComplete)

@@ -1501,11 +1501,11 @@ namespace RankedPeak.Services {
             yield return request.SendWebRequest();
 
             if (request.result != UnityWebRequest.Result.Success) {
-                string body2 = request.downloadHandler != null ? request.downloadHandler.text : null;
+                string errorBody = request.downloadHandler != null ? request.downloadHandler.text : null;
                 // An empty or null body yields null here, so the transport error is reported
                 // instead.
-                string reason = ExtractErrorMessage(body2) ?? request.error;
-                RankedLog.Warning($"[Race] POST {path} fehlgeschlagen: {body2 ?? request.error}");
+                string reason = ExtractErrorMessage(errorBody) ?? request.error;
+                RankedLog.Warning($"[Race] POST {path} fehlgeschlagen: {errorBody ?? request.error}");
                 onError?.Invoke(reason);
                 yield break;
             }

@@ -501,9 +501,9 @@ public class ReviveController : MonoBehaviour
             int remaining = Mathf.CeilToInt(Mathf.Max(0f, _respawnAt - Time.time));
             // Deaths 1 to 3 show the curse total after the next revive, capped at 0.3. Death 4 has
             // no further revive and shows the last-chance line.
-            int curseLeft = 4 - _deathNo;
-            string detail = curseLeft > 0
-                ? Loc.T("hud.revive.detail", _deathNo, curseLeft,
+            int revivesLeft = 4 - _deathNo;
+            string detail = revivesLeft > 0
+                ? Loc.T("hud.revive.detail", _deathNo, revivesLeft,
                     Mathf.Min(CursePenaltyCap, _cursePenalty + CursePerDeath).ToString("0.00", CultureInfo.InvariantCulture))
                 : $"<color=#{ColorUtility.ToHtmlStringRGB(PeakWindowStyle.Danger)}>{Loc.T("hud.revive.last")}</color>";
             string giveUpLine = _giveUpHeld > 0f

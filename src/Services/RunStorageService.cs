@@ -148,8 +148,8 @@ namespace RankedPeak.Services
                     // 0. For example, splits at 60000 and 150000 give segments of 60000 and 90000.
                     for (int i = 0; i < run.Splits.Count; i++)
                     {
-                        long segmentMs = i > 0 ? run.Splits[i - 1].ElapsedMs : 0L;
-                        long duration = run.Splits[i].ElapsedMs - segmentMs;
+                        long segmentStartMs = i > 0 ? run.Splits[i - 1].ElapsedMs : 0L;
+                        long duration = run.Splits[i].ElapsedMs - segmentStartMs;
                         // Non-positive durations are skipped, so a segment index can be missing
                         // from the result.
                         if (duration <= 0) continue;
