@@ -120,7 +120,7 @@ namespace RankedPeak.Services
                 try
                 {
                     var meta = pair.Value?.Metadata;
-                    if (meta == null || meta.GUID == "com.rankedpeak.mod") continue;
+                    if (meta == null || meta.GUID == Plugin.PluginGuid) continue;
                     guid = meta.GUID;
 
                     if (ModAllowlistService.IsAllowed(guid))
@@ -274,7 +274,7 @@ namespace RankedPeak.Services
                 try
                 {
                     var meta = pair.Value?.Metadata;
-                    if (meta == null || meta.GUID == "com.rankedpeak.mod") continue;
+                    if (meta == null || meta.GUID == Plugin.PluginGuid) continue;
                     // Without an instance the assembly is looked up by file location; it is null
                     // if none is loaded from there.
                     var asm = pair.Value.Instance != null
@@ -516,7 +516,7 @@ namespace RankedPeak.Services
 
                 string owner = p.owner;
                 // Patches under our own ids are only captured when they were re-applied foreign patches.
-                if (owner == "com.rankedpeak.mod" || owner == QuarantineId)
+                if (owner == Plugin.PluginGuid || owner == QuarantineId)
                 {
                     if (!_foreignOwners.TryGetValue(p.PatchMethod, out var known)) continue;
                     owner = known;

@@ -32,7 +32,7 @@ namespace RankedPeak.Services
         /// <summary>
         /// Flag bit 8 only counts while the racer is running.
         /// </summary>
-        public bool Down => State == "running" && (Flags & 8) != 0;
+        public bool Down => State == "running" && (Flags & Tracking.GhostStateTrack.FlagDown) != 0;
 
         /// <summary>
         /// Rich-text suffix, empty when there are no deaths; DeathTag is the same at 70% size with

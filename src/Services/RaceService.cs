@@ -1190,7 +1190,7 @@ namespace RankedPeak.Services {
             foreach (JToken item in token) {
                 // A JSON null slot becomes 65535, the top of the ushort range that frame slots
                 // use. Server rows and widened frame slots therefore share one value space.
-                values.Add(item.Type == JTokenType.Null ? 65535 : item.Value<int>());
+                values.Add(item.Type == JTokenType.Null ? GhostItemTrack.NoItem : item.Value<int>());
             }
             return values.ToArray();
         }
@@ -1237,7 +1237,7 @@ namespace RankedPeak.Services {
                 ["totalMs"] = record.TotalMs,
                 ["splits"] = splits,
                 ["deaths"] = record.Deaths,
-                ["modVersion"] = "1.5.0",
+                ["modVersion"] = RankedInfo.VERSION,
                 ["startTimeUtc"] = record.StartTimeUtc != default(DateTime) ? (JToken)record.StartTimeUtc.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) : null,
             };
             // The run's integrity data travels with the result; a record
@@ -1288,7 +1288,7 @@ namespace RankedPeak.Services {
                 ["steamId"] = SteamIdentity.GetSteamId64(),
                 ["result"] = RunResult.Aborted.ToString(),
                 ["totalMs"] = timer != null ? timer.CurrentElapsedMs : 0L,
-                ["modVersion"] = "1.5.0",
+                ["modVersion"] = RankedInfo.VERSION,
             };
             StartCoroutine(PostRoutine("/ranked/races/" + CurrentRace.InviteCode + "/finish", payload, null, err => {
                 RankedLog.Warning($"[Race] Aufgeben nicht gemeldet: {err}");

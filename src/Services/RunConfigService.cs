@@ -372,12 +372,12 @@ namespace RankedPeak.Services
             // 1, 1, 0, 0.
             return new[]
             {
-                (RunSettings.SETTINGTYPE.Stamina,              ascent <= -1 ? 1 : (ascent >= 2 ? 3 : 2)),
-                (RunSettings.SETTINGTYPE.Penalty_Fall,         ascent <= -1 ? 1 : (ascent >= 6 ? 3 : 2)),
+                (RunSettings.SETTINGTYPE.Stamina,              ascent <= TenderfootAscent ? 1 : (ascent >= 2 ? 3 : 2)),
+                (RunSettings.SETTINGTYPE.Penalty_Fall,         ascent <= TenderfootAscent ? 1 : (ascent >= 6 ? 3 : 2)),
                 (RunSettings.SETTINGTYPE.Affliction_Curse,     ascent >= 3 ? 2 : 1),
                 (RunSettings.SETTINGTYPE.Additional_Item,      ascent <  4 ? 1 : 0),
                 (RunSettings.SETTINGTYPE.Manpads,              ascent >= 5 ? 1 : 0),
-                (RunSettings.SETTINGTYPE.Challenge_ActionPhotos, ascent > -1 ? 1 : 0),
+                (RunSettings.SETTINGTYPE.Challenge_ActionPhotos, ascent > TenderfootAscent ? 1 : 0),
             };
         }
 

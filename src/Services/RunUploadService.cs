@@ -451,8 +451,7 @@ namespace RankedPeak.Services
             if (_saveBlocked) return;
             try
             {
-                var dir = Path.GetDirectoryName(_queueFilePath);
-                Directory.CreateDirectory(dir);
+                Directory.CreateDirectory(Path.GetDirectoryName(_queueFilePath));
                 File.WriteAllText(_queueFilePath, JsonConvert.SerializeObject(_pending, Formatting.Indented));
             }
             catch (Exception e) { RankedLog.Error($"[RunUpload] Queue-Speichern fehlgeschlagen: {e.Message}"); }

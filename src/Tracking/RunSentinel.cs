@@ -808,7 +808,7 @@ public class RunSentinel : MonoBehaviour
                 {
                     // Patches under this id are left out, so the census lists only other owners,
                     // including any that patch this mod's own types.
-                    if (owner == "com.rankedpeak.mod") continue;
+                    if (owner == Plugin.PluginGuid) continue;
                     _census.Add(new IntegrityPatch
                     {
                         target = type.Name + "." + method.Name,
