@@ -456,35 +456,35 @@ public class CustomRunModal : MenuWindow
     private void BuildRoleBox(RectTransform body, float innerWidth)
     {
         _roleBox = PeakWindowStyle.CreateBox(body, "BoxRole", Loc.T("race.role.box"), WindowPadding, 0f, innerWidth, RoleBoxHeight);
-        // Despite the name, this is the full content width. Two buttons of half/2 - 7 leave a 14
+        // Two buttons of contentWidth/2 - 7 leave a 14
         // px gap: 1080 px wide gives 533 each, with the second starting at x 571.
-        float half = innerWidth - BoxPadding * 2f;
+        float contentWidth = innerWidth - BoxPadding * 2f;
         PeakWindowStyle.CreatePill(_roleBox, "BtnRoleHost", Loc.T("race.role.host"),
-                BoxPadding, FooterHeight, half / 2f - 7f, 56f, 21f)
+                BoxPadding, FooterHeight, contentWidth / 2f - 7f, 56f, 21f)
             .onClick.AddListener(() => { _view = RaceView.HostSetup; RefreshDisplay(); });
         Button asJoin = PeakWindowStyle.CreatePill(_roleBox, "BtnRoleJoin", Loc.T("race.role.join"),
-            BoxPadding + half / 2f + 7f, FooterHeight, half / 2f - 7f, 56f, 21f);
+            BoxPadding + contentWidth / 2f + 7f, FooterHeight, contentWidth / 2f - 7f, 56f, 21f);
         PeakWindowStyle.SetPillSelected(asJoin, false);
         asJoin.onClick.AddListener(() => { _view = RaceView.JoinEntry; RefreshDisplay(); });
         NativeUiFactory.Place(
             PeakWindowStyle.CreateText(_roleBox, "RoleHint", Loc.T("race.role.hint"), 19f, PeakWindowStyle.TextMuted, TextAlignmentOptions.Left).rectTransform,
-            BoxPadding, 120f, half, 34f);
+            BoxPadding, 120f, contentWidth, 34f);
     }
 
     private void BuildModeRow(RectTransform body, float innerWidth)
     {
         _staticModeButton = PeakWindowStyle.CreatePill(body, "ModeStatic", Loc.T("run.mode.static"),
-            WindowPadding, 8f, 220f, ModeRowHeight, 20f);
+            WindowPadding, ModeRowY, 220f, ModeRowHeight, 20f);
         _staticModeButton.onClick.AddListener(() => SetRandomMode(false));
 
         _randomModeButton = PeakWindowStyle.CreatePill(body, "ModeRandom", Loc.T("run.mode.random"),
-            254f, 8f, 220f, ModeRowHeight, 20f);
+            254f, ModeRowY, 220f, ModeRowHeight, 20f);
         _randomModeButton.onClick.AddListener(() => SetRandomMode(true));
 
         _modeHintLabel = PeakWindowStyle.CreateText(body, "ModeHint",
             Loc.T("run.mode.hint"), 19f, PeakWindowStyle.TextMuted, TextAlignmentOptions.Left);
         NativeUiFactory.Place(_modeHintLabel.rectTransform,
-            494f, 8f, innerWidth - 468f, ModeRowHeight);
+            494f, ModeRowY, innerWidth - 468f, ModeRowHeight);
     }
 
     private void BuildMountainBox(RectTransform body, float innerWidth)
@@ -693,7 +693,7 @@ public class CustomRunModal : MenuWindow
         });
 
         _spectatorsButton = PeakWindowStyle.CreatePill(_raceBox, "BtnSpectators", Loc.T("run.btn.spectators"),
-            BoxPadding, 104f, 260f, 46f, 16f);
+            BoxPadding, RaceRow2Y, 260f, 46f, 16f);
         _spectatorsButton.onClick.AddListener(() =>
         {
             _spectatorsAllowed = !_spectatorsAllowed;
@@ -702,7 +702,7 @@ public class CustomRunModal : MenuWindow
         });
 
         _autoEndButton = PeakWindowStyle.CreatePill(_raceBox, "BtnAutoEnd", string.Empty,
-            296f, 104f, 230f, 46f, 16f);
+            296f, RaceRow2Y, 230f, 46f, 16f);
         _autoEndButton.onClick.AddListener(() =>
         {
             _autoEndMs = NextAutoEnd(_autoEndMs);
@@ -711,7 +711,7 @@ public class CustomRunModal : MenuWindow
         });
 
         _rulesButton = PeakWindowStyle.CreatePill(_raceBox, "BtnRules", Loc.T("run.btn.rules"),
-            538f, 104f, 200f, 46f, 16f);
+            538f, RaceRow2Y, 200f, 46f, 16f);
         _rulesButton.onClick.AddListener(OpenRulesWindow);
 
         _codeLabel = PeakWindowStyle.CreateText(_raceBox, "CodeLabel", string.Empty,
@@ -1306,10 +1306,10 @@ public class CustomRunModal : MenuWindow
         float innerWidth = WindowWidth - WindowPadding * 2f;
         var race = RankedPeak.Services.RaceService.Instance?.CurrentRace;
 
-        bool boardMode = race != null;
-        bool selectionMode = _raceMode && !boardMode && _view == RaceView.RoleSelect;
-        bool entryMode = _raceMode && !boardMode && _view == RaceView.JoinEntry;
-        bool boardView = _raceMode && boardMode && _view != RaceView.HostSetup;
+        bool inRace = race != null;
+        bool selectionMode = _raceMode && !inRace && _view == RaceView.RoleSelect;
+        bool entryMode = _raceMode && !inRace && _view == RaceView.JoinEntry;
+        bool boardView = _raceMode && inRace && _view != RaceView.HostSetup;
 
         if (_boardPanel != null)
         {
@@ -1350,7 +1350,7 @@ public class CustomRunModal : MenuWindow
         _summaryLabel.gameObject.SetActive(true);
         // Once a race exists, this point is only reached in host setup, so the mode buttons show
         // for solo runs and in host setup.
-        bool settingsVisible = !_raceMode || boardMode || _view == RaceView.HostSetup;
+        bool settingsVisible = !_raceMode || inRace || _view == RaceView.HostSetup;
         _staticModeButton.gameObject.SetActive(settingsVisible);
         _randomModeButton.gameObject.SetActive(settingsVisible);
         _modeHintLabel.gameObject.SetActive(settingsVisible);
@@ -1400,7 +1400,7 @@ public class CustomRunModal : MenuWindow
 
         // Back appears in host setup and join entry. During a race it appears only while the host
         // edits settings from the board.
-        bool showBack = _raceMode && _view != RaceView.RoleSelect && (!boardMode || _view == RaceView.HostSetup);
+        bool showBack = _raceMode && _view != RaceView.RoleSelect && (!inRace || _view == RaceView.HostSetup);
         if (_backButton != null)
         {
             _backButton.gameObject.SetActive(showBack);

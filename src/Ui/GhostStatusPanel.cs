@@ -213,14 +213,14 @@ namespace RankedPeak.Ui
             _segmentTimeLabel.text = "4:12";
 
             _topIcons.ShowSlots(TopSlots);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < TopSlots; i++)
             {
-                _topIcons.Set(i, 65535, i == 0);
+                _topIcons.Set(i, GhostItemTrack.NoItem, i == 0);
             }
-            _bottomIcons.ShowSlots(5);
-            for (int i = 0; i < 5; i++)
+            _bottomIcons.ShowSlots(BottomSlots);
+            for (int i = 0; i < BottomSlots; i++)
             {
-                _bottomIcons.Set(i, 65535, false);
+                _bottomIcons.Set(i, GhostItemTrack.NoItem, false);
             }
             // The preview always shows the backpack row, so it uses the full height.
             _panel.sizeDelta = new Vector2(PanelWidth, _heightWithoutBottomRow + IconSize + IconGap);
@@ -352,7 +352,7 @@ namespace RankedPeak.Ui
             _topIcons.ShowSlots(TopSlots);
             for (int i = 0; i < TopSlots; i++)
             {
-                _topIcons.Set(i, 65535, i == 0);
+                _topIcons.Set(i, GhostItemTrack.NoItem, i == 0);
             }
             _bottomIcons.ShowSlots(0);
             _panel.sizeDelta = new Vector2(PanelWidth, _heightWithoutBottomRow);

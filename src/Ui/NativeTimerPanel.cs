@@ -370,12 +370,12 @@ namespace RankedPeak.Ui
 
             RaceInfo currentRace = RaceService.Instance?.CurrentRace;
             // In a race the invite code replaces the mode name.
-            string titleLabel = currentRace != null ? "RACE " + currentRace.InviteCode : ModeName(mode);
+            string titleText = currentRace != null ? "RACE " + currentRace.InviteCode : ModeName(mode);
             // A vanilla run is not an official result: the words sit in the warning color.
             string titleToneHex = mode == GameMode.Vanilla ? Hex(Warning) : Hex(TextMuted);
             _titleLabel.text = mode == GameMode.Vanilla
-                ? $"PEAK RANKED  <color=#{titleToneHex}>·  {titleLabel}</color>"
-                : $"PEAK RANKED  <color=#{titleToneHex}>·</color>  {titleLabel}";
+                ? $"PEAK RANKED  <color=#{titleToneHex}>·  {titleText}</color>"
+                : $"PEAK RANKED  <color=#{titleToneHex}>·</color>  {titleText}";
             y += 24f;
 
             string route = currentRace != null
@@ -442,7 +442,7 @@ namespace RankedPeak.Ui
             y = showWatching ? RefreshWatchedSplits(spectated, y, contentWidth) : RefreshSplits(y, contentWidth);
 
             _timeLabel.text = showWatching
-                ? "<size=36%><color=#" + Hex(Accent) + ">" + Loc.T("hud.clock.live") + "</color></size> <mspace=0.58em>" + FormatTime(spectated.LiveTimeMs ?? 0L)
+                ? "<size=36%><color=#" + Hex(Accent) + ">" + Loc.T("hud.clock.live") + "</color></size> " + MonoDigits + FormatTime(spectated.LiveTimeMs ?? 0L)
                 : MonoDigits + FormatTime(_timer.CurrentElapsedMs);
             _timeLabel.color = showWatching ? Accent : CurrentTimeColor();
             NativeUiFactory.Place(_timeLabel.transform as RectTransform, x: Padding, y: y, width: contentWidth, height: TimeHeight);
@@ -502,19 +502,19 @@ namespace RankedPeak.Ui
                 }
 
                 int number = splitIndex + 1;
-                long readHere = splits[splitIndex];
+                long splitMs = splits[splitIndex];
                 row.Name.text = SegmentName(number, number.ToString(CultureInfo.InvariantCulture));
                 row.Name.color = TextPrimary;
-                row.Time.text = MonoDigits + FormatTime(readHere);
+                row.Time.text = MonoDigits + FormatTime(splitMs);
 
                 // BestFor takes the 1-based split number, while SplitComparison elsewhere takes
                 // the 0-based split index.
                 long? best = LiveSplitTrack.BestFor(number);
                 // Only a split strictly slower than the best gets a red delta. An equal time, or a
                 // split with no best yet, is shown as best in gold.
-                if (best.HasValue && readHere > best.Value)
+                if (best.HasValue && splitMs > best.Value)
                 {
-                    long behind = readHere - best.Value;
+                    long behind = splitMs - best.Value;
                     row.Delta.text = FormatDelta(behind);
                     row.Delta.color = Behind;
                     row.Time.color = TextPrimary;
@@ -707,14 +707,14 @@ namespace RankedPeak.Ui
                 ? Loc.T("hud.compare.pinned")
                 : Loc.T("hud.compare");
             _comparisonLabel.text = reference.HasValue
-                ? referenceLabel + "<mspace=0.58em><pos=58%>" + FormatTime(reference.Value)
+                ? referenceLabel + MonoDigits + "<pos=58%>" + FormatTime(reference.Value)
                 : referenceLabel + "<pos=58%>-";
             NativeUiFactory.Place(_comparisonLabel.transform as RectTransform, x: Padding, y: y, width: contentWidth, height: MetaLineHeight);
             y += MetaLineHeight;
 
             long? sobTotal = _comparison?.GetSumOfBest();
             _sobLabel.text = sobTotal.HasValue
-                ? Loc.T("hud.sob") + "<mspace=0.58em><pos=58%>" + FormatTime(sobTotal.Value)
+                ? Loc.T("hud.sob") + MonoDigits + "<pos=58%>" + FormatTime(sobTotal.Value)
                 : Loc.T("hud.sob") + "<pos=58%>-";
             NativeUiFactory.Place(_sobLabel.transform as RectTransform, x: Padding, y: y, width: contentWidth, height: MetaLineHeight);
             y += MetaLineHeight;

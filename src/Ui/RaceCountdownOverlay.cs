@@ -98,13 +98,13 @@ public class RaceCountdownOverlay : MonoBehaviour
     // still in the race who is not spectating sees it.
     private void UpdateEndWarning()
     {
-        RaceService? race = RaceService.Instance;
-        long? until = race?.MsUntilEnd;
+        RaceService? raceService = RaceService.Instance;
+        long? until = raceService?.MsUntilEnd;
         // A null, zero or negative MsUntilEnd, or more than 30 s left, hides the warning.
         bool warn = until != null && until.Value > 0
             && until.Value <= EndWarningMs
-            && race!.IsSpectator == false
-            && race.SelfIsOut == false;
+            && raceService!.IsSpectator == false
+            && raceService.SelfIsOut == false;
 
         if (!warn)
         {

@@ -144,9 +144,9 @@ namespace RankedPeak.Ui
             NativeUiFactory.Place((RectTransform)_hintLabel.transform,
                 Padding, RowHeight, PanelWidth - 2f * Padding, 22f);
 
-            float contentX = PanelWidth - 2f * Padding;
+            float contentWidth = PanelWidth - 2f * Padding;
             // Leistenbreite hinter der Namensspalte.
-            float barsWidth = contentX - NameWidth;
+            float barsWidth = contentWidth - NameWidth;
             float stateWidth = barsWidth * 0.74f;
             float adrenalineWidth = barsWidth - stateWidth - 4f;
 
@@ -174,21 +174,21 @@ namespace RankedPeak.Ui
                 var sep = PeakWindowStyle.CreateSurface(_panel, $"Row{i}_Separator",
                     new Color(1f, 1f, 1f, 0.16f), 1);
                 NativeUiFactory.Place((RectTransform)sep.transform, Padding, y + 9f,
-                    contentX, 1f);
+                    contentWidth, 1f);
                 sep.gameObject.SetActive(false);
                 _separators.Add(sep);
 
                 // The strips sit 13 px below the row top, under the name line. The segment track
                 // shares the row top.
                 float stripTop = y + Padding + 1f;
-                // 162 = Padding + NameWidth, so the bars start right after the name column.
-                float statusWidth = 162f;
+                // The bars start right after the name column.
+                float barsX = Padding + NameWidth;
                 _statusBars.Add(StatusBarStrip.Create(_panel, $"Row{i}_Status",
-                    statusWidth, stripTop, stateWidth, 6f));
+                    barsX, stripTop, stateWidth, BarHeight));
                 _adrenalineBars.Add(HudBar.Create(_panel, $"Row{i}_Adrenaline",
-                    statusWidth + stateWidth + 4f, stripTop, adrenalineWidth, 6f));
+                    barsX + stateWidth + 4f, stripTop, adrenalineWidth, BarHeight));
                 _segmentTicks.Add(SegmentTrack.Create(_panel, $"Row{i}_Segments",
-                    statusWidth, y, stateWidth, SegmentHeight, SegmentTrack.Style.Ticks));
+                    barsX, y, stateWidth, SegmentHeight, SegmentTrack.Style.Ticks));
                 _iconRows.Add(ItemIconRow.Create(_panel, $"Row{i}_Items",
                     32f, y + 21f, IconSize, IconGap, IconsPerRow, 1, PackStart));
                 SetRowActive(i, false);
@@ -316,10 +316,10 @@ namespace RankedPeak.Ui
                 // after that.
                 _segmentTicks[i].SetReached(Mathf.Max(0, 3 - i), AfflictionPalette.Stamina, false);
 
-                _iconRows[i].ShowSlots(9);
+                _iconRows[i].ShowSlots(IconsPerRow);
                 for (int slot = 0; slot < IconsPerRow; slot++)
-                    _iconRows[i].Set(slot, 65535, slot == 0);
-                _iconRows[i].SetBackpack(4, 1);
+                    _iconRows[i].Set(slot, GhostItemTrack.NoItem, slot == 0);
+                _iconRows[i].SetBackpack(PackStart, 1);
             }
             _panel.sizeDelta = new Vector2(PanelWidth, 414f);
         }
@@ -434,16 +434,16 @@ namespace RankedPeak.Ui
         void EnsureRouteSegments()
         {
             var t = RankedPeak.Timer.RaceTimer.Instance;
-            int now = t != null
+            int segmentCount = t != null
                 ? SegmentTrack.SegmentCountFor(t.CurrentLevelIndex, t.CurrentRouteIndex)
                 : 0;
             // The cache means routes are only pushed when the count changes. The starting value of
             // -1 makes the first call always push, even when the count is 0.
-            if (now == _routeSegments) return;
+            if (segmentCount == _routeSegments) return;
 
-            _routeSegments = now;
+            _routeSegments = segmentCount;
             foreach (var ticks in _segmentTicks)
-                ticks.SetRoute(now, null, t != null && t.CurrentRouteIndex > 0);
+                ticks.SetRoute(segmentCount, null, t != null && t.CurrentRouteIndex > 0);
         }
 
         void SetRowActive(int index, bool active)
@@ -514,11 +514,11 @@ namespace RankedPeak.Ui
             // Slot layout: 0 is the hand, 1 to 3 the belt, PackStart (4) the backpack frame and 5
             // to 8 its contents. 4 + 1 + 4 = 9 matches IconsPerRow. 65535 fills a slot that has no
             // item.
-            _iconRows[index].Set(0, (ushort)(p.HandItem ?? 65535), true);
+            _iconRows[index].Set(0, (ushort)(p.HandItem ?? GhostItemTrack.NoItem), true);
             for (int b = 0; b < 3; b++)
             {
                 ushort id = p.Belt != null && b < p.Belt.Length
-                    ? (ushort)p.Belt[b] : (ushort)65535;
+                    ? (ushort)p.Belt[b] : GhostItemTrack.NoItem;
                 _iconRows[index].Set(1 + b, id, false);
             }
             if ((p.BackpackType ?? 0) == 0)
@@ -536,7 +536,7 @@ namespace RankedPeak.Ui
             for (int slot = 0; slot < bag; slot++)
             {
                 ushort id = p.Pack != null && slot < p.Pack.Length
-                    ? (ushort)p.Pack[slot] : (ushort)65535;
+                    ? (ushort)p.Pack[slot] : GhostItemTrack.NoItem;
                 _iconRows[index].Set(PackStart + 1 + slot, id, false);
             }
         }
@@ -592,7 +592,7 @@ namespace RankedPeak.Ui
         /// </summary>
         static string DescribeState(RaceParticipant p, bool hideProgress = false)
         {
-            string line = p.State switch
+            return p.State switch
             {
                 "finished" when p.TotalMs is long q => FormatTime(q) + p.DeathTagShort,
                 "finished" => Loc.T("state.finished") + p.DeathTagShort,
@@ -601,7 +601,6 @@ namespace RankedPeak.Ui
                 "loading" => Loc.T("state.loading"),
                 _ => (p.Down ? "<color=#" + ColorUtility.ToHtmlStringRGB(RankedPeak.Ui.Native.PeakWindowStyle.Danger) + ">" + Loc.T("state.down") + "</color>" : hideProgress ? Loc.T("state.hiddenProgress") : $"{Mathf.RoundToInt(p.Progress * 100f)} %") + p.DeathTagShort,
             };
-            return line;
         }
 
         static string FormatTime(long ms)

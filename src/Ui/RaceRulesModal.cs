@@ -161,8 +161,8 @@ namespace RankedPeak.Ui
 
             // A negative result means there is no ascent default for this key, so the setting's
             // own default is used.
-            int ascent = RunConfigService.BaselineValue(entry.Key, _ascent());
-            return ascent >= 0 ? ascent : entry.Vanilla;
+            int baseline = RunConfigService.BaselineValue(entry.Key, _ascent());
+            return baseline >= 0 ? baseline : entry.Vanilla;
         }
 
         protected override float WindowWidth => 1420f;

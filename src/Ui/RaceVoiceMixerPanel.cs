@@ -134,7 +134,7 @@ namespace RankedPeak.Ui
         {
             const float sideMargin = 40f;
 
-            float top = sideMargin;
+            float top = TopMargin;
             RectTransform panel = RaceHudOverlay.PanelRect;
             if (panel != null && panel.gameObject.activeInHierarchy)
             {

@@ -80,14 +80,13 @@ namespace RankedPeak.Ui
 
             // 640 − 76 − 14 − 34 − 54 = 462, the top edge of the button. The text ends 24 above
             // it: 462 − 36 − 24 = 402 tall.
-            float bodyBottom = Height - TitleBarHeight - 14f - ButtonBottomMargin - ButtonHeight;
+            float buttonTop = Height - TitleBarHeight - 14f - ButtonBottomMargin - ButtonHeight;
             TextMeshProUGUI body = PeakWindowStyle.CreateScrollingText(window.Body, "Message", message,
                 22f, PeakWindowStyle.TextPrimary, TextSideMargin, TextTop,
-                Width - TextSideMargin * 2f, bodyBottom - TextTop - 24f, 0f, 0f);
+                Width - TextSideMargin * 2f, buttonTop - TextTop - 24f, 0f, 0f);
             if (body != null)
                 body.alignment = TextAlignmentOptions.TopLeft;
 
-            float buttonTop = bodyBottom;
             Button ok = PeakWindowStyle.CreatePill(window.Body, "Ok", Loc.T("common.understood"),
                 (Width - ButtonWidth) / 2f, buttonTop, ButtonWidth, ButtonHeight, 20f);
             ok.onClick.AddListener(Close);

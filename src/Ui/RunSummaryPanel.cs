@@ -174,11 +174,10 @@ namespace RankedPeak.Ui
 
             if (!isOpen)
                 return;
-            bool decisionUp = _decisionVisible;
             // Auto-hide is paused while the decision row is visible. Leaving the Finished state,
             // Escape or the overlay key closes through Dismiss, so the panel is not reopened for
             // this run.
-            if (!finished || (!decisionUp && Time.time >= _hideAtTime)
+            if (!finished || (!_decisionVisible && Time.time >= _hideAtTime)
                           || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(Plugin.OverlayToggleKey.Value))
                 Dismiss();
             else
@@ -218,7 +217,7 @@ namespace RankedPeak.Ui
             BuildTitleBarActions(parts.TitleBar);
             RectTransform body = parts.Body;
             // The inner width is the window minus twice WindowPadding: 940 - 44 = 896.
-            float innerWidth = WindowWidth - 44f;
+            float innerWidth = WindowWidth - WindowPadding * 2f;
             BuildResultBox(body, innerWidth);
             BuildSplitsBox(body, innerWidth);
             BuildFooter(body, innerWidth);
@@ -788,7 +787,7 @@ namespace RankedPeak.Ui
             bool haveStandings = race != null && race.Participants.Count > 0;
             _standingsHeaderLabel.gameObject.SetActive(haveStandings);
             // This must match the text width in BuildSplitsBox: 940 - 44 - 44 = 852.
-            float textWidth = WindowWidth - 44f - BoxPadding * 2f;
+            float textWidth = WindowWidth - WindowPadding * 2f - BoxPadding * 2f;
             float splitWidth = haveStandings
                 ? textWidth * StandingsSplit
                 : textWidth;
@@ -878,8 +877,8 @@ namespace RankedPeak.Ui
         {
             var spectator = SpectatorService.Instance;
             bool watching = spectator != null && spectator.Active;
-            var race = RaceService.Instance;
-            bool raceEnded = race != null && race.RaceIsOver && !race.IsSpectator
+            var raceService = RaceService.Instance;
+            bool raceEnded = raceService != null && raceService.RaceIsOver && !raceService.IsSpectator
                              && SceneManager.GetActiveScene().name.StartsWith("Level_");
             // A decision is only offered when the spectator service exists and is not already
             // watching. A finished race counts only for racers, not spectators, and only inside a
