@@ -33,7 +33,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
     /// <summary>
     /// The row arrays (_rowLabels, _rowButtons, _rowCandidates, _myRunRows, _rowHighlights) are
-    /// sized 10 directly. RowsPerPage must not exceed that.
+    /// sized by it.
     /// </summary>
     private const int RowsPerPage = 10;
     private const float StepperWidth = 254f;
@@ -159,7 +159,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
     /// <summary>
     /// Must have RowsPerPage elements; every row loop indexes up to RowsPerPage - 1.
     /// </summary>
-    private readonly TextMeshProUGUI[] _rowLabels = new TextMeshProUGUI[10];
+    private readonly TextMeshProUGUI[] _rowLabels = new TextMeshProUGUI[RowsPerPage];
     /* Ghost-Kandidaten */
 
     private struct GhostCandidate
@@ -175,10 +175,10 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
         public bool Eligible;
     }
 
-    private readonly GhostCandidate[] _rowCandidates = new GhostCandidate[10];
-    private readonly Button[] _rowButtons = new Button[10];
-    private readonly RunRecord[] _myRunRows = new RunRecord[10];
-    private readonly Image[] _rowHighlights = new Image[10];
+    private readonly GhostCandidate[] _rowCandidates = new GhostCandidate[RowsPerPage];
+    private readonly Button[] _rowButtons = new Button[RowsPerPage];
+    private readonly RunRecord[] _myRunRows = new RunRecord[RowsPerPage];
+    private readonly Image[] _rowHighlights = new Image[RowsPerPage];
     /// <summary>
     /// -1 means no row is selected.
     /// </summary>
@@ -388,7 +388,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
         // Of the 1608 px inner width the profile box gets 884.4 and the view box the rest: 1608 -
         // 884.4 - 18 = 705.6.
         float profileWidth = innerWidth * 0.55f;
-        float viewWidth2 = innerWidth - profileWidth - topGap;
+        float viewWidth = innerWidth - profileWidth - topGap;
 
         /* === Profil-Box: Tier-Badge + Titel, darunter ELO + Duell-Bilanz === */
 
@@ -407,9 +407,9 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
         _viewBoxOrigin = new Vector2(WindowPadding + profileWidth + topGap, y);
         RectTransform viewBox = PeakWindowStyle.CreateBox(body, "BoxView",
-            Loc.T("menu.box.view"), WindowPadding + profileWidth + topGap, y, viewWidth2, 168f);
+            Loc.T("menu.box.view"), WindowPadding + profileWidth + topGap, y, viewWidth, 168f);
         _viewBox = viewBox;
-        BuildViewControls(viewBox, viewWidth2);
+        BuildViewControls(viewBox, viewWidth);
 
         y += 168f + 18f;
 
@@ -1357,25 +1357,25 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
             // Integer percentage, truncated. Example: 7 wins of 9 duels gives 700/9 = 77. Zero
             // duels gives 0 instead of dividing by zero.
             int winRate = duels > 0 ? rating.DuelWins * 100 / duels : 0;
-            string white = Hex(PeakWindowStyle.TextPrimary);
+            string primaryHex = Hex(PeakWindowStyle.TextPrimary);
 
             _playerCardLabel.text = $"<color=#{tierHex}>{rating.FormattedTierName}</color>   " +
                                     $"<color=#{Hex(PeakWindowStyle.Heading)}>{rating.Elo:N0} ELO</color>";
 
-            _playerStatsLabel.text = $"<color=#{dim}>" + Loc.T("menu.card.duels", $"<color=#{white}>{rating.DuelWins}W / {rating.DuelLosses}L</color>", (object)winRate) + "</color>\n" +
-                                     $"<color=#{dim}>" + Loc.T("menu.card.pb", (object)$"<color=#{white}>{pbText}</color>") + "</color>";
+            _playerStatsLabel.text = $"<color=#{dim}>" + Loc.T("menu.card.duels", $"<color=#{primaryHex}>{rating.DuelWins}W / {rating.DuelLosses}L</color>", (object)winRate) + "</color>\n" +
+                                     $"<color=#{dim}>" + Loc.T("menu.card.pb", (object)$"<color=#{primaryHex}>{pbText}</color>") + "</color>";
         }
         else
         {
             // Platzierungsphase: verbleibende Spiele bis zur Einstufung.
             int placementGames = rating?.PlacementGames ?? 0;
-            string white = Hex(PeakWindowStyle.TextPrimary);
+            string primaryHex = Hex(PeakWindowStyle.TextPrimary);
 
             _playerCardLabel.text = $"<color=#{Hex(PeakWindowStyle.Heading)}>" + Loc.T("menu.card.placement", (object)placementGames) + "</color>";
 
             _playerStatsLabel.text = $"<color=#{dim}>" + Loc.T("menu.card.placementHint",
-                (object)$"<color=#{white}>{Math.Max(0, 3 - placementGames)}</color>") + "</color>\n" +
-                                  $"<color=#{dim}>" + Loc.T("menu.card.pb", (object)$"<color=#{white}>{pbText}</color>") + "</color>";
+                (object)$"<color=#{primaryHex}>{Math.Max(0, 3 - placementGames)}</color>") + "</color>\n" +
+                                  $"<color=#{dim}>" + Loc.T("menu.card.pb", (object)$"<color=#{primaryHex}>{pbText}</color>") + "</color>";
         }
     }
 
@@ -1784,19 +1784,19 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
         if (_metaInfoLabel != null)
         {
-            string white = Hex(PeakWindowStyle.TextPrimary);
+            string primaryHex = Hex(PeakWindowStyle.TextPrimary);
 
             if (_blockedGhostCount > 0)
             {
-                _metaInfoLabel.text = Loc.T("menu.meta.blocked", $"<color=#{white}>{_totalEntries}</color>", $"<color=#{Hex(PeakWindowStyle.Danger)}>{_blockedGhostCount}</color>");
+                _metaInfoLabel.text = Loc.T("menu.meta.blocked", $"<color=#{primaryHex}>{_totalEntries}</color>", $"<color=#{Hex(PeakWindowStyle.Danger)}>{_blockedGhostCount}</color>");
             }
             else if (_currentTab == TabType.SpeedrunBoard)
             {
-                _metaInfoLabel.text = Loc.T("menu.meta.speedrun", $"<color=#{white}>{_totalEntries}</color>", $"<color=#{white}>{MapCatalog.GameVersion}</color>", MapCatalog.MapSetHash, MapCatalog.SlotCount);
+                _metaInfoLabel.text = Loc.T("menu.meta.speedrun", $"<color=#{primaryHex}>{_totalEntries}</color>", $"<color=#{primaryHex}>{MapCatalog.GameVersion}</color>", MapCatalog.MapSetHash, MapCatalog.SlotCount);
             }
             else
             {
-                _metaInfoLabel.text = Loc.T("menu.meta.total", $"<color=#{white}>{_totalEntries}</color>");
+                _metaInfoLabel.text = Loc.T("menu.meta.total", $"<color=#{primaryHex}>{_totalEntries}</color>");
             }
         }
     }
@@ -2019,7 +2019,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
             string mySteamId = RankedPeak.Services.SteamIdentity.GetSteamId64();
             string dim = Hex(PeakWindowStyle.TextMuted);
-            string white = Hex(PeakWindowStyle.Heading);
+            string headingHex = Hex(PeakWindowStyle.Heading);
             string greenHex = Hex(PeakWindowStyle.Positive);
             string redHex = Hex(PeakWindowStyle.Danger);
 
@@ -2059,7 +2059,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
                     $"<pos=70>{FormatName(name, isMe)}</pos>" +
                     $"<pos=560>{FormatTime(ms)}</pos>" +
                     $"<pos=880><color=#{deltaColor}>{deltaText}</color></pos>" +
-                    $"<pos=1180><color=#{white}>{eloAfterText}</color></pos>";
+                    $"<pos=1180><color=#{headingHex}>{eloAfterText}</color></pos>";
             }
         }
         catch (Exception err)
@@ -2101,7 +2101,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
             }
 
             string dim = Hex(PeakWindowStyle.TextMuted);
-            string white = Hex(PeakWindowStyle.Heading);
+            string headingHex = Hex(PeakWindowStyle.Heading);
 
             for (int i = 0; i < RowsPerPage; i++)
             {
@@ -2137,7 +2137,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
                     $"<pos=0>{medal}</pos>" +
                     $"<pos=70>{nameText}</pos>" +
                     $"<pos=470><color=#{tierHex}>{tierLabel}</color></pos>" +
-                    $"<pos=880><color=#{white}>{elo:N0}</color></pos>" +
+                    $"<pos=880><color=#{headingHex}>{elo:N0}</color></pos>" +
                     $"<pos=1150><color=#{dim}>{wins}W / {losses}L</color></pos>";
             }
         }
@@ -2206,7 +2206,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
             string mySteamId = SteamIdentity.GetSteamId64();
             string dim = Hex(PeakWindowStyle.TextMuted);
-            string white = Hex(PeakWindowStyle.Heading);
+            string headingHex = Hex(PeakWindowStyle.Heading);
 
             // Tabelle ab Rang 4, da das Podium die Plaetze 1-3 zeigt.
             int startIdx = _listOffset + _currentPage * _rowsPerView;
@@ -2248,7 +2248,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
                     $"<pos=0>{medal}</pos>" +
                     $"<pos=70>{FormatName(name, isMe)}</pos>" +
                     $"<pos=440><color=#{tierHex}>{tier}</color></pos>" +
-                    $"<pos=800><color=#{white}>{elo:N0}</color></pos>" +
+                    $"<pos=800><color=#{headingHex}>{elo:N0}</color></pos>" +
                     $"<pos=1020>{FormatCupRecord(entry)}</pos>" +
                     $"<pos=1330><color=#{dim}>{wins}W / {losses}L</color></pos>";
             }
@@ -2342,7 +2342,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
 
             string dim = Hex(PeakWindowStyle.TextMuted);
             string greenHex = Hex(PeakWindowStyle.Positive);
-            string white = Hex(PeakWindowStyle.Heading);
+            string headingHex = Hex(PeakWindowStyle.Heading);
 
             for (int i = 0; i < RowsPerPage; i++)
             {
@@ -2385,7 +2385,7 @@ public class RankedPeakMenuPage : UIPage, IHaveParentPage, INavigationPage
                     $"<pos=0>{medal}</pos>" +
                     $"<pos=60>{nameText}</pos>" +
                     $"<pos=370><color=#{greenHex}>{time}</color></pos>" +
-                    $"<pos=550><color=#{white}>{mapText}</color></pos>" +
+                    $"<pos=550><color=#{headingHex}>{mapText}</color></pos>" +
                     $"<pos=760><size=85%>{FormatRoute(route, routeBiome)}</size></pos>" +
                     $"<pos=940><color=#{dim}><size=85%>{seed}</size></color></pos>" +
                     $"<pos=1090>{versionText}</pos>" +

@@ -40,7 +40,7 @@ public class UpdateNoticeBubble : MonoBehaviour
     private void Awake()
     {
         // Random phase so the bob does not always begin at the same point of the sine.
-        _bobSeed = UnityEngine.Random.Range(0f, 10f);
+        _bobPhase = UnityEngine.Random.Range(0f, 10f);
         _diagnoseAt = Time.time + 1.5f; // Nach den Start-Zuweisungen ablesen.
     }
 
@@ -54,7 +54,7 @@ public class UpdateNoticeBubble : MonoBehaviour
 
     private string _shownText;
 
-    private float _bobSeed;
+    private float _bobPhase;
 
     private bool _bob;
 
@@ -149,7 +149,7 @@ public class UpdateNoticeBubble : MonoBehaviour
         // The container is moved, not the clone, so an animator on the clone is not fought.
         if (_bob)
         {
-            var bobOffset = Mathf.Sin((Time.time + _bobSeed) * BobSpeed) * BobAmplitude;
+            var bobOffset = Mathf.Sin((Time.time + _bobPhase) * BobSpeed) * BobAmplitude;
             _root.anchoredPosition = new Vector2(BubbleX, BubbleY + bobOffset);
         }
 

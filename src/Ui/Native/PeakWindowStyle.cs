@@ -193,22 +193,22 @@ public static class PeakWindowStyle
 
     public static Button CreatePill(Transform parent, string name, string text, float x, float y, float width, float height, float fontSize = 20f)
     {
-        var legacyObject = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
-        legacyObject.transform.SetParent(parent, false);
+        var pillObject = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button));
+        pillObject.transform.SetParent(parent, false);
 
-        var background = legacyObject.GetComponent<Image>();
+        var background = pillObject.GetComponent<Image>();
         // A white sprite tinted through Image.color, which SetPillSelected later changes.
         background.sprite = RoundedSprite(12, 0, Color.white, Color.clear, true, true);
         background.type = Image.Type.Sliced;
         background.color = Pill;
 
-        var button = legacyObject.GetComponent<Button>();
+        var button = pillObject.GetComponent<Button>();
         button.targetGraphic = background;
 
-        var pillRect = (RectTransform)legacyObject.transform;
+        var pillRect = (RectTransform)pillObject.transform;
         NativeUiFactory.Place(pillRect, x, y, width, height);
 
-        var label = CreateText(legacyObject.transform, "Label", text, fontSize, TextOnBar, TextAlignmentOptions.Center, false, 4f);
+        var label = CreateText(pillObject.transform, "Label", text, fontSize, TextOnBar, TextAlignmentOptions.Center, false, 4f);
         var labelRect = (RectTransform)label.transform;
         labelRect.anchorMin = Vector2.zero;
         labelRect.anchorMax = Vector2.one;

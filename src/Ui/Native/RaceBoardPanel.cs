@@ -302,8 +302,8 @@ public class RaceBoardPanel
     {
         // A countdown shows the seconds left before the start; otherwise the status
         // follows the race state and your own result.
-        var race_ = RaceService.Instance;
-        if (race.Status == "countdown" && race_?.MsUntilStart is { } to && to > 0)
+        var raceService = RaceService.Instance;
+        if (race.Status == "countdown" && raceService?.MsUntilStart is { } to && to > 0)
         {
             // Seconds round up here as well: 1500 ms shows 2. A zero or missing value falls
             // through to the plain status.
@@ -328,7 +328,7 @@ public class RaceBoardPanel
 
         // A finished race reads final; a spectator sees how many are still climbing.
         if (race.Status == "finished") _statusLabel.text = Loc.T("board.status.final");
-        else if (race_?.IsSpectator is true)
+        else if (raceService?.IsSpectator is true)
         {
             var climbing = RankedPeak.Live.SpectatorService.StillClimbing();
             _statusLabel.text = climbing > 0 ? Loc.T("spectate.board.titleN", climbing) : Loc.T("spectate.board.title");
@@ -338,7 +338,7 @@ public class RaceBoardPanel
             var climbing = RankedPeak.Live.SpectatorService.StillClimbing();
             _statusLabel.text = climbing > 0 ? Loc.T("spectate.board.titleN", climbing) : Loc.T("spectate.board.title");
         }
-        if (race_?.MsUntilEnd is { } end && race.Status != "finished" && end > 0)
+        if (raceService?.MsUntilEnd is { } end && race.Status != "finished" && end > 0)
             _statusLabel.text = Loc.T("board.status.endsIn", FormatCountdown(end));
         _codeLabel.text = race.InviteCode;
         // The invite code reads larger in the lobby, where members still need it.

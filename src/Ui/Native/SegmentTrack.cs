@@ -260,14 +260,14 @@ public class SegmentTrack
         // 19-29, rows y 15-22 and 23-29.
         const int size = 32;
         var black = new Color(0.13f, 0.14f, 0.17f, 1f);
-        var fly = new Texture2D(size, size, TextureFormat.RGBA32, false)
+        var texture = new Texture2D(size, size, TextureFormat.RGBA32, false)
         {
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Point,
         };
 
         // Pixels are built in managed memory and uploaded once.
-        const float pole = 11.5f, body = 7.5f;
+        const float cellWidth = 11.5f, cellHeight = 7.5f;
         var pixels = new Color[size * size];
         for (int y = 0; y < size; y++)
         {
@@ -280,19 +280,19 @@ public class SegmentTrack
                 }
                 else if (x >= 7 && x < 30 && y >= 15 && y < 30)
                 {
-                    int col = (int)((x - 7) / pole);
-                    int row = (int)((y - 15) / body);
+                    int col = (int)((x - 7) / cellWidth);
+                    int row = (int)((y - 15) / cellHeight);
                     color = (col + row) % 2 == 0 ? Color.white : black;
                 }
                 pixels[y * size + x] = color;
             }
         }
 
-        fly.SetPixels(pixels);
+        texture.SetPixels(pixels);
 
-        fly.Apply();
+        texture.Apply();
         _flagSprite = Sprite.Create(
-            fly, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
+            texture, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
         return _flagSprite;
     }
 
