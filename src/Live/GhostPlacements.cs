@@ -457,9 +457,9 @@ namespace RankedPeak.Live
                 if (pv == null || !pv.IsMine || pv.IsRoomView) continue;
                 // Only ropes anchored at both ends are shown to others.
                 if (rope.attachmenState != Rope.ATTACHMENT.anchored) continue;
-                var renderer = rope.ropeBoneVisualizer;
-                if (renderer == null || renderer.boneRoot == null || renderer.meshRenderer == null) continue;
-                var bones = RopeBones(renderer.boneRoot.transform);
+                var boneVisualizer = rope.ropeBoneVisualizer;
+                if (boneVisualizer == null || boneVisualizer.boneRoot == null || boneVisualizer.meshRenderer == null) continue;
+                var bones = RopeBones(boneVisualizer.boneRoot.transform);
                 var key = "r" + pv.ViewID;
                 if (!_own.TryGetValue(key, out var own))
                 {
@@ -475,9 +475,9 @@ namespace RankedPeak.Live
                 if (Time.realtimeSinceStartup - own.SentAt < RopeResendSeconds && own.Bones != null) continue;
 
                 // A material without the cutoff property is treated as fully shown (1).
-                var cutoff = (renderer.meshRenderer.sharedMaterial != null
-                    && renderer.meshRenderer.sharedMaterial.HasProperty(RopeCutoffId))
-                    ? renderer.meshRenderer.sharedMaterial.GetFloat(RopeCutoffId) : 1f;
+                var cutoff = (boneVisualizer.meshRenderer.sharedMaterial != null
+                    && boneVisualizer.meshRenderer.sharedMaterial.HasProperty(RopeCutoffId))
+                    ? boneVisualizer.meshRenderer.sharedMaterial.GetFloat(RopeCutoffId) : 1f;
                 own.Bones = now;
                 own.Data = string.Join("|", new[] { "rope", PrefabName(rope.gameObject),
                     cutoff.ToString("0.####", CultureInfo.InvariantCulture), EncodeBones(bones) });
@@ -662,7 +662,7 @@ namespace RankedPeak.Live
         private void AnimateVisuals()
         {
             var character = Character.localCharacter;
-            var own = character != null ? character.Center : Vector3.zero;
+            var ownPosition = character != null ? character.Center : Vector3.zero;
             // This is frame-rate independent smoothing. At 60 fps the factor is 1 - e^(-4/60) ≈
             // 0.065 per frame. After one second about 98 % (1 - e^-4) of the gap is closed.
             var factor = 1f - Mathf.Exp(-RopeFollowRate * Time.deltaTime);
@@ -674,8 +674,8 @@ namespace RankedPeak.Live
                 // Without a local character everything is shown. Otherwise a visual shows if
                 // either end is within 80 m.
                 var near = character == null
-                    || Mathf.Min(Vector3.Distance(own, visual.PointA),
-                        Vector3.Distance(own, visual.PointB)) <= PlacedDistance;
+                    || Mathf.Min(Vector3.Distance(ownPosition, visual.PointA),
+                        Vector3.Distance(ownPosition, visual.PointB)) <= PlacedDistance;
                 if (visual.Root.activeSelf != near) visual.Root.SetActive(near);
                 if (visual.Tag != null)
                 {
@@ -714,10 +714,10 @@ namespace RankedPeak.Live
                     if (material == null) continue;
                     // _BaseColor is the colour property of URP materials. Other shaders use
                     // material.color.
-                    var standard = material.HasProperty("_BaseColor");
-                    var color = standard ? material.GetColor("_BaseColor") : material.color;
+                    var hasBaseColor = material.HasProperty("_BaseColor");
+                    var color = hasBaseColor ? material.GetColor("_BaseColor") : material.color;
                     color.a = opacity;
-                    if (standard) material.SetColor("_BaseColor", color);
+                    if (hasBaseColor) material.SetColor("_BaseColor", color);
                     else material.color = color;
                 }
             }
@@ -1179,7 +1179,7 @@ namespace RankedPeak.Live
         /// <summary>Der Punkt der Darstellung, der der Kamera am naechsten liegt.</summary>
         private static Vector3 NearestPoint(Visual visual)
         {
-            var camera = MainCamera.instance != null ? MainCamera.instance.transform.position : visual.PointA;
+            var cameraPosition = MainCamera.instance != null ? MainCamera.instance.transform.position : visual.PointA;
             // Vines and beans use Points, ropes use their bone targets. Plain objects fall back to
             // PointA.
             var points = visual.Points ?? visual.TargetPosition;
@@ -1188,7 +1188,7 @@ namespace RankedPeak.Live
             var bestDistance = float.MaxValue;
             foreach (var point in points)
             {
-                var distance = (point - camera).sqrMagnitude;
+                var distance = (point - cameraPosition).sqrMagnitude;
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;
@@ -1262,8 +1262,8 @@ namespace RankedPeak.Live
         {
             var n = instance.name;
             // Everything from "(Clone)" on is cut. For example, "Anchor(Clone)" becomes "Anchor".
-            var clone = n.IndexOf("(Clone)", StringComparison.Ordinal);
-            return (clone >= 0 ? n.Substring(0, clone) : n).Trim();
+            var cloneAt = n.IndexOf("(Clone)", StringComparison.Ordinal);
+            return (cloneAt >= 0 ? n.Substring(0, cloneAt) : n).Trim();
         }
 
         /// <summary>

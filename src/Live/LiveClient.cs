@@ -11,10 +11,10 @@ namespace RankedPeak.Live
         public uint TimeMs;
         public ushort Progress;
         public Vector3 Position;
-        public byte[] Anim = new byte[11];
+        public byte[] Anim = new byte[GhostAnimParams.BytesPerSample];
         public byte Stamina;
         public byte ExtraStamina;
-        public byte[] Status = new byte[15];
+        public byte[] Status = new byte[GhostStateTrack.StatusCount];
 
         public ushort Item = 0xffff;
         public ushort[] Belt = { 0xffff, 0xffff, 0xffff };
@@ -36,7 +36,7 @@ namespace RankedPeak.Live
         public sbyte HoldZ;
         /// Blick und Halteoffset liegen nur vor, wenn ein gelesenes Paket sie enthielt.
         public bool LookKnown;
-        public byte[] Pose = new byte[74];
+        public byte[] Pose = new byte[GhostPose.Bytes];
 
         /// Ob das zuletzt gelesene Paket die Pose enthielt.
         public bool PoseUpdated;
@@ -96,7 +96,7 @@ namespace RankedPeak.Live
         /// </summary>
         public byte[] ToBars()
         {
-            var bars = new byte[18];
+            var bars = new byte[GhostStateTrack.BarCount];
             bars[0] = Stamina;
             bars[1] = ExtraStamina;
             for (var i = 0; i < Status.Length && 2 + i < bars.Length; i++)

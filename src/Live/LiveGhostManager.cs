@@ -138,7 +138,7 @@ namespace RankedPeak.Live
             /// <summary>
             /// Starts as NoItem, so the first frame with no item changes nothing.
             /// </summary>
-            public ushort ShownItem = 65535;
+            public ushort ShownItem = NoItem;
             public readonly Dictionary<ushort, CachedItem> ItemCache = new Dictionary<ushort, CachedItem>();
             public List<Material> ItemMaterials = new List<Material>();
             /// <summary>
@@ -445,8 +445,8 @@ namespace RankedPeak.Live
                 float[] anim;
                 var position = Sample(ghost, renderAt, out anim);
                 modelRoot.transform.position = position + ghost.Model.ModelOffset;
-                var look2 = SampleLook(ghost, renderAt);
-                ghost.FrameLook = look2;
+                var lookAngles = SampleLook(ghost, renderAt);
+                ghost.FrameLook = lookAngles;
                 ghost.FramePose = SamplePose(ghost, renderAt);
                 ghost.FramePosition = position;
                 ghost.FrameAnim = anim;
@@ -456,7 +456,7 @@ namespace RankedPeak.Live
                 bool faced;
                 if (ghost.LookKnown)
                 {
-                    faced = GhostFacing.ApplyYaw(modelRoot.transform, look2.x, anim, Time.deltaTime, ghost.SnapFacing);
+                    faced = GhostFacing.ApplyYaw(modelRoot.transform, lookAngles.x, anim, Time.deltaTime, ghost.SnapFacing);
                 }
                 else
                 {
@@ -486,13 +486,13 @@ namespace RankedPeak.Live
                 {
                     var carried = distances[i].Value <= HeldItemDistance;
                     if (ghost.ItemObject.activeSelf != carried) ghost.ItemObject.SetActive(carried);
-                    var itemTint = Mathf.Clamp(Plugin.GhostItemOpacity.Value, 0.05f, 1f) * Mathf.Lerp(0.35f, 1f, fade);
+                    var itemAlpha = Mathf.Clamp(Plugin.GhostItemOpacity.Value, 0.05f, 1f) * Mathf.Lerp(0.35f, 1f, fade);
                     // Materials change only when alpha moves more than 0.02, to avoid touching
                     // them every frame.
-                    if (carried && ghost.ItemMaterials.Count > 0 && Mathf.Abs(ghost.ItemAlpha - itemTint) > 0.02f)
+                    if (carried && ghost.ItemMaterials.Count > 0 && Mathf.Abs(ghost.ItemAlpha - itemAlpha) > 0.02f)
                     {
-                        ghost.ItemAlpha = itemTint;
-                        GhostTransparency.SetOpacity(ghost.ItemMaterials, itemTint);
+                        ghost.ItemAlpha = itemAlpha;
+                        GhostTransparency.SetOpacity(ghost.ItemMaterials, itemAlpha);
                     }
                 }
                 UpdateLabel(ghost, slot, modelRoot.transform.position, spectating);
@@ -547,12 +547,12 @@ namespace RankedPeak.Live
             var sharedMaterial = ghost.Model.RealLook ? null : ghost.Model.Material;
             var instance = GhostItemTrack.CreateVisual(prefab, sharedMaterial);
             if (instance == null) return;
-            var entry2 = new CachedItem { Object = instance, Prefab = prefab, LastUsed = Time.realtimeSinceStartup };
+            var newEntry = new CachedItem { Object = instance, Prefab = prefab, LastUsed = Time.realtimeSinceStartup };
             if (ghost.Model.RealLook)
-                GhostTransparency.Apply(instance.GetComponentsInChildren<Renderer>(true), Mathf.Max(0.05f, ghost.Model.AppliedOpacity), entry2.Owned, entry2.Materials);
-            StoreInCache(ghost, carried, entry2);
+                GhostTransparency.Apply(instance.GetComponentsInChildren<Renderer>(true), Mathf.Max(0.05f, ghost.Model.AppliedOpacity), newEntry.Owned, newEntry.Materials);
+            StoreInCache(ghost, carried, newEntry);
             ghost.ItemObject = instance;
-            ghost.ItemMaterials = entry2.Materials;
+            ghost.ItemMaterials = newEntry.Materials;
             ghost.ItemAlpha = -1f;
             ghost.HeldPrefab = prefab;
             // With a known look and complete arms, the item hangs on the root and is placed each

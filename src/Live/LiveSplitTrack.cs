@@ -43,10 +43,10 @@ namespace RankedPeak.Live
         public static long? BestFor(int segment)
         {
             long? best = null;
-            foreach (var player in _splits.Values)
-                if (player.Count >= segment)
+            foreach (var times in _splits.Values)
+                if (times.Count >= segment)
                 {
-                    long t = player[segment - 1];
+                    long t = times[segment - 1];
                     if (best == null || t < best.Value) best = t;
                 }
             return best;

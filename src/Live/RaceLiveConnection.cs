@@ -64,7 +64,7 @@ namespace RankedPeak.Live
         /// <summary>
         /// Grows in SendState when a frame needs more room, and never shrinks.
         /// </summary>
-        private byte[] _sendBuffer = new byte[151];
+        private byte[] _sendBuffer = new byte[1 + LiveFrame.FullBytes];
 
         public static event Action<JObject> ServerState;
         public static event Action<ChatEntry> ChatEntryReceived;
@@ -205,7 +205,7 @@ namespace RankedPeak.Live
             var trimmed = text.Trim();
             // Trimmed first, then cut to 200 characters. A 250-character message keeps its first
             // 200.
-            if (trimmed.Length > 200) trimmed = trimmed.Substring(0, 200);
+            if (trimmed.Length > ChatEntry.MaxLength) trimmed = trimmed.Substring(0, ChatEntry.MaxLength);
             SendText(new JObject { ["t"] = "chat", ["m"] = trimmed }.ToString(Newtonsoft.Json.Formatting.None));
         }
 

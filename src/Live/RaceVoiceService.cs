@@ -665,10 +665,10 @@ namespace RankedPeak.Live
                 return _audioSprites;
             try
             {
-                UIPlayerNames navs = GUIManager.instance != null ? GUIManager.instance.playerNames : null;
-                if (navs != null && navs.audioSprites != null && navs.audioSprites.Length > 0)
+                UIPlayerNames names = GUIManager.instance != null ? GUIManager.instance.playerNames : null;
+                if (names != null && names.audioSprites != null && names.audioSprites.Length > 0)
                 {
-                    _audioSprites = navs.audioSprites;
+                    _audioSprites = names.audioSprites;
                     RankedLog.Info($"[RaceVoice] Sprecher-Icons aus dem Spiel: {_audioSprites.Length} Stufe(n).");
                 }
             }

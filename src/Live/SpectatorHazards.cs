@@ -169,8 +169,8 @@ namespace RankedPeak.Live
         public static string DescribeHaze()
         {
             var text = new StringBuilder();
-            foreach (var var in HazeVars)
-                text.Append(var).Append('=').Append(Shader.GetGlobalFloat(var).ToString("0.###")).Append("  ");
+            foreach (var name in HazeVars)
+                text.Append(name).Append('=').Append(Shader.GetGlobalFloat(name).ToString("0.###")).Append("  ");
             text.Append("HeightFogHeight=").Append(Shader.GetGlobalFloat("HeightFogHeight").ToString("0"));
             text.Append("  MAXFOG=").Append(Shader.GetGlobalFloat(MaxFogVar).ToString("0"));
             text.Append("  USEFOG=").Append(Shader.GetGlobalFloat("USEFOG").ToString("0"));

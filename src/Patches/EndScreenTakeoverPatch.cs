@@ -73,8 +73,8 @@ public static class EndScreenTakeoverPatch
     /// </summary>
     private static bool BuildTakeover(EndScreen endScreen)
     {
-        RectTransform paper = endScreen != null ? endScreen.timelinePanel : null;
-        if (paper == null)
+        RectTransform timelinePanel = endScreen != null ? endScreen.timelinePanel : null;
+        if (timelinePanel == null)
         {
             RankedLog.Warning("[EndScreen] timelinePanel fehlt - Bericht bleibt Vanilla.");
             return false;
@@ -91,7 +91,7 @@ public static class EndScreenTakeoverPatch
         }
 
         // Vanilla-Hierarchie: timelinePanel > Sektion > Spalte > ... > Blatt.
-        Transform sectionBox = paper.parent;
+        Transform sectionBox = timelinePanel.parent;
         Transform column = sectionBox != null ? sectionBox.parent : null;
         Transform ground = column != null ? column.parent : null;
         Transform sheet = ground != null ? ground.parent : null;
@@ -138,8 +138,8 @@ public static class EndScreenTakeoverPatch
 
         if (raceBox != null)
         {
-            string preview = race != null ? Loc.T("summary.box.race") : Loc.T("summary.box.run");
-            RectTransform standings = PrepareBox(raceBox, preview, timeLabel, StandingsBoxHeight);
+            string title = race != null ? Loc.T("summary.box.race") : Loc.T("summary.box.run");
+            RectTransform standings = PrepareBox(raceBox, title, timeLabel, StandingsBoxHeight);
             if (race != null)
             {
                 // The rows start empty and are handed to the overlay together with the container.
@@ -559,11 +559,10 @@ public static class EndScreenTakeoverPatch
 
     private static string Describe(Transform t)
     {
-        string position = t is RectTransform rt
+        return t is RectTransform rt
             ? $"'{t.name}' pos={rt.anchoredPosition} size={rt.sizeDelta} " +
               $"anchorMin={rt.anchorMin} anchorMax={rt.anchorMax} active={t.gameObject.activeSelf}"
             : $"'{t.name}' active={t.gameObject.activeSelf}";
-        return position;
     }
 
     private static string FormatTime(long ms)

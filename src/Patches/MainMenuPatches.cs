@@ -764,7 +764,7 @@ namespace RankedPeak.Patches
             /// <param name="fontSize">The label font size, applied first so the measured width is the final one.</param>
             /// <param name="headPadding">Gap between the panel's right edge and the text.</param>
             /// <param name="tailOffset">Slot-specific sign extension added to the panel width.</param>
-            internal static void FitSignToLabel(Button button, float fontSize, float headPadding = 70f, float tailOffset = 0f)
+            internal static void FitSignToLabel(Button button, float fontSize, float headPadding = TextHeadPadding, float tailOffset = 0f)
             {
                 if (button == null) return;
                 var label = button.GetComponentInChildren<TextMeshProUGUI>(true);

@@ -56,7 +56,7 @@ namespace RankedPeak.Replay
         /// <summary>
         /// This is an index into Speeds, not a rate. 2 selects 1x.
         /// </summary>
-        private int _speed = ReplayService.NormalSpeed;
+        private int _speedIndex = ReplayService.NormalSpeed;
         private bool _pending;
         private float _pendingSince;
         private bool _running;
@@ -127,7 +127,7 @@ namespace RankedPeak.Replay
         /// <summary>
         /// The rate is 0 while paused; otherwise it is the selected speed step.
         /// </summary>
-        public float PlaybackRate => _paused ? 0f : ReplayService.Speeds[_speed];
+        public float PlaybackRate => _paused ? 0f : ReplayService.Speeds[_speedIndex];
 
         /// <summary>Trainingspause aktiv.</summary>
         public static bool TrainingPaused => Active && Instance!._trainingPause;
@@ -251,8 +251,8 @@ namespace RankedPeak.Replay
             // applies ascent 3 and route 0.
             if (ascent >= 0 || routeIndex > 0)
             {
-                int shown = ascent >= 0 ? ascent : 0;
-                RunConfigService.ApplyCustomRun(shown, Math.Max(0, routeIndex));
+                int appliedAscent = ascent >= 0 ? ascent : 0;
+                RunConfigService.ApplyCustomRun(appliedAscent, Math.Max(0, routeIndex));
             }
 
             // Seed + Ziel setzen wie beim Duell-Ghostlauf.
@@ -360,7 +360,7 @@ namespace RankedPeak.Replay
                 // later.
                 _lengthMs = Math.Max(_lengthMs, GhostPlaybackService.Instance?.RecordingLengthMs ?? 0L);
                 // Unscaled - bei Spiel-Pause laeuft die Wiedergabe weiter.
-                SeekGhost(_ms + (Time.unscaledDeltaTime * 1000.0 * ReplayService.Speeds[_speed]));
+                SeekGhost(_ms + (Time.unscaledDeltaTime * 1000.0 * ReplayService.Speeds[_speedIndex]));
                 // The step uses unscaled time so that playback also moves at timescale 0. Example:
                 // a 16 ms frame at 4x advances 64 ms. At the end, playback pauses itself, and
                 // TogglePause then restarts from 0.
@@ -398,7 +398,7 @@ namespace RankedPeak.Replay
             _running = true;
             _ms = 0d;
             _paused = false;
-            _speed = ReplayService.NormalSpeed;
+            _speedIndex = ReplayService.NormalSpeed;
             _docked = true;
             _lengthMs = GhostPlaybackService.Instance?.RecordingLengthMs ?? 0L;
 
@@ -576,13 +576,13 @@ namespace RankedPeak.Replay
 
             if (ReplayService.KeyDown(Plugin.ReplaySlowerKey.Value))
             {
-                // _speed stays a valid index into Speeds, from 0 to 4.
-                _speed = Math.Max(0, _speed - 1);
+                // _speedIndex stays a valid index into Speeds, from 0 to 4.
+                _speedIndex = Math.Max(0, _speedIndex - 1);
             }
 
             if (ReplayService.KeyDown(Plugin.ReplayFasterKey.Value))
             {
-                _speed = Math.Min(ReplayService.Speeds.Length - 1, _speed + 1);
+                _speedIndex = Math.Min(ReplayService.Speeds.Length - 1, _speedIndex + 1);
             }
 
             if (ReplayService.KeyDown(Plugin.ReplayDockKey.Value))
@@ -663,7 +663,7 @@ namespace RankedPeak.Replay
             // The pause opens with playback stopped and a free camera. The ghost and own track
             // start one offset apart, and linked.
             _paused = true;
-            _speed = ReplayService.NormalSpeed;
+            _speedIndex = ReplayService.NormalSpeed;
             _docked = false;
             _ownerName = ghost?.CurrentGhostPlayerName ?? string.Empty;
             _lengthMs = ghost?.RecordingLengthMs ?? 0L;
@@ -1117,13 +1117,12 @@ namespace RankedPeak.Replay
                                                          PeakWindowStyle.Pill,
                                                          TextAlignmentOptions.Left);
                 NativeUiFactory.Place(_ghostLabel.transform as RectTransform, 24f, 42f, 190f, 24f);
-                var ghostSlider = PeakWindowStyle.CreateSlider(_bar,
+                _slider = PeakWindowStyle.CreateSlider(_bar,
                                                                "GhostTimeline",
                                                                214f,
                                                                40f,
                                                                1562f,
                                                                28f);
-                _slider = ghostSlider;
 
                 _ownLabel = PeakWindowStyle.CreateText(_bar,
                                                        "OwnLabel",
@@ -1191,7 +1190,7 @@ namespace RankedPeak.Replay
             {
                 // A copy is taken per iteration, so each button sets its own speed.
                 int index = i;
-                _speedButtons[i] = button("BtnSpeed" + i, Speeds[i].ToString("0.##", CultureInfo.InvariantCulture) + "x", 64f, delegate () { _speed = index; });
+                _speedButtons[i] = button("BtnSpeed" + i, Speeds[i].ToString("0.##", CultureInfo.InvariantCulture) + "x", 64f, delegate () { _speedIndex = index; });
             }
 
             x += 12f;
@@ -1261,7 +1260,7 @@ namespace RankedPeak.Replay
             PeakWindowStyle.SetPillSelected(_playButton, !_paused);
             for (int i = 0; i < _speedButtons.Length; i++)
             {
-                PeakWindowStyle.SetPillSelected(_speedButtons[i], i == _speed);
+                PeakWindowStyle.SetPillSelected(_speedButtons[i], i == _speedIndex);
             }
 
             PeakWindowStyle.SetPillText(_dockButton, Loc.T(_docked ? "replay.btn.dock" : "replay.btn.free"));

@@ -326,8 +326,8 @@ public static class WeatherSync
         float rate = 24f / (manager.dayLengthInMinutes * 60f);
         // The difference is wrapped into [-12, 12) so the step goes the short way round midnight.
         // Example: timeOfDay 23.5 with a target of 0.5 gives +1, not -23.
-        float wanted = Mathf.Repeat(Mathf.Repeat(manager.startingTimeOfDay + t * rate - rate * Time.deltaTime, 24f) - manager.timeOfDay + 12f, 24f) - 12f;
-        manager.timeOfDay += wanted;
+        float step = Mathf.Repeat(Mathf.Repeat(manager.startingTimeOfDay + t * rate - rate * Time.deltaTime, 24f) - manager.timeOfDay + 12f, 24f) - 12f;
+        manager.timeOfDay += step;
     }
 
     private const uint FnvOffset = 2166136261;

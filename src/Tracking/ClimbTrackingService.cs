@@ -124,7 +124,7 @@ public class ClimbTrackingService : MonoBehaviour
     /// </summary>
     private IEnumerator MotionRoutine()
     {
-        var wait = new WaitForSeconds(0.1f);
+        var wait = new WaitForSeconds(GhostMotionTrack.IntervalSeconds);
         while (_recording)
         {
             // C# forbids yield inside a try with a catch, so only the tick body is guarded; one
@@ -282,8 +282,7 @@ public class ClimbTrackingService : MonoBehaviour
         {
             using var memoryStream = new MemoryStream();
             ClimbDataCrusher.WriteClimbData(memoryStream, points);
-            var climbBytes = memoryStream.ToArray();
-            binaryEncoding = Convert.ToBase64String(climbBytes);
+            binaryEncoding = Convert.ToBase64String(memoryStream.ToArray());
         }
         catch (Exception exception)
         {
@@ -390,7 +389,7 @@ public class ClimbTrackingService : MonoBehaviour
                 var anim = GhostAnimParams.SampleFromLocalCharacter();
                 // Fourteen zeros in place of a missing sample keep the animation list aligned with
                 // the points.
-                _animSamples.Add(anim ?? new float[14]);
+                _animSamples.Add(anim ?? new float[GhostAnimParams.ValueCount]);
                 _itemSamples.Add(GhostItemTrack.SampleFromLocalCharacter());
                 _barSamples.Add(GhostStateTrack.SampleBars());
                 RecordInventoryIfChanged();

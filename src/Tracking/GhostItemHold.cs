@@ -39,9 +39,9 @@ public static class GhostItemHold
         Vector3 holdOffset = measuredHold ?? Vector3.Scale(prefab.defaultPos, lookScale);
         // Half pitch: a pitch of 40 tilts the body by 20. measuredHold is in this same yaw and
         // half-pitch frame (see MeasureLocalHold), so both rotations must stay identical.
-        Vector3 headPosition = rig.Head.position + yawRotation * holdOffset;
+        Vector3 holdPosition = rig.Head.position + yawRotation * holdOffset;
         // Drehung: in Blickrichtung.
-        item.SetPositionAndRotation(headPosition, Quaternion.LookRotation(forward, up));
+        item.SetPositionAndRotation(holdPosition, Quaternion.LookRotation(forward, up));
 
         // Transform.Find searches only direct children by name, so the grips must sit directly
         // under the item.

@@ -49,7 +49,7 @@ namespace RankedPeak.Tracking
         private static readonly int OpacityId = UnityEngine.Shader.PropertyToID("_Opacity");
 
         // Versatz, wenn die Kamera-Rechnung unsinnig ist.
-        private static readonly Vector3 FallbackOffset = Vector3.down * 0.8f;
+        private static readonly Vector3 FallbackOffset = Vector3.down * RecordDrop;
 
         /// <summary>
         /// Same distance as the fallback offset.

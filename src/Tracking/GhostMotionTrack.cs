@@ -93,7 +93,7 @@ namespace RankedPeak.Tracking
                 Ms = elapsedMs,
                 // Brust statt Kamera: 0,8 m unter der Kamera
                 Position = camera.transform.position + Vector3.down * 0.8f,
-                Pose = new byte[74],
+                Pose = new byte[GhostPose.Bytes],
             };
 
             try
@@ -175,7 +175,7 @@ namespace RankedPeak.Tracking
             };
             // The first twelve fields cover bytes 0..28. Seventeen more 4-byte fields cover bytes
             // 29..96, so the fields tile all 97 record bytes with no gap or overlap.
-            for (int b = 0; b < 17; b++) fields.Add((29 + 4 * b, 4));
+            for (int b = 0; b < GhostPose.BoneCount; b++) fields.Add((29 + 4 * b, 4));
             return fields.ToArray();
         }
 
@@ -194,15 +194,15 @@ namespace RankedPeak.Tracking
             r[21] = (byte)s.HoldY;
             r[22] = (byte)s.HoldZ;
             // A missing or short pose is stored as 74 zero bytes.
-            if (s.Pose != null && s.Pose.Length >= 74)
-                Array.Copy(s.Pose, 0, r, 23, 74);
-            else Array.Clear(r, 23, 74);
+            if (s.Pose != null && s.Pose.Length >= GhostPose.Bytes)
+                Array.Copy(s.Pose, 0, r, 23, GhostPose.Bytes);
+            else Array.Clear(r, 23, GhostPose.Bytes);
         }
 
         private static Sample ReadRecord(byte[] r)
         {
-            var poseBytes = new byte[74];
-            Array.Copy(r, 23, poseBytes, 0, 74);
+            var poseBytes = new byte[GhostPose.Bytes];
+            Array.Copy(r, 23, poseBytes, 0, GhostPose.Bytes);
             return new Sample
             {
                 Ms = GetU32(r, 0),
@@ -332,7 +332,7 @@ namespace RankedPeak.Tracking
                             HoldX = r.ReadSByte(),
                             HoldY = r.ReadSByte(),
                             HoldZ = r.ReadSByte(),
-                            Pose = r.ReadBytes(74),
+                            Pose = r.ReadBytes(GhostPose.Bytes),
                         };
                         samples.Add(sample);
                     }

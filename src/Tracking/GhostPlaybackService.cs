@@ -292,7 +292,7 @@ namespace RankedPeak.Tracking
         /// <summary>
         /// 65535 is the "no item" id, matching the item samples.
         /// </summary>
-        private ushort _shownItemId = 65535;
+        private ushort _shownItemId = GhostItemTrack.NoItem;
         private readonly List<UnityEngine.Object> _itemOwned = new List<UnityEngine.Object>();
         private readonly List<Material> _itemMaterials = new List<Material>();
         /// <summary>
@@ -455,7 +455,7 @@ namespace RankedPeak.Tracking
                 _motionHint = 0;
                 // This clears the shown id so UpdateGhostItem rebuilds the item, even when the id
                 // at the new time is unchanged.
-                _shownItemId = 65535;
+                _shownItemId = GhostItemTrack.NoItem;
                 DestroyGhostItem();
             }
             _lastPlaybackMs = driveMs;
@@ -998,7 +998,7 @@ namespace RankedPeak.Tracking
                 List<ushort> distinct = new List<ushort>();
                 foreach (ushort id in _itemSamples)
                 {
-                    if (id != 65535 && !distinct.Contains(id)) distinct.Add(id);
+                    if (id != GhostItemTrack.NoItem && !distinct.Contains(id)) distinct.Add(id);
                 }
 
                 List<string> names = new List<string>();
@@ -1025,7 +1025,7 @@ namespace RankedPeak.Tracking
             // item.
             ushort itemId = Plugin.GhostItemsEnabled.Value && sampleIndex < _itemSamples.Count
                 ? _itemSamples[sampleIndex]
-                : (ushort)65535;
+                : GhostItemTrack.NoItem;
             // The item is rebuilt only when the id changes.
             if (itemId == _shownItemId) return;
 
@@ -1131,7 +1131,7 @@ namespace RankedPeak.Tracking
             _ghostHandBone = null;
             // DestroyGhostItem has already cleared this field.
             _ghostItemObject = null;
-            _shownItemId = 65535;
+            _shownItemId = GhostItemTrack.NoItem;
         }
 
         private void OnDestroy()

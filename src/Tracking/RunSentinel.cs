@@ -935,8 +935,7 @@ public class RunSentinel : MonoBehaviour
     {
         try
         {
-            TimeSpan elapsed = DateTime.UtcNow - _startUtc;
-            return (long)elapsed.TotalMilliseconds;
+            return (long)(DateTime.UtcNow - _startUtc).TotalMilliseconds;
         }
         catch (Exception)
         {
