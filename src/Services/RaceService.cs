@@ -90,6 +90,9 @@ namespace RankedPeak.Services {
         /// </summary>
         private bool _forfeitSent;
 
+        /// <summary>Counts StopRace calls, so an answer sent for a race that has since been stopped is not applied.</summary>
+        private int _raceStops;
+
         public RaceInfo CurrentRace { get; private set; }
         /// <summary>The last race that ran to its end - kept after StopRace so the UI can still show its standings. Null when no race has finished.</summary>
         public RaceInfo LastFinishedRace { get; private set; }
@@ -1327,6 +1330,7 @@ namespace RankedPeak.Services {
             // Clearing CurrentRace also ends the poll loop and any loading waiters at their next
             // check.
             CurrentRace = null;
+            _raceStops++;
             _sawRaceWorld = false;
             RankedPeak.Live.LiveSplitTrack.Clear();
 
@@ -1498,6 +1502,7 @@ namespace RankedPeak.Services {
             request.SetRequestHeader("X-API-Key", RankedConfig.ApiKey);
             // Each request gives up after 10 s and reports through onError.
             request.timeout = 10;
+            int stops = _raceStops;
             yield return request.SendWebRequest();
 
             if (request.result != UnityWebRequest.Result.Success) {
@@ -1511,8 +1516,8 @@ namespace RankedPeak.Services {
             }
             // Leave runs with applyResponse false. StopRace has already cleared CurrentRace by the
             // time the reply arrives, and applying it would bring the race back and restart
-            // polling.
-            if (!applyResponse) {
+            // polling. The same holds for any answer to a race stopped while it was on its way.
+            if (!applyResponse || stops != _raceStops) {
                 // Fire-and-forget writes (leave) carry no state the modal
                 // consumes.
                 yield break;

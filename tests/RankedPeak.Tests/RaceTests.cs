@@ -248,8 +248,12 @@ public class RaceTests : IClassFixture<RacePeer>, IDisposable
         GameFixture.Run("click CREATE RACE");
         Assert.True(GameFixture.Until(() => Race != null));
         var first = Race;
+        // A setup change still on its way when the host leaves must not bring the race back.
+        GameFixture.Run("click BtnRivals");
         GameFixture.Run("click LEAVE");
         Assert.True(GameFixture.Until(() => Race == null && Screen().Contains("Race left.")));
+        GameFixture.Until(() => Race != null, 1);
+        Assert.Null(Race);
 
         GameFixture.Run("click BACK");
         GameFixture.Run("click HOST A RACE");
